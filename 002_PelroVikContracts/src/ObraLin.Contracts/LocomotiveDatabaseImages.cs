@@ -1,0 +1,5 @@
+namespace PelroVik.Contracts;
+
+public sealed record LocomotiveDatabaseImageRequest(
+    string ImageId,
+    string? ImageKey = null);

@@ -1,0 +1,42 @@
+namespace PelroVik.Contracts;
+
+public sealed record AccessoryRequest(
+    int Address,
+    int? LegacyAddress,
+    AccessoryType Type,
+    int UnitCount,
+    int RepeatCount,
+    int RepeatDelayMilliseconds,
+    int CommandDurationMilliseconds,
+    bool SlowSwitchOffEnabled,
+    int SlowSwitchOffAfterMilliseconds,
+    Guid? FeedbackBlockId,
+    string? Name,
+    string? Notes,
+    Guid? CatalogEntryId = null,
+    IReadOnlyList<int>? Addresses = null);
+
+public sealed record AccessoryDto(
+    Guid Id,
+    int Address,
+    int? LegacyAddress,
+    AccessoryType Type,
+    int UnitCount,
+    int RepeatCount,
+    int RepeatDelayMilliseconds,
+    int CommandDurationMilliseconds,
+    bool SlowSwitchOffEnabled,
+    int SlowSwitchOffAfterMilliseconds,
+    Guid? FeedbackBlockId,
+    string? Name,
+    string? Notes,
+    Guid? CatalogEntryId,
+    string? CatalogCode,
+    string? CatalogName,
+    string? GleisCode,
+    string? GleisName,
+    string? GleisDescription,
+    string? TitleImageUrl,
+    string? TitleImageName,
+    IReadOnlyList<AccessoryMotionMediaDto> MotionMedia,
+    IReadOnlyList<int>? Addresses = null);

@@ -1,0 +1,5 @@
+namespace PelroVik.Contracts;
+
+public sealed record RollingStockTransferDefinitionRequest(
+    Guid ModelAreaId,
+    IReadOnlyList<Guid> FieldIds);

@@ -1,0 +1,5 @@
+namespace PelroVik.Contracts;
+
+public sealed record ControlCommandResult(
+    Guid CommandId,
+    bool Accepted);

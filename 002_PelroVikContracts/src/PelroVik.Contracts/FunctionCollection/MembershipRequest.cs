@@ -1,0 +1,3 @@
+namespace PelroVik.Contracts;
+
+public sealed record class MembershipRequest(IReadOnlyList<Guid> CollectionIds);

@@ -1,0 +1,3 @@
+namespace PelroVik.Contracts;
+
+public sealed record MobileRegistrationDefaults(string? ServerUrl = null, string? ProfileName = null);

@@ -1,0 +1,7 @@
+namespace PelroVik.Contracts;
+
+public sealed record RollingStockImportMatchDto(
+    Guid LocomotiveId,
+    string Name,
+    string? DecoderProtocol,
+    int? DecoderAddress);

@@ -1,0 +1,24 @@
+namespace PelroVik.Contracts;
+
+public sealed record ContentReferenceDto(
+    Guid Id,
+    string Name,
+    string Slug);
+
+/// <summary>
+/// <paramref name="RollingStockLibrary"/> and <paramref name="TrackPlan"/> are nested
+/// references (id+name+slug).
+/// </summary>
+public sealed record SetupDto(
+    Guid Id,
+    string Name,
+    string Slug,
+    string Description,
+    DateTimeOffset CreatedAtUtc,
+    DateTimeOffset UpdatedAtUtc,
+    ContentReferenceDto RollingStockLibrary,
+    ContentReferenceDto? TrackPlan)
+{
+    public Guid RollingStockLibraryId => RollingStockLibrary.Id;
+    public Guid? TrackPlanId => TrackPlan?.Id;
+}

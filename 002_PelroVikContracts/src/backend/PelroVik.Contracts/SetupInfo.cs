@@ -1,0 +1,3 @@
+namespace PelroVik.Contracts;
+
+public sealed record SetupDigitalSystemDto(Guid SetupId, DigitalSystemDto DigitalSystem, IReadOnlyList<string> Roles, int SystemIndex = 1);

@@ -1,0 +1,3 @@
+namespace PelroVik.Contracts;
+
+public sealed record MobileRegistrationDefaults(int GridColumns, int GridRows, int ConsistSlots);

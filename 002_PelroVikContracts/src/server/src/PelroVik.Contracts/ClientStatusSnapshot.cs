@@ -1,0 +1,6 @@
+namespace PelroVik.Contracts;
+
+public sealed record ClientStatusSnapshot(
+    DateTimeOffset GeneratedAtUtc,
+    IReadOnlyList<ConnectedClientStatus> Clients
+);

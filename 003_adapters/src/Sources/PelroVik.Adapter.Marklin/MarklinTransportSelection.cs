@@ -1,0 +1,12 @@
+namespace PelroVik.Adapter.Marklin;
+
+/// <summary>Network transport selected for the Märklin station connection.</summary>
+public enum MarklinTransportSelection
+{
+    /// <summary>Selects the transport automatically.</summary>
+    Auto,
+    /// <summary>CAN frames over UDP.</summary>
+    Udp,
+    /// <summary>CAN frames over TCP.</summary>
+    Tcp
+}

@@ -1,0 +1,8 @@
+namespace PelroVik.Protocol.Z21;
+
+public sealed class Z21ProtocolException : Exception
+{
+    public Z21ProtocolException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace PelroVik.Adapter.Z21;
+
+public sealed record EndPointInfo(string Local, string Remote);

@@ -1,0 +1,9 @@
+namespace PelroVik.Server.Runtime;
+
+public enum AdapterConnectionState
+{
+    Connecting,
+    Connected,
+    Disconnected,
+    Error
+}

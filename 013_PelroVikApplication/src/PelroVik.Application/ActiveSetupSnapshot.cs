@@ -1,0 +1,3 @@
+using PelroVik.Domain;
+namespace PelroVik.Application;
+public sealed record ActiveSetupSnapshot(ResolvedSetup? Setup,Guid RuntimeId,long Revision);

@@ -1,0 +1,6 @@
+namespace PelroVik.Application;
+
+public interface IDatabaseReadiness
+{
+    Task<DatabaseReadiness> CheckAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,3 @@
+namespace PelroVik.Application;
+
+public sealed record BackupSchema(IReadOnlyList<BackupTable> Tables, IReadOnlyList<BackupMigration> Migrations);

@@ -1,0 +1,10 @@
+namespace PelroVik.Protocol.LocoNet;
+
+public interface ILocoNetMessage
+{
+    LocoNetFrame Frame { get; }
+
+    LocoNetMessageCategory Category { get; }
+
+    string Summary { get; }
+}

@@ -1,0 +1,8 @@
+namespace PelroVik.Protocol.LocoNet;
+
+public enum LocoNetFrameDirection
+{
+    Receive,
+    Transmit,
+    Echo
+}

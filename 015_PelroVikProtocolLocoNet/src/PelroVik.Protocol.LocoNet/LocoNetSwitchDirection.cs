@@ -1,0 +1,7 @@
+namespace PelroVik.Protocol.LocoNet;
+
+public enum LocoNetSwitchDirection
+{
+    Thrown,
+    Closed
+}

@@ -1,0 +1,10 @@
+namespace PelroVik.Protocol.LocoNet;
+
+public enum LocoNetSystemState
+{
+    Unknown,
+    TrackPowerOff,
+    TrackPowerOn,
+    EmergencyIdle,
+    Busy
+}

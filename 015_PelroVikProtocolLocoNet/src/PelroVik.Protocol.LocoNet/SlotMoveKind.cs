@@ -1,0 +1,9 @@
+namespace PelroVik.Protocol.LocoNet;
+
+public enum SlotMoveKind
+{
+    Move,
+    Acquire,
+    DispatchGet,
+    DispatchPut
+}

@@ -44,7 +44,7 @@ public interface IECoSTransport : IAsyncDisposable
     ValueTask DisconnectAsync(CancellationToken cancellationToken);
 }
 
-public sealed class ECoSCommandException(ECoSReply reply) : Exception(reply.Error.Message)
+public sealed class ECoSCommandException(ECoSReply reply) : Exception(reply.Error.Description)
 {
     public ECoSReply Reply { get; } = reply;
 }

@@ -151,7 +151,7 @@ internal static class ECoSProtocolSyntax
                 output.Append(inner[index]);
             }
 
-            return new ECoSOptionValue(output.ToString(), QuotedHint: true);
+            return new ECoSOptionValue(output.ToString(), Quoted: true);
         }
 
         if (text.Contains('"'))

@@ -17,9 +17,9 @@ public sealed class LocoNetMessageRegistry
         Register(0xb4, frame => new LongAcknowledgementMessage(frame, (byte)(frame[1] | 0x80), frame[2]));
         Register(0xbb, frame => new SlotRequestMessage(frame, frame[1]));
         Register(0xbf, frame => new LocomotiveAddressRequestMessage(frame, frame[2] | (frame[1] << 7)));
-        Register(0xba, frame => new SlotMoveMessage(frame, frame[1], frame[2], frame[1] == 0 ? SlotMoveKind.EnqueueFromDispatch : frame[2] == 0 ? SlotMoveKind.Dispatch : frame[1] == frame[2] ? SlotMoveKind.PurgeSlot : SlotMoveKind.Unknown));
-        Register(0xb9, frame => new SlotLinkMessage(frame, frame[1], frame[2], link: true));
-        Register(0xb8, frame => new SlotLinkMessage(frame, frame[1], frame[2], link: false));
+        Register(0xba, frame => new SlotMoveMessage(frame, frame[1], frame[2], frame[1] == 0 ? SlotMoveKind.DispatchGet : frame[2] == 0 ? SlotMoveKind.DispatchPut : frame[1] == frame[2] ? SlotMoveKind.Acquire : SlotMoveKind.Move));
+        Register(0xb9, frame => new SlotLinkMessage(frame, frame[1], frame[2], Link: true));
+        Register(0xb8, frame => new SlotLinkMessage(frame, frame[1], frame[2], Link: false));
         Register(0xe7, frame => DecodeSlot(frame, write: false));
         Register(0xef, frame => DecodeSlot(frame, write: true));
         Register(0xb0, frame => DecodeSwitchRequest(frame, acknowledgement: false));
@@ -63,7 +63,7 @@ public sealed class LocoNetMessageRegistry
     private static SwitchRequestMessage DecodeSwitchRequest(LocoNetFrame frame, bool acknowledgement) => new(
         frame,
         DecodeSwitchAddress(frame),
-        (frame[2] & 0x20) == 0 ? LocoNetSwitchDirection.Closed : LocoNetSwitchDirection.Thrown,
+        (frame[2] & 0x20) != 0 ? LocoNetSwitchDirection.Closed : LocoNetSwitchDirection.Thrown,
         (frame[2] & 0x10) != 0,
         acknowledgement);
 
@@ -114,8 +114,8 @@ public sealed class LocoNetMessageRegistry
         frame,
         (byte)((frame[1] >> 5) & 0x03),
         ((frame[1] & 0x1f) << 7) | frame[2],
-        frame[3] & 0x0f,
-        (frame[4] << 7) | frame[5]);
+        frame[2] & 0x0f,
+        (frame[3] << 7) | frame[4]);
 
     private static ILocoNetMessage DecodeUhlenbrockSpecialFunctions(LocoNetFrame frame)
     {
@@ -140,4 +140,4 @@ public sealed record UnknownLocoNetMessage(LocoNetFrame Value)
 public sealed record CategorizedLocoNetMessage(LocoNetFrame Value, LocoNetMessageCategory MessageCategory, string Name)
     : LocoNetMessage(Value, MessageCategory, Name);
 public sealed record SystemLocoNetMessage(LocoNetFrame Value, LocoNetSystemState State)
-    : LocoNetMessage(Value, LocoNetMessageCategory.SystemState, $"System state: {State}");
+    : LocoNetMessage(Value, LocoNetMessageCategory.System, $"System state: {State}");

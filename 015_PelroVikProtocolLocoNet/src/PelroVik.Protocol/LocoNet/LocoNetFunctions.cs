@@ -138,7 +138,7 @@ public static class LocoNetFunctionEncoder
 public sealed record UhlenbrockFunctions9To12Message(
     LocoNetFrame Value,
     byte Slot,
-    byte FunctionMask) : LocoNetMessage
+    byte FunctionMask) : LocoNetMessage(Value, LocoNetMessageCategory.Functions, $"Slot {Slot} F9-F12: 0x{FunctionMask:X2}")
 {
     public bool this[int function] =>
         function is >= 9 and <= 12
@@ -171,7 +171,7 @@ public sealed record UhlenbrockSpecialFunctionsMessage(
     LocoNetFrame Value,
     byte Slot,
     byte FunctionToken,
-    byte FunctionMask) : LocoNetMessage
+    byte FunctionMask) : LocoNetMessage(Value, LocoNetMessageCategory.Functions, $"Slot {Slot} special functions {FunctionToken}: 0x{FunctionMask:X2}")
 {
     public const byte SpecialToken = 0x20;
     public const byte Functions13To19Token = 8;

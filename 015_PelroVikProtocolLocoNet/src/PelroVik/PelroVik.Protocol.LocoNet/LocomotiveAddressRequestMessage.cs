@@ -7,7 +7,7 @@ namespace PelroVik.Protocol.LocoNet;
 /// </summary>
 /// <param name="Value">The frame of the address request message.</param>
 /// <param name="Address">The decoder address to locate or allocate.</param>
-public sealed record LocomotiveAddressRequestMessage(LocoNetFrame Value, int Address) : LocoNetMessage
+public sealed record LocomotiveAddressRequestMessage(LocoNetFrame Value, int Address) : LocoNetMessage(Value, LocoNetMessageCategory.Slots, $"Request slot for address {Address}")
 {
     /// <summary>
     /// Creates a locomotive address request message.

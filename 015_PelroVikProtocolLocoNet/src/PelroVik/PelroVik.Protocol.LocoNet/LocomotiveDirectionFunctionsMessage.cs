@@ -8,7 +8,7 @@ namespace PelroVik.Protocol.LocoNet;
 /// <param name="Value">The frame of the locomotive direction and function message.</param>
 /// <param name="Slot">The slot number.</param>
 /// <param name="DirectionFunctions">The raw bit-packed values of direction and F0 through F4.</param>
-public sealed record LocomotiveDirectionFunctionsMessage(LocoNetFrame Value, byte Slot, byte DirectionFunctions) : LocoNetMessage
+public sealed record LocomotiveDirectionFunctionsMessage(LocoNetFrame Value, byte Slot, byte DirectionFunctions) : LocoNetMessage(Value, LocoNetMessageCategory.Locomotive, $"Slot {Slot} direction/F0-F4: 0x{DirectionFunctions:X2}")
 {
     /// <summary>
     /// Gets a value indicating whether the locomotive is driving forward.

@@ -8,7 +8,7 @@ namespace PelroVik.Protocol.LocoNet;
 /// <param name="Value">The frame of the locomotive sound function message.</param>
 /// <param name="Slot">The slot number.</param>
 /// <param name="SoundFunctions">The raw bit-packed values of F5 through F8.</param>
-public sealed record LocomotiveSoundFunctionsMessage(LocoNetFrame Value, byte Slot, byte SoundFunctions) : LocoNetMessage
+public sealed record LocomotiveSoundFunctionsMessage(LocoNetFrame Value, byte Slot, byte SoundFunctions) : LocoNetMessage(Value, LocoNetMessageCategory.Functions, $"Slot {Slot} F5-F8: 0x{SoundFunctions:X2}")
 {
     /// <summary>
     /// Gets a value indicating whether the specified function F5 through F8 is engaged.

@@ -8,7 +8,7 @@ namespace PelroVik.Protocol.LocoNet;
 /// <param name="Value">The frame of the locomotive speed message.</param>
 /// <param name="Slot">The slot number.</param>
 /// <param name="Speed">The raw DCC 128 speed value.</param>
-public sealed record LocomotiveSpeedMessage(LocoNetFrame Value, byte Slot, byte Speed) : LocoNetMessage
+public sealed record LocomotiveSpeedMessage(LocoNetFrame Value, byte Slot, byte Speed) : LocoNetMessage(Value, LocoNetMessageCategory.Locomotive, $"Slot {Slot} speed {Speed}")
 {
     /// <summary>
     /// Gets a value indicating whether the locomotive is braking to an emergency stop.

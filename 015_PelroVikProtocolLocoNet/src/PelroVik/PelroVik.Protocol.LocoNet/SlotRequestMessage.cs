@@ -7,7 +7,7 @@ namespace PelroVik.Protocol.LocoNet;
 /// </summary>
 /// <param name="Value">The frame of the slot request message.</param>
 /// <param name="Slot">The slot number to request.</param>
-public sealed record SlotRequestMessage(LocoNetFrame Value, byte Slot) : LocoNetMessage
+public sealed record SlotRequestMessage(LocoNetFrame Value, byte Slot) : LocoNetMessage(Value, LocoNetMessageCategory.Slots, $"Request slot {Slot}")
 {
     /// <summary>
     /// Creates a slot request message.

@@ -12,20 +12,20 @@ public static class MarklinCanCommands
     /// <summary>Builds the global halt command; 0 addresses all devices.</summary>
     public static MarklinSystemMessage SystemHalt(uint targetUid = 0) => new(targetUid, MarklinSystemSubcommand.Halt);
     /// <summary>Builds the public locomotive emergency-stop command.</summary>
-    public static MarklinSystemMessage EmergencyStopLocomotive(uint locId) => new(locId, MarklinSystemSubcommand.LocomotiveEmergencyStop);
+    public static MarklinSystemMessage EmergencyStopLocomotive(uint locId) => new(locId, MarklinSystemSubcommand.EmergencyStopLocomotive);
     /// <summary>Builds the command that ends the locomotive cycle.</summary>
     public static MarklinSystemMessage EndLocomotiveCycle(uint locId) => new(locId, MarklinSystemSubcommand.EndLocomotiveCycle);
     /// <summary>Builds the command selecting the locomotive protocol.</summary>
-    public static MarklinSystemMessage SetLocomotiveProtocol(uint locId, byte protocol) => new(locId, MarklinSystemSubcommand.SetLocomotiveProtocol, [protocol]);
+    public static MarklinSystemMessage SetLocomotiveProtocol(uint locId, byte protocol) => new(locId, MarklinSystemSubcommand.LocomotiveProtocol, [protocol]);
     /// <summary>Sets the accessory switch time in units of 10 ms.</summary>
     public static MarklinSystemMessage SetAccessorySwitchTime(ushort timeInTenMilliseconds, uint targetUid = 0)
     {
         byte[] value = new byte[2];
         MarklinCanBinary.WriteUInt16(value, timeInTenMilliseconds);
-        return new(targetUid, MarklinSystemSubcommand.SetAccessorySwitchTime, value);
+        return new(targetUid, MarklinSystemSubcommand.AccessorySwitchTime, value);
     }
     /// <summary>Requests status for a device UID and channel.</summary>
-    public static MarklinSystemMessage SystemStatus(uint deviceUid, byte channel) => new(deviceUid, MarklinSystemSubcommand.SystemStatus, [channel]);
+    public static MarklinSystemMessage SystemStatus(uint deviceUid, byte channel) => new(deviceUid, MarklinSystemSubcommand.Status, [channel]);
     /// <summary>Requests the device identifier.</summary>
     public static MarklinSystemMessage DeviceIdentifier(uint deviceUid) => new(deviceUid, MarklinSystemSubcommand.DeviceIdentifier);
     /// <summary>Requests a reset of the given target.</summary>

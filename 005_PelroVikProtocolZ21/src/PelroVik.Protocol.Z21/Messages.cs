@@ -1,9 +1,6 @@
 namespace PelroVik.Protocol.Z21;
 
-public interface IZ21Message
-{
-    ushort Header { get; }
-}
+// IZ21Message: the built declaration is in Software/PelroVik.Protocol.Z21/Z21Messages.cs.
 
 public sealed record Z21FastClockData(
     DayOfWeek Day,

@@ -27,14 +27,14 @@ public sealed class MarklinCanMessageRegistry
         4 => new(
             MarklinCanBinary.ReadUInt16(data),
             MarklinCanBinary.ReadUInt16(data[2..]),
-            Response: frame.Response,
-            Hash: frame.Hash),
+            IsResponse: frame.Response,
+            MessageHash: frame.Hash),
         5 => new(
             MarklinCanBinary.ReadUInt16(data),
             MarklinCanBinary.ReadUInt16(data[2..]),
             data[4],
-            Response: frame.Response,
-            Hash: frame.Hash),
+            IsResponse: frame.Response,
+            MessageHash: frame.Hash),
         _ => new(
             MarklinCanBinary.ReadUInt16(data),
             MarklinCanBinary.ReadUInt16(data[2..]),

@@ -23,4 +23,4 @@ public enum Z21TurnoutPosition : byte { Unknown = 0, Output1 = 1, Output2 = 2, I
 public enum Z21DecoderMode : byte { Dcc = 0, Motorola = 1 }
 public enum Z21PacketDirection { Transmit, Receive }
 public enum Z21LocoNetDirection { ReceivedByZ21, TransmittedByZ21, FromLan }
-public enum Z21FunctionStateConfidence { Observed, CommandedOnly, Unknown }
+// Z21FunctionStateConfidence: the built declaration is in PelroVik.Protocol.Z21/Z21CaptureReplay.cs.

@@ -7,6 +7,8 @@ public sealed record MarklinSystemMessage(
     bool IsResponse = false,
     ushort MessageHash = 0) : MarklinCanMessage(IsResponse, MessageHash)
 {
+    public MarklinSystemMessage(uint TargetUid, MarklinSystemSubcommand Subcommand) : this(TargetUid, Subcommand, []) { }
+
     public override MarklinCanCommand Command => MarklinCanCommand.System;
 
     public override MarklinCanPriority Priority =>

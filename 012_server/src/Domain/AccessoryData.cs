@@ -17,4 +17,5 @@ public sealed record AccessoryData(string Name, string ShortName, string Descrip
     }
 }
 public sealed record Accessory(Guid Id, Guid TrackPlanId, AccessoryData Data, DateTimeOffset CreatedAtUtc, DateTimeOffset UpdatedAtUtc);
+public sealed record AccessoryAddress(int Index, int Address, int? Output = null);
 public sealed record AccessoryRouteCommand(Guid Id, Guid AccessoryRouteId, Guid AccessoryId, AccessoryPosition TargetState, int Sequence);

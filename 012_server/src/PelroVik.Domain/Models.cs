@@ -30,7 +30,7 @@ public sealed record SetupDigitalSystem(Guid SetupId, DigitalSystem DigitalSyste
 {
     public SetupDigitalSystem Validate()
     {
-        if (SetupId == Guid.Empty || Roles == DigitalSystemRole.None || (Roles & ~(DigitalSystemRole.Prog | DigitalSystemRole.Ops1 | DigitalSystemRole.Ops2 | DigitalSystemRole.DecilBidiBooster)) != 0 || SystemIndex < 1)
+        if (SetupId == Guid.Empty || Roles == DigitalSystemRole.None || (Roles & ~(DigitalSystemRole.LocomotiveControl | DigitalSystemRole.AccessoryControl | DigitalSystemRole.Feedback | DigitalSystemRole.TrackPower)) != 0 || SystemIndex < 1)
             throw new ContentValidationException("A setup digital system requires at least one valid role.");
         return this;
     }

@@ -66,8 +66,8 @@ public sealed class TrackElementService(
                              {
                                  TrackElementType.Turnout => accessory.Data.AccessoryType == AccessoryType.Turnout,
                                  TrackElementType.Signal => accessory.Data.AccessoryType == AccessoryType.Signal,
-                                 TrackElementType.SignalSegment => accessory.Data.AccessoryType is AccessoryType.SignalPost
-                                 or AccessoryType.SignalGantry or AccessoryType.Pedestrian,
+                                 TrackElementType.Accessory => accessory.Data.AccessoryType is AccessoryType.Relay
+                                 or AccessoryType.Light or AccessoryType.Other,
                                  _ => false,
                              }));
                 if (!bound)
@@ -80,8 +80,8 @@ public sealed class TrackElementService(
                     && element.Width > 2
                     && element.AccessoryId is { } selectedAccessoryId
                     && available[selectedAccessoryId].Data.TurnoutType
-                        is TurnoutType.LeftCrossover
-                        or TurnoutType.RightCrossover)
+                        is TurnoutType.Left
+                        or TurnoutType.Right)
                 {
                     throw new ContentValidationException(
                         "Left and right turnouts cannot be longer than two grid cells.");

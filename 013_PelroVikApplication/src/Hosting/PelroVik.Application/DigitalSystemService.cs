@@ -2,7 +2,7 @@ using PelroVik.Domain;
 
 namespace PelroVik.Application;
 
-public sealed record ResolvedSetup(Setup Setup, ContentReference RollingStockLibrary, ContentReference TrackPlan);
+public sealed record ResolvedSetup(Setup Setup, ContentReference RollingStockLibrary, ContentReference? TrackPlan);
 
 /// <summary>Application boundary for digital-system inventory and assignments.</summary>
 public sealed class DigitalSystemService(IDigitalSystemRepository repository,ISetupRepository setups,ContentMutation mutations,TimeProvider clock)
@@ -15,7 +15,7 @@ public sealed class DigitalSystemService(IDigitalSystemRepository repository,ISe
     public Task DeleteAsync(Guid id,CancellationToken ct)=>mutations.RunAsync(async()=>{await GetAsync(id,ct);await repository.DeleteAsync(id,ct);},ct);
     public async Task<IReadOnlyList<SetupDigitalSystem>> ListSetupAsync(Guid setupId,CancellationToken ct)=>await setups.GetAsync(setupId,ct) is null?throw ContentException.Missing():await repository.ListSetupSystemsAsync(setupId,ct);
 
-    public Task<IReadOnlyList<SetupDigitalSystem>> ReplaceSetupAsync(Guid setupId,IReadOnlyList<(Guid DigitalSystemId,DigitalSystemRole Roles,int Index)> values,CancellationToken ct)=>mutations.RunAsync(async()=>
+    public Task<IReadOnlyList<SetupDigitalSystem>> ReplaceSetupAsync(Guid setupId,IReadOnlyList<(Guid DigitalSystemId,DigitalSystemRole Roles,int Index)> values,CancellationToken ct)=>mutations.RunAsync<IReadOnlyList<SetupDigitalSystem>>(async()=>
     {
         if(await setups.GetAsync(setupId,ct) is null)throw ContentException.Missing();
         if(values is null||values.Count>32||values.Select(v=>v.DigitalSystemId).Distinct().Count()!=values.Count)throw new ContentValidationException("Digital-system assignments must be unique.");

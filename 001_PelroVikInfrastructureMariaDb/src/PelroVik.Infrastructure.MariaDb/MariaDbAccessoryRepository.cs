@@ -47,9 +47,9 @@ public sealed class MariaDbAccessoryRepository(MariaDbConnectionFactory factory)
                 await using var reader = await bindings.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct)) { var ok = reader.GetString(0) switch
         {
-                        "turnout" => data.AccessoryType == AccessoryType.TurnoutAccessory,
-                        "signal" => data.AccessoryType == AccessoryType.SignalAccessory,
-                        "accessory" => data.AccessoryType is AccessoryType.SimpleOutputAccessory or AccessoryType.DualOutputAccessory or AccessoryType.BlockDetectorAccessory,
+                        "turnout" => data.AccessoryType == AccessoryType.Turnout,
+                        "signal" => data.AccessoryType == AccessoryType.Signal,
+                        "accessory" => data.AccessoryType is AccessoryType.Relay or AccessoryType.Light or AccessoryType.Other,
                         _ => false
                     };
                     if (!ok) throw new ContentException(409, "track_binding", "Track elements still require this accessory type.");

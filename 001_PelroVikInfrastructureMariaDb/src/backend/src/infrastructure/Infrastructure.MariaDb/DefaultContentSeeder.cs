@@ -69,10 +69,10 @@ internal static class DefaultContentSeeder
                     Guid.NewGuid(), panel, type, x, y, rotation, width, height, layer, elements.Count, accessory,
                     null, null, new TrackElementConfiguration(label, variant, label.Length > 0 || accessory is not null), now, now)
                 .Validate());
-        Add(TrackElementType.SwitchMotor, 2, 2, accessory: west);
-        Add(TrackElementType.SwitchMotor, 14, 2, 180, east);
-        Add(TrackElementType.Diagonal, 4, 4, 180, variant: "right-45");
-        Add(TrackElementType.Diagonal, 12, 4, variant: "left-45");
+        Add(TrackElementType.Turnout, 2, 2, accessory: west);
+        Add(TrackElementType.Turnout, 14, 2, 180, east);
+        Add(TrackElementType.Curve, 4, 4, 180, variant: "right-45");
+        Add(TrackElementType.Curve, 12, 4, variant: "left-45");
         foreach (var x in new[] { 0, 4, 6, 8, 10, 12, 16 })
             Add(TrackElementType.Straight, x, 2, label: x == 8 ? "Gleis 1" : "");
         foreach (var x in new[] { 6, 8, 10 })

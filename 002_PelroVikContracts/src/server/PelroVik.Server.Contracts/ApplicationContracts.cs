@@ -53,10 +53,10 @@ public static class SponsoringLinks
     }
 }
 
+public static class AdapterApiProtocol { public const uint Version = 1; }
+
 public static class FoundationVersions
 {
-    public const uint AdapterProtocol = 1;
-
     private static readonly System.Reflection.Assembly Assembly = typeof(FoundationVersions).Assembly;
 
     public static string Application { get; } =

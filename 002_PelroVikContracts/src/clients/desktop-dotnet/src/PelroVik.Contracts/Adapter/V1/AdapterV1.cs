@@ -85,7 +85,7 @@ namespace PelroVik.Contracts.Adapter.V1 {
 
     /// <summary>Field number for the "direction" field.</summary>
     public const int DirectionFieldNumber = 3;
-    private global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection direction_ = global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.Unknown;
+    private global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection direction_ = global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.DirectionUnknown;
     /// <summary>
     /// Direction requested/observed on the normalized contract.
     /// </summary>
@@ -212,7 +212,7 @@ namespace PelroVik.Contracts.Adapter.V1 {
       int hash = 1;
       if (LocomotiveId.Length != 0) hash ^= LocomotiveId.GetHashCode();
       if (Speed != 0D) hash ^= pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.GetHashCode(Speed);
-      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.Unknown) hash ^= Direction.GetHashCode();
+      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.DirectionUnknown) hash ^= Direction.GetHashCode();
       hash ^= Functions.GetHashCode();
       if (EmergencyStopped != false) hash ^= EmergencyStopped.GetHashCode();
       if (Revision != 0L) hash ^= Revision.GetHashCode();
@@ -245,7 +245,7 @@ namespace PelroVik.Contracts.Adapter.V1 {
         output.WriteRawTag(17);
         output.WriteDouble(Speed);
       }
-      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.Unknown) {
+      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.DirectionUnknown) {
         output.WriteRawTag(24);
         output.WriteEnum((int) Direction);
       }
@@ -285,7 +285,7 @@ namespace PelroVik.Contracts.Adapter.V1 {
       if (Speed != 0D) {
         size += 1 + 8;
       }
-      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.Unknown) {
+      if (Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.DirectionUnknown) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Direction);
       }
       size += functions_.CalculateSize(_map_functions_codec);
@@ -322,7 +322,7 @@ namespace PelroVik.Contracts.Adapter.V1 {
       if (other.Speed != 0D) {
         Speed = other.Speed;
       }
-      if (other.Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.Unknown) {
+      if (other.Direction != global::PelroVik.Contracts.Adapter.V1.LocomotiveDirection.DirectionUnknown) {
         Direction = other.Direction;
       }
       functions_.MergeFrom(other.functions_);

@@ -96,7 +96,7 @@ public sealed class AdapterWorker(
             return;
         }
         if (call.ResponseStream.Current.ProtocolVersion != 1 ||
-            call.ResponseStream.Current.PayloadCase != ServerMessage.PayloadOneofCase.RegistrationResult)
+            call.ResponseStream.Current.PayloadCase != ServerMessage.PayloadOneofCase.RegistrationAccepted)
         {
             logger.LogWarning("Adapter registration rejected by server");
             return;
@@ -169,7 +169,7 @@ public sealed class AdapterWorker(
     {
         await foreach (var message in stream.ReadAllAsync(cancellationToken))
         {
-            if (message.ProtocolVersion != 1 || message.PayloadCase == ServerMessage.PayloadOneofCase.Disconnect) return;
+            if (message.ProtocolVersion != 1 || message.PayloadCase == ServerMessage.PayloadOneofCase.RegistrationRejected) return;
             if (message.LocomotiveCommand is { } command) commands?.Handle(command);
             if (message.AccessoryCommand is { } accessoryCommand) accessories?.Handle(accessoryCommand);
             if (message.DigitalSystemCommand is { } systemCommand) system?.Handle(systemCommand);

@@ -28,6 +28,8 @@ namespace PelroVik.Contracts.Adapter.V1 {
     [pbr::OriginalName("EMERGENCY_STOP_ALL")] EmergencyStopAll = 6,
     [pbr::OriginalName("REQUEST_LOCOMOTIVE_STATE")] RequestLocomotiveState = 7,
     [pbr::OriginalName("REQUEST_FULL_STATE")] RequestFullState = 8,
+    /// <summary>Not in the descriptor: the server's runtime sends it to clear a locomotive's emergency stop.</summary>
+    [pbr::OriginalName("CLEAR_EMERGENCY_STOP")] ClearEmergencyStop = 9,
   }
 
   public enum LocomotiveDirection {

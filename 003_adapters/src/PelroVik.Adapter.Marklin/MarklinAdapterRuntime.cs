@@ -158,7 +158,7 @@ public sealed class MarklinAdapterRuntime :
         try
         {
             var session = RequireSession();
-            if (command.Kind == LocomotiveCommandKind.SynchronizePopulation)
+            if (command.Kind == LocomotiveCommandKind.RequestFullState)
             {
                 await SynchronizeLocomotivesAsync(session, command);
                 return;
@@ -179,14 +179,14 @@ public sealed class MarklinAdapterRuntime :
                 var entry = await EnsureEntryAsync(session, state);
                 switch (command.Kind)
                 {
-                    case LocomotiveCommandKind.SetSpeed:
+                    case LocomotiveCommandKind.SetLocomotiveSpeed:
                         var speed = await session.RequestAsync<MarklinLocomotiveSpeedMessage>(
                             MarklinCanCommands.SetSpeed(entry.LocId, command.NormalizedSpeed),
                             cancellationToken: stoppingToken);
                         Apply(state, speed);
                         state.EmergencyStopped = false;
                         break;
-                    case LocomotiveCommandKind.SetDirection:
+                    case LocomotiveCommandKind.SetLocomotiveDirection:
                         var direction = command.Direction == LocomotiveDirection.Reverse
                             ? MarklinLocomotiveDirection.Reverse
                             : MarklinLocomotiveDirection.Forward;
@@ -195,7 +195,7 @@ public sealed class MarklinAdapterRuntime :
                             cancellationToken: stoppingToken);
                         Apply(state, directionMessage);
                         break;
-                    case LocomotiveCommandKind.Stop:
+                    case LocomotiveCommandKind.StopLocomotive:
                         var stopped = await session.RequestAsync<MarklinLocomotiveSpeedMessage>(
                             MarklinCanCommands.SetSpeed(entry.LocId, 0),
                             cancellationToken: stoppingToken);
@@ -207,13 +207,13 @@ public sealed class MarklinAdapterRuntime :
                         state.Speed = 0;
                         state.EmergencyStopped = true;
                         break;
-                    case LocomotiveCommandKind.SetFunction:
+                    case LocomotiveCommandKind.SetLocomotiveFunction:
                         var function = await session.RequestAsync<MarklinLocomotiveFunctionMessage>(
                             MarklinCanCommands.SetFunction(entry.LocId, command.FunctionNumber, command.FunctionOn),
                             cancellationToken: stoppingToken);
                         Apply(state, function);
                         break;
-                    case LocomotiveCommandKind.RefreshState:
+                    case LocomotiveCommandKind.RequestLocomotiveState:
                         await RefreshLocomotiveAsync(session, state);
                         break;
                     default:
@@ -330,7 +330,7 @@ public sealed class MarklinAdapterRuntime :
         try
         {
             var session = RequireSession();
-            if (command.Kind == AccessoryCommandKind.SynchronizePopulation)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryFullState)
             {
                 SynchronizeAccessories(command);
                 return;
@@ -342,7 +342,7 @@ public sealed class MarklinAdapterRuntime :
             await state.Commands.WaitAsync(stoppingToken);
             try
             {
-                if (command.Kind == AccessoryCommandKind.Observe)
+                if (command.Kind == AccessoryCommandKind.RequestAccessoryState)
                 {
                     PublishAccessory(state, command.CommandId, command.ContextId); return;
                 }
@@ -424,7 +424,7 @@ public sealed class MarklinAdapterRuntime :
         {
             var session = RequireSession();
             lock (gate) systemContext = command.ContextId;
-            if (command.Kind == DigitalSystemCommandKind.RefreshSystemStatus)
+            if (command.Kind == DigitalSystemCommandKind.RequestDigitalSystemState)
             {
                 await session.RefreshParticipantsAsync(stoppingToken);
             }
@@ -432,9 +432,9 @@ public sealed class MarklinAdapterRuntime :
             {
                 var message = command.Kind switch
                 {
-                    DigitalSystemCommandKind.Go => MarklinCanCommands.SystemGo(),
-                    DigitalSystemCommandKind.Stop => MarklinCanCommands.SystemStop(),
-                    DigitalSystemCommandKind.Halt => MarklinCanCommands.SystemHalt(),
+                    DigitalSystemCommandKind.TrackPowerOn => MarklinCanCommands.SystemGo(),
+                    DigitalSystemCommandKind.TrackPowerOff => MarklinCanCommands.SystemStop(),
+                    DigitalSystemCommandKind.EmergencyIdle => MarklinCanCommands.SystemHalt(),
                     _ => throw new ArgumentOutOfRangeException(nameof(command.Kind))
                 };
                 await session.ExecuteAsync(message, cancellationToken: stoppingToken);
@@ -469,7 +469,7 @@ public sealed class MarklinAdapterRuntime :
                 };
                 result.Success = true;
             }
-            else if (request.Kind == AdapterOperationKind.ImportRollingStock)
+            else if (request.Kind == AdapterOperationKind.ReadRollingStock)
             {
                 var session = RequireSession();
                 var locomotives = await session.ReadRosterAsync(stoppingToken, true);
@@ -538,7 +538,7 @@ public sealed class MarklinAdapterRuntime :
             case MarklinAccessorySwitchMessage value:
                 ApplyAccessory(value);
                 break;
-            case MarklinSystemMessage { Subcommand: MarklinSystemSubcommand.Stop or MarklinSystemSubcommand.Go or MarklinSystemSubcommand.Halt or MarklinSystemSubcommand.ShortCircuit }:
+            case MarklinSystemMessage { Subcommand: MarklinSystemSubcommand.Stop or MarklinSystemSubcommand.Go or MarklinSystemSubcommand.Halt or MarklinSystemSubcommand.Overload }:
                 PublishSystem(connection.Current?.SystemState ?? MarklinSystemState.Unknown, "", CurrentSystemContext());
                 break;
             case MarklinS88EventMessage value:
@@ -823,10 +823,10 @@ public sealed class MarklinAdapterRuntime :
     {
         var mapped = state switch
         {
-            MarklinSystemState.Stop => DigitalSystemState.Stop,
-            MarklinSystemState.Go => DigitalSystemState.Go,
-            MarklinSystemState.Halt => DigitalSystemState.Halt,
-            MarklinSystemState.ShortCircuit => DigitalSystemState.ShortCircuit,
+            MarklinSystemState.Stop => DigitalSystemState.DigitalSystemTrackPowerOff,
+            MarklinSystemState.Go => DigitalSystemState.DigitalSystemTrackPowerOn,
+            MarklinSystemState.Halt => DigitalSystemState.DigitalSystemEmergencyIdle,
+            MarklinSystemState.ShortCircuit => DigitalSystemState.DigitalSystemShortCircuit,
             _ => DigitalSystemState.Unknown
         };
         Publish(new AdapterMessage

@@ -146,11 +146,11 @@ public sealed class MarklinLocomotiveRegistry
         var protocol = value.DecoderProtocol.Trim().ToLowerInvariant() switch
         {
             "dcc" => MarklinLocomotiveProtocol.Dcc,
-            "motorola" or "mm" or "mm2" => MarklinLocomotiveProtocol.Mm,
+            "motorola" or "mm" or "mm2" => MarklinLocomotiveProtocol.Motorola,
             "mfx" => MarklinLocomotiveProtocol.Mfx,
-            _ => MarklinLocomotiveProtocol.Unspecified,
+            _ => MarklinLocomotiveProtocol.Unknown,
         };
-        if (protocol == MarklinLocomotiveProtocol.Unspecified)
+        if (protocol == MarklinLocomotiveProtocol.Unknown)
         {
             throw new ArgumentException("Märklin locomotive protocol must be DCC, Motorola/MM2 or mfx.");
         }

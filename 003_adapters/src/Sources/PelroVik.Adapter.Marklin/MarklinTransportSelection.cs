@@ -8,5 +8,7 @@ public enum MarklinTransportSelection
     /// <summary>CAN frames over UDP.</summary>
     Udp,
     /// <summary>CAN frames over TCP.</summary>
-    Tcp
+    Tcp,
+    /// <summary>A transport name that is not recognised.</summary>
+    Unknown
 }

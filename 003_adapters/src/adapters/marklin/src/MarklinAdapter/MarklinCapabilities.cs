@@ -12,10 +12,10 @@ public sealed class MarklinCapabilities : IAdapterCapabilitiesProvider
     private AdapterCapabilities current = Offline;
     public static AdapterCapabilities Offline { get; } = new(
         LocomotiveControl: false, AccessoryControl: false, Feedback: false, TrackPower: false,
-        NativeMaximumSpeed: 1u, NativeLocomotiveAddressMinimum: 1u, NativeLocomotiveAddressMaximum: 1u,
-        RosterImport: false, NativeAccessoryAddressMinimum: 1u,
-        PerLocomotiveDirection: false, AccessoryPulse: false, TurnoutState: false,
-        TurnoutStateWrite: false, BinaryStateRead: false);
+        ControlProtocolVersion: 1u, AccessoryProtocolVersion: 1u, SystemProtocolVersion: 1u,
+        RollingStockImport: false, DiagnosticsProtocolVersion: 1u,
+        EmergencyStop: false, Programming: false, RailCom: false,
+        LocoNetGateway: false, CanFeedback: false);
     public AdapterCapabilities Current { get { lock (gate) return current; } }
     public event Action<AdapterCapabilities>? Changed;
     public void Update(MarklinSession? session)
@@ -26,6 +26,6 @@ public sealed class MarklinCapabilities : IAdapterCapabilitiesProvider
     }
     public static AdapterCapabilities Detect(IMarklinStationCapabilities value) => new(
         LocomotiveControl: value.LocomotiveControl, AccessoryControl: value.AccessoryControl, Feedback: value.Feedback, TrackPower: value.TrackPower,
-        NativeMaximumSpeed: 1, NativeLocomotiveAddressMinimum: 1, NativeLocomotiveAddressMaximum: 1,
-        RosterImport: value.RosterImport, NativeAccessoryAddressMinimum: 1, PerLocomotiveDirection: value.LocomotiveControl, AccessoryPulse: value.ConfigData, TurnoutState: false, TurnoutStateWrite: false, BinaryStateRead: false);
+        ControlProtocolVersion: 1, AccessoryProtocolVersion: 1, SystemProtocolVersion: 1,
+        RollingStockImport: value.RosterImport, DiagnosticsProtocolVersion: 1, EmergencyStop: value.LocomotiveControl, Programming: value.ConfigData, RailCom: false, LocoNetGateway: false, CanFeedback: false);
 }

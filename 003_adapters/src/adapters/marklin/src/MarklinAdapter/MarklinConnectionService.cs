@@ -65,7 +65,9 @@ public sealed class MarklinConnectionService(
     {
         var session = new MarklinSession(transports.Create(value), value, diagnostics, monitor,
             clock, loggerFactory.CreateLogger<MarklinSession>(), cancellationToken);
-        await session.InitializeAsync(cancellationToken); return session;
+        try { await session.InitializeAsync(cancellationToken); }
+        catch { await session.DisposeAsync(); throw; }
+        return session;
     }
     public async Task<MarklinConnectionProbe> TestConnectionAsync(CancellationToken cancellationToken)
         => await ProbeAsync(Copy(options.Value), cancellationToken);

@@ -37,6 +37,20 @@ public class LocoNetFunctionEncoderTests
         Assert.True(Assert.IsType<LocomotiveSoundFunctionsMessage>(registry.Decode(sound))[8]);
     }
 
+    [Theory]
+    [InlineData(3, 30, "ED0B7F3422035802000029", new byte[] { 0x03, 0xD8, 0x02 })]
+    [InlineData(1234, 37, "ED0B7F442744525901004B", new byte[] { 0xC4, 0xD2, 0xD9, 0x01 })]
+    public void EncodesFunctions29To68AsAnImmediateDccPacket(int address, int function, string hex, byte[] dcc)
+    {
+        var message = LocoNetFunctionEncoder.EncodeImmediateFunctions(address, function, State(function, 45));
+
+        Assert.Equal(hex, message.Frame.Hex);
+        var decoded = Assert.IsType<ImmediatePacketMessage>(new LocoNetMessageRegistry().Decode(message.Frame));
+        Assert.Equal(dcc, decoded.DccPacket);
+        Assert.Equal(4, decoded.Repetitions);
+        Assert.Throws<ArgumentOutOfRangeException>(() => LocoNetFunctionEncoder.EncodeImmediateFunctions(address, 69, State()));
+    }
+
     [Fact]
     public void RejectsFunctionsOutsideTheirRange()
     {

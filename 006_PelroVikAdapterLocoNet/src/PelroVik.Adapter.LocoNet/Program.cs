@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using PelroVik.Adapter.Core;
 using PelroVik.Contracts;
+using PelroVik.Protocol.LocoNet;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -33,27 +34,27 @@ public static class LocoNetProgram
         builder.Services.AddSingleton(TimeProvider.System);
         builder.Services.AddOptions<AdapterOptions>()
             .Configure(options => ConfigureAdapter(builder.Configuration, options))
-            .Validate(options => options.IsValid(), "Configure PelroVik:Adapter:Id and PelroVik:Server:GrpcUrl.")
+            .Validate(options => command.Diagnostics || command.TestConnection || options.IsValid(), "Configure PelroVik:Adapter:Id and PelroVik:Server:GrpcUrl.")
             .ValidateOnStart();
         builder.Services.AddOptions<LocoNetOptions>()
             .Configure(options => ConfigureLocoNet(builder.Configuration, options))
-            .Validate(options => options.IsValid(), "Configure a serial port and valid LocoNet serial/scheduler settings.")
+            .Validate(options => command.Diagnostics || options.IsValid(), "Configure a serial port and valid LocoNet serial/scheduler settings.")
             .ValidateOnStart();
         builder.Services.AddSingleton(new AdapterIdentity("loconet-intellibox-usb", FoundationVersions.Application, new(
-            supportsAcquire: true,
-            supportsRelease: true,
-            supportsSpeedControl: true,
-            supportsEmergencyStop: true,
-            maxThrottleLevel: 1,
-            maxReverseLevel: 1,
-            maxForwardLevel: 1,
-            supportsFunctionState: false,
-            supportedFunctionIndexBitset: 0,
-            supportsDirectionControl: false,
-            supportsSignalState: false,
-            supportsSignalAspectSet: false,
-            supportsSignalStateHold: false,
-            supportsSignalAspectChangeResult: false)));
+            LocomotiveControl: true,
+            AccessoryControl: true,
+            Feedback: true,
+            TrackPower: true,
+            ControlProtocolVersion: 1,
+            AccessoryProtocolVersion: 1,
+            SystemProtocolVersion: 1,
+            RollingStockImport: false,
+            DiagnosticsProtocolVersion: 0,
+            EmergencyStop: false,
+            Programming: false,
+            RailCom: false,
+            LocoNetGateway: false,
+            CanFeedback: false)));
         builder.Services.AddSingleton<ILocoNetTransport, SerialLocoNetTransport>();
         builder.Services.AddSingleton(provider => new LocoNetFrameMonitor(provider.GetRequiredService<IOptions<LocoNetOptions>>().Value.FrameMonitorCapacity));
         builder.Services.AddSingleton<LocoNetDiagnostics>();
@@ -64,7 +65,8 @@ public static class LocoNetProgram
         builder.Services.AddSingleton<IAdapterSystemCommandHandler>(provider => provider.GetRequiredService<LocoNetAdapterRuntime>());
         builder.Services.AddHostedService(provider => provider.GetRequiredService<LocoNetAdapterRuntime>());
         builder.Services.AddHostedService<LocoNetCaptureService>();
-        builder.Services.AddHostedService<LocoNetConnectionService>();
+        builder.Services.AddSingleton<LocoNetConnectionService>();
+        builder.Services.AddHostedService(provider => provider.GetRequiredService<LocoNetConnectionService>());
         builder.Services.AddHostedService<AdapterWorker>();
 
         using var host = builder.Build();
@@ -72,6 +74,17 @@ public static class LocoNetProgram
         var loconet = host.Services.GetRequiredService<IOptions<LocoNetOptions>>().Value;
         PrintStartup(adapter, loconet);
         if (command.Diagnostics) { PrintDiagnostics(adapter, loconet); return 0; }
+        if (command.TestConnection)
+        {
+            try
+            {
+                var probe = await host.Services.GetRequiredService<LocoNetConnectionService>().TestConnectionAsync(CancellationToken.None);
+                Console.WriteLine("Connected");
+                Console.WriteLine($"Track power: {(probe.TrackPowerOn ? "on" : "off")}{(probe.EmergencyStop ? ", emergency stop" : "")}");
+                return 0;
+            }
+            catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { Console.Error.WriteLine("Connection failed: " + ex.Message); return 1; }
+        }
         await host.RunAsync();
         return 0;
     }
@@ -131,6 +144,7 @@ public static class LocoNetProgram
           --display-name <name>   Adapter display name
           --config <path>         Additional JSON configuration file
           --list-ports            List available serial ports and exit
+          --test-connection       Ask the command station for its track status and exit
           --diagnostics           Print platform/configuration diagnostics and exit
           --version               Print version and exit
           --help                  Show this help

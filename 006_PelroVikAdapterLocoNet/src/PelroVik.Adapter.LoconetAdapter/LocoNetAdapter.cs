@@ -101,7 +101,7 @@ public sealed class LocoNetSendScheduler
         InFlight? currentEchoCandidate; lock (gate) currentEchoCandidate = inFlight;
         if (currentEchoCandidate is not null && frame.Equals(currentEchoCandidate.Work.Frame))
         {
-            diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.LocalEcho, message);
+            diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.Echo, message);
             currentEchoCandidate.Echo.TrySetResult(true);
             return;
         }
@@ -109,7 +109,7 @@ public sealed class LocoNetSendScheduler
             lack.RespondingOpcode == currentEchoCandidate.Work.Frame.Opcode)
         { currentEchoCandidate.Lack.TrySetResult(lack); }
         diagnostics.Received(message);
-        diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.Received, message);
+        diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.Receive, message);
         MessageReceived?.Invoke(message);
     }
     private async Task SendAsync(CancellationToken cancellationToken)
@@ -150,7 +150,7 @@ public sealed class LocoNetSendScheduler
             {
                 await transport.WriteAsync(work.Frame.Bytes, linked.Token);
                 diagnostics.Transmitted();
-                diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.Transmitted, registry.Decode(work.Frame));
+                diagnostics.Monitor.Add(DateTimeOffset.UtcNow, LocoNetFrameDirection.Transmit, registry.Decode(work.Frame));
                 try { _ = await current.Echo.Task.WaitAsync(TimeSpan.FromMilliseconds(options.EchoTimeoutMs), linked.Token); }
                 catch (TimeoutException) { diagnostics.EchoTimeout(); if (attempt <= options.RetryCount) continue; return new(LocoNetSendStatus.EchoTimeout, attempt); }
                 if (!work.RequiresLack) return new(LocoNetSendStatus.Sent, attempt);

@@ -118,6 +118,58 @@ public static class LocoNetFunctionEncoder
         };
     }
 
+    /// <summary>
+    /// Builds the DCC feature-expansion packet (0xD8-0xDC) for the group of
+    /// eight functions 29-68 holding the changed function, sent to the rails
+    /// by the command station as an OPC_IMM_PACKET.
+    /// </summary>
+    public static ImmediatePacketMessage EncodeImmediateFunctions(
+        int address,
+        int changedFunction,
+        LocoNetFunctionState functions)
+    {
+        if (address is < 1 or > 10239)
+        {
+            throw new ArgumentOutOfRangeException(nameof(address));
+        }
+
+        if (changedFunction is < 29 or > 68)
+        {
+            throw new ArgumentOutOfRangeException(nameof(changedFunction));
+        }
+
+        int group = (changedFunction - 29) / 8;
+        int first = 29 + group * 8;
+        byte bits = 0;
+        for (int function = first; function < first + 8; function++)
+        {
+            if (functions[function])
+            {
+                bits |= (byte)(1 << (function - first));
+            }
+        }
+
+        Span<byte> packet = stackalloc byte[4];
+        int length = EncodeAddress(address, packet);
+        packet[length++] = (byte)(0xD8 + group);
+        packet[length++] = bits;
+
+        const byte repetitions = 4;
+        ReadOnlySpan<byte> dcc = packet[..length];
+        Span<byte> payload = stackalloc byte[9];
+        payload[0] = 0x0B;
+        payload[1] = 0x7F;
+        payload[2] = (byte)((length << 4) | repetitions);
+        payload[3] = (byte)(0x20 | PeerTransferMessage.PackHighBits(dcc));
+        for (int index = 0; index < length; index++)
+        {
+            payload[4 + index] = (byte)(dcc[index] & 0x7F);
+        }
+
+        LocoNetFrame frame = LocoNetFrame.Create(0xED, payload);
+        return new ImmediatePacketMessage(frame, repetitions, dcc.ToArray());
+    }
+
     private static int EncodeAddress(int address, Span<byte> packet)
     {
         if (address <= 127)

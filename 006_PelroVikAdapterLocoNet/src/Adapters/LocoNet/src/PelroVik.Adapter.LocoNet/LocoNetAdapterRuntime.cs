@@ -94,7 +94,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
     {
         if (!Guid.TryParse(command.CommandId, out _) || !Guid.TryParse(command.ContextId, out _))
             return;
-        Run(command.Kind == LocomotiveCommandKind.Sync
+        Run(command.Kind == LocomotiveCommandKind.RequestFullState
             ? SynchronizeLocomotivesAsync(command, lifetime)
             : ExecuteLocomotiveAsync(command, lifetime));
     }
@@ -103,7 +103,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
     {
         if (!Guid.TryParse(command.CommandId, out _) || !Guid.TryParse(command.ContextId, out _))
             return;
-        Run(command.Kind == AccessoryCommandKind.Sync
+        Run(command.Kind == AccessoryCommandKind.RequestAccessoryFullState
             ? SynchronizeAccessoriesAsync(command)
             : ExecuteAccessoryAsync(command, lifetime));
     }
@@ -118,7 +118,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
 
     private async Task ExecuteSystemAsync(DigitalSystemCommand command, CancellationToken cancellationToken)
     {
-        if (command.Kind == DigitalSystemCommandKind.Query)
+        if (command.Kind == DigitalSystemCommandKind.RequestDigitalSystemState)
         {
             await scheduler.EnqueueAsync(SlotRequestMessage.Create(0).Frame, LocoNetSendPriority.Normal, false, null, cancellationToken);
             return;
@@ -128,7 +128,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
         {
             DigitalSystemCommandKind.TrackPowerOn => LocoNetFrame.Create(0x83),
             DigitalSystemCommandKind.TrackPowerOff => LocoNetFrame.Create(0x82),
-            DigitalSystemCommandKind.EmergencyStop => LocoNetFrame.Create(0x85),
+            DigitalSystemCommandKind.EmergencyIdle => LocoNetFrame.Create(0x85),
             _ => null
         };
         if (frame is null)
@@ -136,7 +136,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
         var result = await scheduler.EnqueueAsync(frame, LocoNetSendPriority.Critical, false, cancellationToken: cancellationToken);
         if (result.Success)
         {
-            var state = command.Kind switch { DigitalSystemCommandKind.TrackPowerOn => DigitalSystemState.TrackPowerOn, DigitalSystemCommandKind.TrackPowerOff => DigitalSystemState.TrackPowerOff, _ => DigitalSystemState.BroadcastEmergencyStop };
+            var state = command.Kind switch { DigitalSystemCommandKind.TrackPowerOn => DigitalSystemState.DigitalSystemTrackPowerOn, DigitalSystemCommandKind.TrackPowerOff => DigitalSystemState.DigitalSystemTrackPowerOff, _ => DigitalSystemState.DigitalSystemEmergencyIdle };
             PublishSystem(state, command.CommandId, command.ContextId);
         }
     }
@@ -238,7 +238,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
 
     private async Task ExecuteLocomotiveAsync(LocomotiveCommand command, CancellationToken cancellationToken)
     {
-        if (command.Kind == LocomotiveCommandKind.EmergencyStopLocal)
+        if (command.Kind == LocomotiveCommandKind.EmergencyStopAll)
         {
             var emergency = await scheduler.EnqueueAsync(LocoNetFrame.Create(0x85), LocoNetSendPriority.Critical, cancellationToken: cancellationToken);
             if (!emergency.Success) return;
@@ -272,14 +272,14 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
             string? coalescingKey = null;
             switch (command.Kind)
             {
-                case LocomotiveCommandKind.SetSpeed:
+                case LocomotiveCommandKind.SetLocomotiveSpeed:
                     state.Speed = NormalizedSpeed(command.NormalizedSpeed);
                     state.Emergency = false;
                     frame = LocomotiveSpeedMessage.Create(slot, state.Speed).Frame;
                     priority = LocoNetSendPriority.Coalescable;
                     coalescingKey = $"speed:{state.Id}";
                     break;
-                case LocomotiveCommandKind.Halt:
+                case LocomotiveCommandKind.StopLocomotive:
                     state.Speed = 0;
                     state.Emergency = false;
                     frame = LocomotiveSpeedMessage.Create(slot, 0).Frame;
@@ -291,11 +291,11 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                     frame = LocomotiveSpeedMessage.Create(slot, 1).Frame;
                     priority = LocoNetSendPriority.Critical;
                     break;
-                case LocomotiveCommandKind.Direction:
+                case LocomotiveCommandKind.SetLocomotiveDirection:
                     state.Forward = command.Direction == LocomotiveDirection.Forward;
                         frame = LocoNetFunctionEncoder.EncodeTraditional(slot, state.Forward, state.Functions);
                     break;
-                case LocomotiveCommandKind.Function:
+                case LocomotiveCommandKind.SetLocomotiveFunction:
                     if (command.FunctionNumber is < 0 or > 32767) return;
                     state.Functions[command.FunctionNumber] = command.FunctionOn;
                     if (command.FunctionNumber <= 4)
@@ -317,14 +317,14 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                             state.Functions).Frame;
                     }
                     break;
-                case LocomotiveCommandKind.StatusQuery:
+                case LocomotiveCommandKind.RequestLocomotiveState:
                     var query = await scheduler.EnqueueAsync(SlotRequestMessage.Create(slot).Frame, LocoNetSendPriority.Normal, cancellationToken: cancellationToken);
                     if (query.Success) EmitState(state, command.CommandId, command.ContextId);
                     return;
                 default:
                     return;
             }
-            var result = await scheduler.EnqueueAsync(frame, priority, coalescingKey: coalescingKey, cancellationToken: cancellationToken);
+            var result = await scheduler.EnqueueAsync(frame, priority, coalesceKey: coalescingKey, cancellationToken: cancellationToken);
             if (result.Success) EmitState(state, command.CommandId, command.ContextId);
         }
         finally
@@ -370,7 +370,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
         await state.Commands.WaitAsync(cancellationToken);
         try
         {
-            if (command.Kind == AccessoryCommandKind.StateQuery)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryState)
             {
                 foreach (var address in state.Definition.StateMappings.SelectMany(m => m.OutputCommands).Select(c => c.Address).Distinct())
                     await scheduler.EnqueueAsync(SwitchStateRequestMessage.Create(address).Frame, LocoNetSendPriority.Normal, cancellationToken: cancellationToken);
@@ -395,7 +395,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                 var result = await scheduler.EnqueueAsync(
                     SwitchRequestMessage.Create(output.Address, direction, output.Active, ensureAddressOutput: true).Frame,
                     LocoNetSendPriority.Normal,
-                    isCommand: true,
+                    requiresLack: true,
                     cancellationToken: cancellationToken);
                 if (!result.Success)
                 {
@@ -407,7 +407,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                     var clear = await scheduler.EnqueueAsync(
                         SwitchRequestMessage.Create(output.Address, direction, false, ensureAddressOutput: true).Frame,
                         LocoNetSendPriority.Normal,
-                        isCommand: true,
+                        requiresLack: true,
                         cancellationToken: cancellationToken);
                     if (!clear.Success)
                     {
@@ -454,8 +454,8 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                     // track power while other LocoNet peers broadcast status
                     // through the ordinary sense-4 emergency/resume frames.
                     var state = (data.TrackStatus & 0x02) == 0
-                        ? DigitalSystemState.BroadcastEmergencyStop
-                        : (data.TrackStatus & 0x01) != 0 ? DigitalSystemState.TrackPowerOn : DigitalSystemState.TrackPowerOff;
+                        ? DigitalSystemState.DigitalSystemEmergencyIdle
+                        : (data.TrackStatus & 0x01) != 0 ? DigitalSystemState.DigitalSystemTrackPowerOn : DigitalSystemState.DigitalSystemTrackPowerOff;
                     PublishSystem(state, "", systemContext);
                 }
                 break;
@@ -515,10 +515,10 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                 diagnostics.ProtocolState = system.State.ToString();
                 PublishSystem(system.State switch
                 {
-                    LocoNetSystemState.TrackPowerOn => DigitalSystemState.TrackPowerOn,
-                    LocoNetSystemState.TrackPowerOff => DigitalSystemState.TrackPowerOff,
-                    LocoNetSystemState.EmergencyStop => DigitalSystemState.BroadcastEmergencyStop,
-                    LocoNetSystemState.Idle => DigitalSystemState.EmergencyStopCleared,
+                    LocoNetSystemState.TrackPowerOn => DigitalSystemState.DigitalSystemTrackPowerOn,
+                    LocoNetSystemState.TrackPowerOff => DigitalSystemState.DigitalSystemTrackPowerOff,
+                    LocoNetSystemState.EmergencyIdle => DigitalSystemState.DigitalSystemEmergencyIdle,
+                    LocoNetSystemState.Busy => DigitalSystemState.DigitalSystemBusy,
                     _ => DigitalSystemState.Unknown
                 }, "", systemContext);
                 break;
@@ -585,7 +585,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
         {
             LocomotiveId = state.Id.ToString(),
             Speed = state.Speed <= 1 ? 0 : (state.Speed - 1) / 126.0,
-            Direction = state.Forward ? LocomotiveDirection.Forward : LocomotiveDirection.Backward,
+            Direction = state.Forward ? LocomotiveDirection.Forward : LocomotiveDirection.Reverse,
             EmergencyStopped = state.Emergency,
             Revision = ++state.Revision,
             CommandId = commandId,

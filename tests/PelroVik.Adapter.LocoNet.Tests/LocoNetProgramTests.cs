@@ -1,0 +1,65 @@
+using PelroVik.Adapter.LocoNet;
+using PelroVik.Contracts;
+using PelroVik.Stubs.LocoNet;
+
+namespace PelroVik.Adapter.LocoNet.Tests;
+
+// Runs the program's own entry point in-process; Console is redirected, so these run one after another.
+public class LocoNetProgramTests
+{
+    private static async Task<(int Code, string Output)> Run(params string[] args)
+    {
+        var output = new StringWriter();
+        var (standard, error) = (Console.Out, Console.Error);
+        Console.SetOut(output);
+        Console.SetError(output);
+        try { return (await LocoNetProgram.Main(args), output.ToString()); }
+        finally { Console.SetOut(standard); Console.SetError(error); }
+    }
+
+    [Theory]
+    [InlineData("--help", 0, "--test-connection")]
+    [InlineData("--version", 0, null)]
+    [InlineData("--baud-rate", 2, "Missing value for --baud-rate.")]
+    [InlineData("--bogus", 2, "Unknown argument: --bogus")]
+    public async Task CommandLineAnswersAndExits(string argument, int code, string? text)
+    {
+        var (exit, output) = await Run(argument);
+        Assert.Equal(code, exit);
+        Assert.Contains(text ?? FoundationVersions.Application, output);
+    }
+
+    [Fact]
+    public async Task TestConnectionReadsTheTrackStatusOfTheStandIn()
+    {
+        var station = new LocoNetCommandStation();
+        using var port = new PseudoTerminalPort(station);
+
+        var (exit, output) = await Run("--test-connection", "--serial-port", port.SlavePath);
+
+        Assert.Equal(0, exit);
+        Assert.Contains("Connected", output);
+        Assert.Contains("Track power: on", output);
+        Assert.Equal("BB0000", Assert.Single(station.Received).Hex[..6]);
+    }
+
+    [Fact]
+    public async Task TestConnectionFailsClearlyWithoutACommandStation()
+    {
+        var (exit, output) = await Run("--test-connection", "--serial-port", Path.Combine(Path.GetTempPath(), $"no-loconet-{Guid.NewGuid():N}"));
+
+        Assert.Equal(1, exit);
+        Assert.Contains("Connection failed:", output);
+    }
+
+    [Fact]
+    public async Task DiagnosticsPrintsTheSerialSettingsWithoutOpeningThePort()
+    {
+        var (exit, output) = await Run("--diagnostics", "--serial-port", "/dev/ttyUSB9", "--baud-rate", "57600");
+
+        Assert.Equal(0, exit);
+        Assert.Contains("/dev/ttyUSB9 @ 57600", output);
+        Assert.Contains("8N1, RequestToSend", output);
+        Assert.DoesNotContain("Connected", output);
+    }
+}

@@ -185,10 +185,10 @@ public sealed class Z21LanServer : BackgroundService
     }
     private static bool Wants(Client client, Z21GatewayBroadcast update) => update.Kind switch
     {
-        Z21GatewayBroadcastKind.Locomotive => client.Flags.HasFlag(Z21BroadcastFlags.Normal) &&
-            (client.Flags.HasFlag(Z21BroadcastFlags.AllLocomotives) || (update.LocomotiveAddress is int address && client.SubscribedLocomotiveSet.Contains(address))),
-        Z21GatewayBroadcastKind.Accessory or Z21GatewayBroadcastKind.Driving => client.Flags.HasFlag(Z21BroadcastFlags.Normal),
-        Z21GatewayBroadcastKind.System => client.Flags.HasFlag(Z21BroadcastFlags.System),
+        Z21GatewayBroadcastKind.Locomotive => client.Flags.HasFlag(Z21BroadcastFlags.DrivingAndSwitching) &&
+            (client.Flags.HasFlag(Z21BroadcastFlags.AllLocomotiveChanges) || (update.LocomotiveAddress is int address && client.SubscribedLocomotiveSet.Contains(address))),
+        Z21GatewayBroadcastKind.Accessory or Z21GatewayBroadcastKind.Driving => client.Flags.HasFlag(Z21BroadcastFlags.DrivingAndSwitching),
+        Z21GatewayBroadcastKind.System => client.Flags.HasFlag(Z21BroadcastFlags.SystemState),
         _ => false,
     };
     private static string Key(IPEndPoint value) => $"{value.Address}:{value.Port}";

@@ -30,19 +30,19 @@ public sealed class Z21Capabilities : IAdapterCapabilitiesProvider
         Z21DeviceCapabilities declared, Z21LockCode code)
     {
         var extended = declared == Z21DeviceCapabilities.None;
-        var reducedWrite = code == Z21LockCode.AccessDenied ||
-            declared.HasFlag(Z21DeviceCapabilities.ReducedTransmission);
-        var z21 = hardware is Z21HardwareType.Z21Initial or Z21HardwareType.Z21New or Z21HardwareType.Z21Start or Z21HardwareType.Z21Black or Z21HardwareType.Z21Plus or Z21HardwareType.RootBoxZ21or512XL ||
+        var reducedWrite = code == Z21LockCode.Z21StartLocked ||
+            declared.HasFlag(Z21DeviceCapabilities.NeedsUnlockCode);
+        var z21 = hardware is Z21HardwareType.Z21Old or Z21HardwareType.Z21New or Z21HardwareType.Z21Start or Z21HardwareType.SmartRail or Z21HardwareType.Z21Small or Z21HardwareType.Z21Xl ||
             (hardware == Z21HardwareType.Unknown && declared != Z21DeviceCapabilities.None);
-        var accessoriesLimited = z21 && !reducedWrite && (extended || declared.HasFlag(Z21DeviceCapabilities.AccessoryWriteLimit));
-        var accessoryQueryLimited = z21 && !reducedWrite && (extended || declared.HasFlag(Z21DeviceCapabilities.AccessoryQueryLimit));
-        var canAvailable = z21 && (extended || declared.HasFlag(Z21DeviceCapabilities.CanBusUnavailable));
+        var accessoriesLimited = z21 && !reducedWrite && (extended || declared.HasFlag(Z21DeviceCapabilities.LocomotiveCommands));
+        var accessoryQueryLimited = z21 && !reducedWrite && (extended || declared.HasFlag(Z21DeviceCapabilities.AccessoryCommands));
+        var canAvailable = z21 && (extended || declared.HasFlag(Z21DeviceCapabilities.DetectorCommands));
         var broadcasts = z21 && firmware >= new Z21FirmwareVersion(1, 29) &&
-            (extended || declared.HasFlag(Z21DeviceCapabilities.ExtendedLocoInfoType3));
+            (extended || declared.HasFlag(Z21DeviceCapabilities.RailCom));
         var detectorPolling = firmware >= new Z21FirmwareVersion(1, 20) &&
             hardware is (Z21HardwareType.Z21New or Z21HardwareType.Z21Start);
         var rBusPolling = firmware >= new Z21FirmwareVersion(1, 30) &&
-            hardware is (Z21HardwareType.Z21New or Z21HardwareType.Z21Start or Z21HardwareType.RootBoxZ21or512XL);
+            hardware is (Z21HardwareType.Z21New or Z21HardwareType.Z21Start or Z21HardwareType.Z21Xl);
         return new AdapterCapabilities(accessoriesLimited, accessoryQueryLimited, canAvailable,
             z21 && !reducedWrite, 1, 1, 1, false, 1, accessoriesLimited,
             z21 && !reducedWrite, broadcasts, detectorPolling, rBusPolling);

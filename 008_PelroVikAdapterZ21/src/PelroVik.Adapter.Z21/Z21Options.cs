@@ -41,29 +41,29 @@ public sealed class Z21Options
 
     public Z21BroadcastFlags RequiredBroadcastFlags()
     {
-        var flags = Z21BroadcastFlags.Track |
-                    Z21BroadcastFlags.Locomotive |
-                    Z21BroadcastFlags.System;
+        var flags = Z21BroadcastFlags.RBus |
+                    Z21BroadcastFlags.DrivingAndSwitching |
+                    Z21BroadcastFlags.SystemState;
 
         if (EnableAllLocomotiveBroadcast)
         {
-            flags |= Z21BroadcastFlags.AllLocomotives;
+            flags |= Z21BroadcastFlags.AllLocomotiveChanges;
         }
 
         if (EnableAllRailComBroadcast)
         {
-            flags |= Z21BroadcastFlags.AllRailCom;
+            flags |= Z21BroadcastFlags.AllRailComChanges;
         }
 
         if (EnableCanFeedback)
         {
-            flags |= Z21BroadcastFlags.CanBus;
+            flags |= Z21BroadcastFlags.CanDetector;
         }
 
         if (EnableLocoNetGateway)
         {
-            flags |= Z21BroadcastFlags.LocoNetForward |
-                     Z21BroadcastFlags.LocoNetOccupancy;
+            flags |= Z21BroadcastFlags.LocoNetGeneral |
+                     Z21BroadcastFlags.LocoNetDetector;
         }
 
         return flags;

@@ -128,8 +128,8 @@ public sealed class Z21Session : IAsyncDisposable
         await transport.SendAsync(raw, cancellationToken).ConfigureAwait(false);
         diagnostics.Transmitted();
         keepAlive?.MarkActivity();
-        monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Sent, raw);
-        monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Sent, packet.Header, nameof(Z21Packet), packet.ToString()!, Convert.ToHexString(raw), true));
+        monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Transmit, raw);
+        monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Transmit, packet.Header, nameof(Z21Packet), packet.ToString()!, Convert.ToHexString(raw), true));
     }
 
     public async Task SendCombinedAsync(IEnumerable<Z21Packet> packets, CancellationToken cancellationToken = default)
@@ -138,11 +138,11 @@ public sealed class Z21Session : IAsyncDisposable
         var raw = Z21DatagramCodec.Encode(list);
         await transport.SendAsync(raw, cancellationToken).ConfigureAwait(false);
         keepAlive?.MarkActivity();
-        monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Sent, raw);
+        monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Transmit, raw);
         foreach (var packet in list)
         {
             diagnostics.Transmitted();
-            monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Sent, packet.Header, nameof(Z21Packet), packet.ToString()!, Convert.ToHexString(packet.Encode()), true));
+            monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Transmit, packet.Header, nameof(Z21Packet), packet.ToString()!, Convert.ToHexString(packet.Encode()), true));
         }
     }
 
@@ -153,12 +153,12 @@ public sealed class Z21Session : IAsyncDisposable
             while (!cancellationToken.IsCancellationRequested)
             {
                 var received = await transport.ReceiveAsync(cancellationToken).ConfigureAwait(false);
-                monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Received, received.Span);
+                monitor.CaptureDatagram(clock.GetUtcNow(), Z21PacketDirection.Receive, received.Span);
                 var batch = Z21DatagramCodec.Decode(received.Span);
                 foreach (var error in batch.Errors)
                 {
                     diagnostics.Invalid();
-                    monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Received, 0, error.Code, error.Code, Convert.ToHexString(received.Span), false));
+                    monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Receive, 0, error.Code, error.Code, Convert.ToHexString(received.Span), false));
                 }
                 foreach (var packet in batch.Packets) ProcessPacket(packet);
             }
@@ -178,7 +178,7 @@ public sealed class Z21Session : IAsyncDisposable
         catch (Z21ProtocolException)
         {
             diagnostics.Invalid(); diagnostics.XorError();
-            monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Received, packet.Header, "InvalidXBus", "XOR error", Convert.ToHexString(packet.Encode()), false));
+            monitor.Add(new Z21MonitorEntry(clock.GetUtcNow(), Z21PacketDirection.Receive, packet.Header, "InvalidXBus", "XOR error", Convert.ToHexString(packet.Encode()), false));
             return;
         }
         var now = clock.GetUtcNow();
@@ -201,14 +201,14 @@ public sealed class Z21Session : IAsyncDisposable
                 if (initialized && (flags.Flags & options.RequiredBroadcastFlags()) != options.RequiredBroadcastFlags() &&
                     Interlocked.CompareExchange(ref restoringBroadcastFlags, 1, 0) == 0) _ = RestoreBroadcastFlagsAsync();
                 break;
-            case Z21TrackPowerMessage power: SystemState = SystemState with { CentralState = power.On ? 0 : Z21CentralState.TrackPowerOff }; break;
+            case Z21TrackPowerMessage power: SystemState = SystemState with { CentralState = power.On ? 0 : Z21CentralState.TrackVoltageOff }; break;
             case Z21EmergencyStopMessage: SystemState = SystemState with { CentralState = Z21CentralState.EmergencyStop }; break;
             case Z21ProgrammingModeMessage: SystemState = SystemState with { CentralState = Z21CentralState.ProgrammingMode }; break;
-            case Z21ShortCircuitMessage: SystemState = SystemState with { CentralState = Z21CentralState.Shortcut }; break;
+            case Z21ShortCircuitMessage: SystemState = SystemState with { CentralState = Z21CentralState.ShortCircuit }; break;
             case Z21SystemStatusMessage status: SystemState = SystemState with { CentralState = status.CentralState }; break;
         }
         SetHealth(Z21SessionHealth.Online);
-        monitor.Add(new Z21MonitorEntry(now, Z21PacketDirection.Received, packet.Header, message.GetType().Name, Summary(message), Convert.ToHexString(packet.Encode()), message is not UnknownZ21Message { Reason: "invalid-payload" }));
+        monitor.Add(new Z21MonitorEntry(now, Z21PacketDirection.Receive, packet.Header, message.GetType().Name, Summary(message), Convert.ToHexString(packet.Encode()), message is not UnknownZ21Message { Reason: "invalid-payload" }));
         Waiter[] completed;
         lock (gate)
         {

@@ -17,7 +17,7 @@ namespace PelroVik.Protocol.Z21;
     Rcn213Addressing = 0x20
 }
 
-public enum Z21SessionHealth { Offline, Degraded, Online }
+public enum Z21SessionHealth { Offline, Degraded, Online, Connecting }
 public enum Z21FunctionSwitchType : byte { Off = 0, On = 1, Toggle = 2 }
 public enum Z21TurnoutPosition : byte { Unknown = 0, Output1 = 1, Output2 = 2, Invalid = 3 }
 public enum Z21DecoderMode : byte { Dcc = 0, Motorola = 1 }

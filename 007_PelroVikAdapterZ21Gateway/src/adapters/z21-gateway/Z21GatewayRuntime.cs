@@ -29,7 +29,7 @@ public sealed class Z21GatewayRuntime(
     private string locomotiveContext = "";
     private string accessoryContext = "";
     private string systemContext = "";
-    private DigitalSystemState systemState = DigitalSystemState.TrackVoltageOff;
+    private DigitalSystemState systemState = DigitalSystemState.DigitalSystemTrackPowerOff;
     private long systemRevision;
 
     public event Action<Z21GatewayBroadcast>? Broadcast;
@@ -84,7 +84,7 @@ public sealed class Z21GatewayRuntime(
             if (!Guid.TryParse(command.CommandId, out _)
                 || !Guid.TryParse(command.ContextId, out _))
                 return;
-            if (command.Kind == LocomotiveCommandKind.SnapshotRequest)
+            if (command.Kind == LocomotiveCommandKind.RequestFullState)
             {
                 locomotiveContext = command.ContextId;
                 ReconcileLocomotives(command.Locomotives);
@@ -115,7 +115,7 @@ public sealed class Z21GatewayRuntime(
             {
                 switch (command.Kind)
                 {
-                    case LocomotiveCommandKind.SetSpeed:
+                    case LocomotiveCommandKind.SetLocomotiveSpeed:
                         if (!double.IsFinite(command.NormalizedSpeed) || command.NormalizedSpeed < 0 || command.NormalizedSpeed > 1)
                         {
                             output = LocomotiveFailure(command, "invalid_speed");
@@ -126,7 +126,7 @@ public sealed class Z21GatewayRuntime(
                         output = ObservationMessage(state, command.CommandId);
                         broadcasts.Add(LocomotiveBroadcast(state));
                         break;
-                    case LocomotiveCommandKind.SetDirection:
+                    case LocomotiveCommandKind.SetLocomotiveDirection:
                         if (command.Direction is not (LocomotiveDirection.Forward or LocomotiveDirection.Reverse))
                         {
                             output = LocomotiveFailure(command, "invalid_direction");
@@ -138,10 +138,10 @@ public sealed class Z21GatewayRuntime(
                         if (state.PendingClientSpeed is { } deferredSpeed)
                         {
                             state.PendingClientSpeed = null;
-                            external = ExternalLocomotive(state, LocomotiveCommandKind.SetSpeed, deferredSpeed);
+                            external = ExternalLocomotive(state, LocomotiveCommandKind.SetLocomotiveSpeed, deferredSpeed);
                         }
                         break;
-                    case LocomotiveCommandKind.SetFunction:
+                    case LocomotiveCommandKind.SetLocomotiveFunction:
                         if (!state.Functions.ContainsKey(command.FunctionNumber))
                         {
                             output = LocomotiveFailure(command, "unknown_function");
@@ -151,19 +151,19 @@ public sealed class Z21GatewayRuntime(
                         output = ObservationMessage(state, command.CommandId);
                         broadcasts.Add(LocomotiveBroadcast(state));
                         break;
-                    case LocomotiveCommandKind.Stop:
+                    case LocomotiveCommandKind.StopLocomotive:
                         state.Speed = 0;
                         state.Emergency = false;
                         output = ObservationMessage(state, command.CommandId);
                         broadcasts.Add(LocomotiveBroadcast(state));
                         break;
-                    case LocomotiveCommandKind.EmergencyStop:
+                    case LocomotiveCommandKind.EmergencyStopLocomotive:
                         state.Speed = 0;
                         state.Emergency = true;
                         output = ObservationMessage(state, command.CommandId);
                         broadcasts.Add(LocomotiveBroadcast(state));
                         break;
-                    case LocomotiveCommandKind.StateRequest:
+                    case LocomotiveCommandKind.RequestLocomotiveState:
                         output = ObservationMessage(state, command.CommandId);
                         break;
                     default:
@@ -186,7 +186,7 @@ public sealed class Z21GatewayRuntime(
             if (!Guid.TryParse(command.CommandId, out _)
                 || !Guid.TryParse(command.ContextId, out _))
                 return;
-            if (command.Kind == AccessoryCommandKind.SnapshotRequest)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryFullState)
             {
                 accessoryContext = command.ContextId;
                 ReconcileAccessories(command.Accessories);
@@ -204,7 +204,7 @@ public sealed class Z21GatewayRuntime(
                 return;
             else if (!Guid.TryParse(command.AccessoryId, out var id) || !accessories.TryGetValue(id, out var state))
                 output = AccessoryFailure(command, "unknown_accessory");
-            else if (command.Kind == AccessoryCommandKind.SetState)
+            else if (command.Kind == AccessoryCommandKind.SetAccessoryState)
             {
                 if (!state.Definition.AllowedStates.Contains(command.TargetState, StringComparer.Ordinal))
                     output = AccessoryFailure(command, "invalid_state");
@@ -215,7 +215,7 @@ public sealed class Z21GatewayRuntime(
                     broadcasts.AddRange(AccessoryBroadcasts(state));
                 }
             }
-            else if (command.Kind == AccessoryCommandKind.StateRequest)
+            else if (command.Kind == AccessoryCommandKind.RequestAccessoryState)
                 output = new AdapterMessage { AccessoryStateChanged = AccessoryObservation(state, command.CommandId) };
             else
                 output = AccessoryFailure(command, "unsupported_command");
@@ -231,7 +231,7 @@ public sealed class Z21GatewayRuntime(
         lock (gate)
         {
             if (!Guid.TryParse(command.CommandId, out _) || !Guid.TryParse(command.ContextId, out _)) return;
-            if (command.Kind == DigitalSystemCommandKind.SnapshotRequest)
+            if (command.Kind == DigitalSystemCommandKind.RequestDigitalSystemState)
             {
                 systemContext = command.ContextId;
                 processedSystemCommands.Clear();
@@ -239,9 +239,9 @@ public sealed class Z21GatewayRuntime(
             else if (command.ContextId != systemContext || !processedSystemCommands.Add(command.CommandId)) return;
             systemState = command.Kind switch
             {
-                DigitalSystemCommandKind.SetTrackPowerOn => DigitalSystemState.Running,
-                DigitalSystemCommandKind.SetTrackPowerOff => DigitalSystemState.TrackVoltageOff,
-                DigitalSystemCommandKind.EmergencyStop => DigitalSystemState.EmergencyStop,
+                DigitalSystemCommandKind.TrackPowerOn => DigitalSystemState.DigitalSystemTrackPowerOn,
+                DigitalSystemCommandKind.TrackPowerOff => DigitalSystemState.DigitalSystemTrackPowerOff,
+                DigitalSystemCommandKind.EmergencyIdle => DigitalSystemState.DigitalSystemEmergencyIdle,
                 _ => systemState,
             };
             output = new AdapterMessage
@@ -255,7 +255,7 @@ public sealed class Z21GatewayRuntime(
                     TimestampUnixMs = clock.GetUtcNow().ToUnixTimeMilliseconds(),
                 },
             };
-            if (command.Kind != DigitalSystemCommandKind.SnapshotRequest)
+            if (command.Kind != DigitalSystemCommandKind.RequestDigitalSystemState)
             {
                 broadcasts.Add(SystemDrivingBroadcast());
                 broadcasts.Add(new Z21GatewayBroadcast(
@@ -284,12 +284,12 @@ public sealed class Z21GatewayRuntime(
                 return Z21PacketHandling.One(SystemStatePacket());
             if (packet.Header == 0x0060 && data.Length == 2)
                 return Z21PacketHandling.One(Z21ServerMessages.LocomotiveMode(
-                    data[0] << 8 | data[1], Z21DecoderMode.PreferDcc));
+                    data[0] << 8 | data[1], Z21DecoderMode.Dcc));
             if (packet.Header == 0x0061 && data.Length == 3)
                 return Z21PacketHandling.Empty;
             if (packet.Header == 0x0070 && data.Length == 2)
                 return Z21PacketHandling.One(Z21ServerMessages.TurnoutMode(
-                    data[0] << 8 | data[1], Z21DecoderMode.PreferDcc));
+                    data[0] << 8 | data[1], Z21DecoderMode.Dcc));
             if (packet.Header == 0x0071 && data.Length == 3)
                 return Z21PacketHandling.Empty;
             if (packet.Header != 0x0040) return Z21PacketHandling.Empty;
@@ -316,13 +316,13 @@ public sealed class Z21GatewayRuntime(
         if (value.XHeader == 0x21 && data.Length == 1 && data[0] is 0x80 or 0x81)
         {
             Publish(ExternalSystem(data[0] == 0x81
-                ? DigitalSystemCommandKind.SetTrackPowerOn
-                : DigitalSystemCommandKind.SetTrackPowerOff));
+                ? DigitalSystemCommandKind.TrackPowerOn
+                : DigitalSystemCommandKind.TrackPowerOff));
             return Z21PacketHandling.Empty;
         }
         if (value.XHeader == 0x80 && data.Length == 0)
         {
-            Publish(ExternalSystem(DigitalSystemCommandKind.EmergencyStop));
+            Publish(ExternalSystem(DigitalSystemCommandKind.EmergencyIdle));
             Publish(ExternalEmergencyStopAll());
             return Z21PacketHandling.Empty;
         }
@@ -347,14 +347,14 @@ public sealed class Z21GatewayRuntime(
         {
             var address = Z21Commands.DecodeLocomotiveAddress(data[0], data[1]);
             if (locomotivesByAddress.TryGetValue(address, out var state))
-                Publish(ExternalLocomotive(state, LocomotiveCommandKind.EmergencyStop));
+                Publish(ExternalLocomotive(state, LocomotiveCommandKind.EmergencyStopLocomotive));
             return Z21PacketHandling.Empty;
         }
         if (value.XHeader == 0x43 && data.Length == 2)
         {
             var functionAddress = data[0] << 8 | data[1];
             if (!accessoriesByFunctionAddress.TryGetValue(functionAddress, out var accessory))
-                return Z21PacketHandling.One(Z21ServerMessages.TurnoutInfo(functionAddress, Z21TurnoutPosition.Real));
+                return Z21PacketHandling.One(Z21ServerMessages.TurnoutInfo(functionAddress, Z21TurnoutPosition.Unknown));
             return Z21PacketHandling.One(TurnoutPacket(accessory, functionAddress));
         }
         if (value.XHeader == 0x53 && data.Length == 3)
@@ -368,16 +368,16 @@ public sealed class Z21GatewayRuntime(
         if (!locomotivesByAddress.TryGetValue(address, out var state)) return Z21PacketHandling.Empty;
         var mode = (data[0] & 0b11) switch
         {
-            0 => Z21SpeedStepMode.Steps14,
-            2 => Z21SpeedStepMode.Steps28,
-            3 => Z21SpeedStepMode.Steps128,
+            0 => Z21SpeedStepMode.Dcc14,
+            2 => Z21SpeedStepMode.Dcc28,
+            3 => Z21SpeedStepMode.Dcc128,
             _ => SpeedMode(state.Definition),
         };
         var speed = Z21SpeedCodec.Decode(data[3], mode);
-        if (speed.StopKind == Z21StopKind.EmergencyStop)
-            Publish(ExternalLocomotive(state, LocomotiveCommandKind.EmergencyStop));
-        else if (speed.StopKind == Z21StopKind.Stop)
-            Publish(ExternalLocomotive(state, LocomotiveCommandKind.Stop));
+        if (speed.StopKind == Z21StopKind.Emergency)
+            Publish(ExternalLocomotive(state, LocomotiveCommandKind.EmergencyStopLocomotive));
+        else if (speed.StopKind == Z21StopKind.Normal)
+            Publish(ExternalLocomotive(state, LocomotiveCommandKind.StopLocomotive));
         else
         {
             var direction = speed.Direction == Z21Direction.Forward
@@ -386,13 +386,13 @@ public sealed class Z21GatewayRuntime(
             if (direction != state.Direction)
             {
                 state.PendingClientSpeed = speed.Normalized;
-                Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetDirection, direction: direction));
+                Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetLocomotiveDirection, direction: direction));
             }
             else
             {
                 Publish(ExternalLocomotive(
                     state,
-                    LocomotiveCommandKind.SetSpeed,
+                    LocomotiveCommandKind.SetLocomotiveSpeed,
                     normalizedSpeed: speed.Normalized));
             }
         }
@@ -406,7 +406,7 @@ public sealed class Z21GatewayRuntime(
         var function = data[3] & 0b0011_1111;
         if (!state.Functions.ContainsKey(function)) return Z21PacketHandling.Empty;
         var functionOn = (data[3] >> 6) switch { 0 => false, 1 => true, 2 => !state.Functions[function], _ => state.Functions[function] };
-        Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetFunction, function: function, functionOn: functionOn));
+        Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetLocomotiveFunction, function: function, functionOn: functionOn));
         return Z21PacketHandling.Empty;
     }
 
@@ -422,7 +422,7 @@ public sealed class Z21GatewayRuntime(
             var bit = group.Group == 0x20
                 ? (function == 0 ? 4 : function - 1)
                 : function - group.FirstFunction;
-            Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetFunction, function: function,
+            Publish(ExternalLocomotive(state, LocomotiveCommandKind.SetLocomotiveFunction, function: function,
                 functionOn: (data[3] & (1 << bit)) != 0));
         }
         return Z21PacketHandling.Empty;
@@ -533,7 +533,7 @@ public sealed class Z21GatewayRuntime(
         SpeedMode(state.Definition),
         state.Direction == LocomotiveDirection.Forward ? Z21Direction.Forward : Z21Direction.Reverse,
         state.Speed,
-        state.Emergency ? Z21StopKind.EmergencyStop : state.Speed == 0 ? Z21StopKind.Stop : Z21StopKind.None,
+        state.Emergency ? Z21StopKind.Emergency : state.Speed == 0 ? Z21StopKind.Normal : Z21StopKind.None,
         state.Functions);
 
     private IEnumerable<Z21GatewayBroadcast> AccessoryBroadcasts(AccessoryState state)
@@ -544,20 +544,20 @@ public sealed class Z21GatewayRuntime(
             yield return new Z21GatewayBroadcast(
                 Z21GatewayBroadcastKind.Accessory,
                 Z21ServerMessages.TurnoutInfo(command.Address - 1,
-                    command.Closed ? Z21TurnoutPosition.Closed : Z21TurnoutPosition.Initial),
+                    command.Closed ? Z21TurnoutPosition.Output2 : Z21TurnoutPosition.Output1),
                 null);
     }
 
     private Z21Packet TurnoutPacket(AccessoryState state, int address) => Z21ServerMessages.TurnoutInfo(address,
         state.Definition.StateMappings.FirstOrDefault((mapping) => mapping.State == state.State)
             ?.OutputCommands.FirstOrDefault((command) => command.Address - 1 == address)?.Closed == true
-            ? Z21TurnoutPosition.Closed : Z21TurnoutPosition.Initial);
+            ? Z21TurnoutPosition.Output2 : Z21TurnoutPosition.Output1);
 
     private Z21GatewayBroadcast SystemDrivingBroadcast() => systemState switch
     {
-        DigitalSystemState.Running => new Z21GatewayBroadcast(
+        DigitalSystemState.DigitalSystemTrackPowerOn => new Z21GatewayBroadcast(
             Z21GatewayBroadcastKind.Driving, Z21ServerMessages.TrackPower(true), null),
-        DigitalSystemState.EmergencyStop => new Z21GatewayBroadcast(
+        DigitalSystemState.DigitalSystemEmergencyIdle => new Z21GatewayBroadcast(
             Z21GatewayBroadcastKind.Driving, Z21ServerMessages.EmergencyStop(), null),
         _ => new Z21GatewayBroadcast(
             Z21GatewayBroadcastKind.Driving, Z21ServerMessages.TrackPower(false), null),
@@ -570,16 +570,16 @@ public sealed class Z21GatewayRuntime(
 
     private Z21CentralState CentralState() => systemState switch
     {
-        DigitalSystemState.Running => Z21CentralState.None,
-        DigitalSystemState.EmergencyStop => Z21CentralState.EmergencyStop,
-        DigitalSystemState.ShortCircuit => Z21CentralState.ShortCircuit,
-        DigitalSystemState.ProgrammingMode => Z21CentralState.ProgrammingMode,
+        DigitalSystemState.DigitalSystemTrackPowerOn => Z21CentralState.None,
+        DigitalSystemState.DigitalSystemEmergencyIdle => Z21CentralState.EmergencyStop,
+        DigitalSystemState.DigitalSystemShortCircuit => Z21CentralState.ShortCircuit,
+        DigitalSystemState.DigitalSystemProgrammingMode => Z21CentralState.ProgrammingMode,
         _ => Z21CentralState.TrackVoltageOff,
     };
 
     private AdapterMessage ExternalLocomotive(
         LocomotiveState state, LocomotiveCommandKind kind, double normalizedSpeed = 0,
-        LocomotiveDirection direction = LocomotiveDirection.Unspecified, int function = 0, bool functionOn = false) => new()
+        LocomotiveDirection direction = LocomotiveDirection.DirectionUnknown, int function = 0, bool functionOn = false) => new()
     {
         ExternalLocomotiveCommand = new LocomotiveCommand
         {
@@ -613,7 +613,7 @@ public sealed class Z21GatewayRuntime(
             CommandId = Guid.NewGuid().ToString(),
             ContextId = accessoryContext,
             AccessoryId = state.Id.ToString(),
-            Kind = AccessoryCommandKind.SetState,
+            Kind = AccessoryCommandKind.SetAccessoryState,
             TargetState = target,
             TimestampUnixMs = clock.GetUtcNow().ToUnixTimeMilliseconds(),
         },
@@ -669,9 +669,9 @@ public sealed class Z21GatewayRuntime(
 
     private static Z21SpeedStepMode SpeedMode(LocomotiveDefinition definition) => definition.SpeedSteps switch
     {
-        14 => Z21SpeedStepMode.Steps14,
-        28 => Z21SpeedStepMode.Steps28,
-        _ => Z21SpeedStepMode.Steps128,
+        14 => Z21SpeedStepMode.Dcc14,
+        28 => Z21SpeedStepMode.Dcc28,
+        _ => Z21SpeedStepMode.Dcc128,
     };
 
     private sealed class LocomotiveState(Guid id, LocomotiveDefinition definition)

@@ -117,7 +117,7 @@ public sealed class Z21AdapterRuntime :
         try
         {
             var session = RequireSession();
-            if (command.Kind == LocomotiveCommandKind.SynchronizeDefinitions)
+            if (command.Kind == LocomotiveCommandKind.RequestFullState)
             {
                 await SynchronizeLocomotivesAsync(session, command);
                 return;
@@ -141,7 +141,7 @@ public sealed class Z21AdapterRuntime :
                 state.Observed = observed;
                 switch (command.Kind)
                 {
-                    case LocomotiveCommandKind.SetSpeed:
+                    case LocomotiveCommandKind.SetLocomotiveSpeed:
                         await EnsureLocomotiveModeAsync(session, state);
                         await session.SendAsync(
                             Z21Commands.SetLocomotiveDrive(
@@ -152,7 +152,7 @@ public sealed class Z21AdapterRuntime :
                                 Z21StopKind.None),
                             stoppingToken);
                         break;
-                    case LocomotiveCommandKind.SetDirection:
+                    case LocomotiveCommandKind.SetLocomotiveDirection:
                         await EnsureLocomotiveModeAsync(session, state);
                         await session.SendAsync(
                             Z21Commands.SetLocomotiveDrive(
@@ -165,17 +165,17 @@ public sealed class Z21AdapterRuntime :
                                 observed.StopKind),
                             stoppingToken);
                         break;
-                    case LocomotiveCommandKind.Stop:
+                    case LocomotiveCommandKind.StopLocomotive:
                         await session.SendAsync(
                             Z21Commands.SetLocomotiveDrive(
                                 state.Definition.DigitalAddress,
                                 0,
                                 state.SpeedMode,
                                 observed.Direction,
-                                Z21StopKind.Controlled),
+                                Z21StopKind.Normal),
                             stoppingToken);
                         break;
-                    case LocomotiveCommandKind.EmergencyStop:
+                    case LocomotiveCommandKind.EmergencyStopLocomotive:
                         await session.SendAsync(
                             session.Firmware >= new Z21FirmwareVersion(1, 43)
                                 ? Z21Commands.EmergencyStopLocomotive(
@@ -189,7 +189,7 @@ public sealed class Z21AdapterRuntime :
                                     Z21StopKind.Emergency),
                             stoppingToken);
                         break;
-                    case LocomotiveCommandKind.SetFunction:
+                    case LocomotiveCommandKind.SetLocomotiveFunction:
                         await SetFunctionAsync(
                             session,
                             state,
@@ -199,7 +199,7 @@ public sealed class Z21AdapterRuntime :
                             command.ContextId);
                         if (command.FunctionNumber <= 31) break;
                         return;
-                    case LocomotiveCommandKind.Refresh:
+                    case LocomotiveCommandKind.RequestLocomotiveState:
                         break;
                     default: return;
                 }
@@ -321,7 +321,7 @@ public sealed class Z21AdapterRuntime :
         try
         {
             var session = RequireSession();
-            if (command.Kind == AccessoryCommandKind.SynchronizeDefinitions)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryFullState)
             {
                 await SynchronizeAccessoriesAsync(session, command);
                 return;
@@ -334,7 +334,7 @@ public sealed class Z21AdapterRuntime :
             await state.Commands.WaitAsync(stoppingToken);
             try
             {
-                if (command.Kind == AccessoryCommandKind.Refresh)
+                if (command.Kind == AccessoryCommandKind.RequestAccessoryState)
                 {
                     await RefreshAccessoryAsync(session, state);
                     PublishAccessory(state, command.CommandId, command.ContextId);
@@ -458,10 +458,10 @@ public sealed class Z21AdapterRuntime :
                  .Distinct())
         {
             var turnout = await session.GetTurnoutAsync(address - 1, stoppingToken);
-            if (turnout.Position is Z21TurnoutPosition.Closed or
-                Z21TurnoutPosition.Thrown)
+            if (turnout.Position is Z21TurnoutPosition.Output1 or
+                Z21TurnoutPosition.Output2)
                 state.Outputs[address] =
-                    turnout.Position == Z21TurnoutPosition.Thrown;
+                    turnout.Position == Z21TurnoutPosition.Output2;
         }
         ResolveAccessoryState(state);
     }
@@ -474,12 +474,12 @@ public sealed class Z21AdapterRuntime :
         {
             var session = RequireSession();
             lock (gate) systemContext = command.ContextId;
-            if (command.Kind != DigitalSystemCommandKind.RefreshStatus)
+            if (command.Kind != DigitalSystemCommandKind.RequestDigitalSystemState)
                 await session.SendAsync(command.Kind switch
                 {
-                    DigitalSystemCommandKind.Start => Z21Commands.SetTrackPower(true),
-                    DigitalSystemCommandKind.Stop => Z21Commands.SetTrackPower(false),
-                    DigitalSystemCommandKind.EmergencyStopAll => Z21Commands.EmergencyStopAll(),
+                    DigitalSystemCommandKind.TrackPowerOn => Z21Commands.SetTrackPower(true),
+                    DigitalSystemCommandKind.TrackPowerOff => Z21Commands.SetTrackPower(false),
+                    DigitalSystemCommandKind.EmergencyIdle => Z21Commands.EmergencyStopAll(),
                     _ => throw new ArgumentOutOfRangeException(nameof(command.Kind))
                 }, stoppingToken);
             PublishSystem(
@@ -612,7 +612,7 @@ public sealed class Z21AdapterRuntime :
 
     private void ApplyTurnout(Z21TurnoutInfo turnout)
     {
-        if (turnout.Position is not (Z21TurnoutPosition.Closed or Z21TurnoutPosition.Thrown))
+        if (turnout.Position is not (Z21TurnoutPosition.Output1 or Z21TurnoutPosition.Output2))
             return;
         AccessoryState[] changed;
         lock (gate)
@@ -626,7 +626,7 @@ public sealed class Z21AdapterRuntime :
         }
         foreach (var state in changed)
         {
-            state.Outputs[turnout.FunctionAddress + 1] = turnout.Position == Z21TurnoutPosition.Thrown;
+            state.Outputs[turnout.FunctionAddress + 1] = turnout.Position == Z21TurnoutPosition.Output2;
             ResolveAccessoryState(state);
             PublishAccessory(state, "", CurrentAccessoryContext());
         }
@@ -706,8 +706,8 @@ public sealed class Z21AdapterRuntime :
             ("dcc", 14) => Z21SpeedStepMode.Dcc14,
             ("dcc", 27 or 28) => Z21SpeedStepMode.Dcc28,
             ("dcc", 0 or 128) => Z21SpeedStepMode.Dcc128,
-            ("motorola" or "mm", 14 or 0) => Z21SpeedStepMode.MotorolaFourteenSteps,
-            ("motorola" or "mm", 27 or 28) => Z21SpeedStepMode.MotorolaTwentyEightSteps,
+            ("motorola" or "mm", 14 or 0) => Z21SpeedStepMode.Motorola14,
+            ("motorola" or "mm", 27 or 28) => Z21SpeedStepMode.Motorola28,
             _ => Z21SpeedStepMode.Dcc128
         };
         return definition.DigitalAddress >= 1 &&
@@ -863,11 +863,11 @@ public sealed class Z21AdapterRuntime :
         string contextId)
     {
         var value = state.CentralState.HasFlag(Z21CentralState.ShortCircuit)
-            ? DigitalSystemState.ShortCircuit : state.CentralState.HasFlag(Z21CentralState.ProgrammingMode)
-                ? DigitalSystemState.ProgrammingMode : state.CentralState.HasFlag(Z21CentralState.EmergencyStop)
-                    ? DigitalSystemState.Emergency
+            ? DigitalSystemState.DigitalSystemShortCircuit : state.CentralState.HasFlag(Z21CentralState.ProgrammingMode)
+                ? DigitalSystemState.DigitalSystemProgrammingMode : state.CentralState.HasFlag(Z21CentralState.EmergencyStop)
+                    ? DigitalSystemState.DigitalSystemEmergencyIdle
                     : state.CentralState.HasFlag(Z21CentralState.TrackVoltageOff)
-                        ? DigitalSystemState.Stopped : DigitalSystemState.Normal;
+                        ? DigitalSystemState.DigitalSystemTrackPowerOff : DigitalSystemState.DigitalSystemTrackPowerOn;
         Publish(new AdapterMessage
         {
             DigitalSystemStateChanged = new DigitalSystemObservation

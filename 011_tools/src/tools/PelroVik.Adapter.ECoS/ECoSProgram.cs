@@ -8,7 +8,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using PelroVik.Protocol.ECoS;
-using PelroVik.Protocol.ECoS.Protocol;
 
 namespace PelroVik.Adapter.ECoS;
 

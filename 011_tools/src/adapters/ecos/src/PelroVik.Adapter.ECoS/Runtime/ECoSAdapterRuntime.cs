@@ -98,7 +98,7 @@ public sealed partial class ECoSAdapterRuntime :
         {
             RememberContext(ControlScope.Locomotive, command.ContextId);
             var session = RequireSession();
-            if (command.Kind == LocomotiveCommandKind.Snapshot)
+            if (command.Kind == LocomotiveCommandKind.RequestFullState)
             {
                 ConfigureLocomotives(session, command.Locomotives);
                 var snapshot = new FullStateSnapshot { CommandId = command.CommandId, ContextId = command.ContextId };
@@ -112,7 +112,7 @@ public sealed partial class ECoSAdapterRuntime :
                 return;
             }
 
-            if (command.Kind == LocomotiveCommandKind.Fire)
+            if (command.Kind == LocomotiveCommandKind.EmergencyStopAll)
             {
                 await session.SetSystemPowerAsync(false, stoppingToken);
                 await session.RefreshSystemAsync(stoppingToken);
@@ -123,24 +123,24 @@ public sealed partial class ECoSAdapterRuntime :
 
             switch (command.Kind)
             {
-                case LocomotiveCommandKind.Speed:
+                case LocomotiveCommandKind.SetLocomotiveSpeed:
                     await session.SetSpeedAsync(binding.ObjectId, command.NormalizedSpeed, stoppingToken);
                     break;
-                case LocomotiveCommandKind.Direction:
+                case LocomotiveCommandKind.SetLocomotiveDirection:
                     await session.SetDirectionAsync(binding.ObjectId, command.Direction == LocomotiveDirection.Reverse, stoppingToken);
                     break;
-                case LocomotiveCommandKind.Function:
+                case LocomotiveCommandKind.SetLocomotiveFunction:
                     await session.SetFunctionAsync(binding.ObjectId, command.FunctionNumber, command.FunctionOn, stoppingToken);
                     break;
-                case LocomotiveCommandKind.Stop:
+                case LocomotiveCommandKind.StopLocomotive:
                     await session.StopLocomotiveAsync(binding.ObjectId, stoppingToken);
                     break;
-                case LocomotiveCommandKind.EmergencyStop:
+                case LocomotiveCommandKind.EmergencyStopLocomotive:
                     await session.EmergencyStopAsync(binding.ObjectId, stoppingToken);
                     break;
-                case LocomotiveCommandKind.Fire:
+                case LocomotiveCommandKind.EmergencyStopAll:
                     return;
-                case LocomotiveCommandKind.Query:
+                case LocomotiveCommandKind.RequestLocomotiveState:
                     break;
                 default:
                     return;
@@ -151,8 +151,8 @@ public sealed partial class ECoSAdapterRuntime :
                 stoppingToken,
                 command.Kind switch
                 {
-                    LocomotiveCommandKind.Function => [command.FunctionNumber],
-                    LocomotiveCommandKind.Query => null,
+                    LocomotiveCommandKind.SetLocomotiveFunction => [command.FunctionNumber],
+                    LocomotiveCommandKind.RequestLocomotiveState => null,
                     _ => []
                 });
             if (state is not null && ReferenceEquals(connection.Current, session) &&
@@ -208,7 +208,7 @@ public sealed partial class ECoSAdapterRuntime :
         {
             RememberContext(ControlScope.Accessory, command.ContextId);
             var session = RequireSession();
-            if (command.Kind == AccessoryCommandKind.Snapshot)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryFullState)
             {
                 ConfigureAccessories(command.Accessories);
                 var snapshot = new AccessoryFullStateSnapshot { CommandId = command.CommandId, ContextId = command.ContextId };
@@ -222,7 +222,7 @@ public sealed partial class ECoSAdapterRuntime :
                 return;
             }
             if (!Guid.TryParse(command.AccessoryId, out var id) || !TryAccessory(id, out var binding)) return;
-            if (command.Kind == AccessoryCommandKind.Query)
+            if (command.Kind == AccessoryCommandKind.RequestAccessoryState)
             {
                 var current = AccessoryState(session, binding);
                 PublishAccessory(binding.Id, current, command.CommandId, command.ContextId);
@@ -281,8 +281,8 @@ public sealed partial class ECoSAdapterRuntime :
         {
             RememberContext(ControlScope.System, command.ContextId);
             var session = RequireSession();
-            if (command.Kind != DigitalSystemCommandKind.Query)
-                await session.SetSystemPowerAsync(command.Kind == DigitalSystemCommandKind.Go, stoppingToken);
+            if (command.Kind != DigitalSystemCommandKind.RequestDigitalSystemState)
+                await session.SetSystemPowerAsync(command.Kind == DigitalSystemCommandKind.TrackPowerOn, stoppingToken);
             await session.RefreshSystemAsync(stoppingToken);
             PublishSystem(session.SystemState, command.CommandId, command.ContextId);
         }
@@ -297,7 +297,7 @@ public sealed partial class ECoSAdapterRuntime :
         lock (gate)
         {
             RememberContext(ControlScope.Locomotive, command.ContextId);
-            if (command.Kind is LocomotiveCommandKind.Fire or LocomotiveCommandKind.Snapshot)
+            if (command.Kind is LocomotiveCommandKind.EmergencyStopAll or LocomotiveCommandKind.RequestFullState)
             {
                 foreach (var value in locomotiveQueues.Values)
                 {
@@ -317,8 +317,8 @@ public sealed partial class ECoSAdapterRuntime :
                 queue.StopSequence = -1;
                 queue.LatestSpeed = "";
             }
-            if (command.Kind == LocomotiveCommandKind.Speed) queue.LatestSpeed = command.CommandId;
-            if (command.Kind is LocomotiveCommandKind.Stop or LocomotiveCommandKind.EmergencyStop)
+            if (command.Kind == LocomotiveCommandKind.SetLocomotiveSpeed) queue.LatestSpeed = command.CommandId;
+            if (command.Kind is LocomotiveCommandKind.StopLocomotive or LocomotiveCommandKind.EmergencyStopLocomotive)
             {
                 queue.StopSequence = command.Sequence;
                 queue.LatestSpeed = "";
@@ -340,10 +340,10 @@ public sealed partial class ECoSAdapterRuntime :
                     CurrentContext(ControlScope.Locomotive) != command.ContextId ||
                     !ReferenceEquals(connection.Current, session))
                     return;
-                if (command.Kind == LocomotiveCommandKind.Speed &&
+                if (command.Kind == LocomotiveCommandKind.SetLocomotiveSpeed &&
                     (queue.LatestSpeed != command.CommandId || command.Sequence <= queue.StopSequence))
                     return;
-                if (command.Kind == LocomotiveCommandKind.Direction && command.Sequence <= queue.StopSequence)
+                if (command.Kind == LocomotiveCommandKind.SetLocomotiveDirection && command.Sequence <= queue.StopSequence)
                     return;
             }
             await ExecuteLocomotiveAsync(command);
@@ -499,9 +499,9 @@ public sealed partial class ECoSAdapterRuntime :
         {
             State = state switch
             {
-                ECoSSystemState.Go => DigitalSystemState.Go,
-                ECoSSystemState.Stop => DigitalSystemState.Stop,
-                ECoSSystemState.Shutdown => DigitalSystemState.Shutdown,
+                ECoSSystemState.TrackPowerOn => DigitalSystemState.DigitalSystemTrackPowerOn,
+                ECoSSystemState.TrackPowerOff => DigitalSystemState.DigitalSystemTrackPowerOff,
+                ECoSSystemState.Shutdown => DigitalSystemState.DigitalSystemShutdown,
                 _ => DigitalSystemState.Unknown
             },
             TimestampUnixMs = clock.GetUtcNow().ToUnixTimeMilliseconds(),
@@ -590,7 +590,7 @@ public sealed partial class ECoSAdapterRuntime :
     }
 
     private static string StateText(ECoSSystemState state) =>
-        state switch { ECoSSystemState.Go => "GO", ECoSSystemState.Stop => "STOP", ECoSSystemState.Shutdown => "SHUTDOWN", _ => "UNKNOWN" };
+        state switch { ECoSSystemState.TrackPowerOn => "GO", ECoSSystemState.TrackPowerOff => "STOP", ECoSSystemState.Shutdown => "SHUTDOWN", _ => "UNKNOWN" };
 
     private bool HandleError(Exception exception, string scope)
     {

@@ -159,7 +159,7 @@ public sealed class AccessoryRuntimeRegistry(IActiveSetupContext active, Content
         if (selected is null) return;
         rosterSyncPending = false;
         FailPending("resynchronized");
-        var command = NewCommand(AccessoryCommandKind.SynchronizeAccessories, Guid.NewGuid(), Guid.Empty);
+        var command = NewCommand(AccessoryCommandKind.RequestAccessoryFullState, Guid.NewGuid(), Guid.Empty);
         command.Accessories.AddRange(entries.Values.Select(e =>
         {
             var definition = new AccessoryDefinition
@@ -236,7 +236,7 @@ public sealed class AccessoryRuntimeRegistry(IActiveSetupContext active, Content
     }
 
     internal AccessoryCommandTicket ApplyRoute(AccessoryCommandRequest request, Guid executionId) =>
-        ApplyCore(AccessoryCommandKind.SetState, request, executionId);
+        ApplyCore(AccessoryCommandKind.SetAccessoryState, request, executionId);
     private AccessoryCommandTicket ApplyCore(AccessoryCommandKind kind, AccessoryCommandRequest request, Guid? executionId)
     {
         lock (gate)
@@ -253,20 +253,20 @@ public sealed class AccessoryRuntimeRegistry(IActiveSetupContext active, Content
             if (executionId is { } execution && (!routeLeases.TryGetValue(execution, out var lease) || !lease.Route.Commands.Any(c => c.AccessoryId == request.AccessoryId && c.TargetState == request.TargetState))) throw new ContentException(409, "route_changed", "The route activation has ended.");
             // A turnout held by another (or a non-activation) route must reject
             // every command, including one from the holder without an execution.
-            if (kind == AccessoryCommandKind.SetState && entry.State.LockedByRouteId is { } holder && (executionId is null || routeLeases[executionId.Value].Route.Id != holder))
+            if (kind == AccessoryCommandKind.SetAccessoryState && entry.State.LockedByRouteId is { } holder && (executionId is null || routeLeases[executionId.Value].Route.Id != holder))
                 throw new ContentException(409, "accessory_locked", "This turnout is locked by an active route.");
-            if (kind is not (AccessoryCommandKind.SetState or AccessoryCommandKind.RequestState) ||
-                kind == AccessoryCommandKind.SetState && !entry.Content.Data.AllowedStates.Contains(request.TargetState))
+            if (kind is not (AccessoryCommandKind.SetAccessoryState or AccessoryCommandKind.RequestAccessoryState) ||
+                kind == AccessoryCommandKind.SetAccessoryState && !entry.Content.Data.AllowedStates.Contains(request.TargetState))
                 throw new ContentException(400, "invalid_state", "This accessory does not support that position.");
             if (commands.Values.Count(p => !p.Completion.Task.IsCompleted) >= 4096) throw new ContentException(503, "busy", "Too many accessory commands are awaiting feedback.");
             var completion = new TaskCompletionSource<AccessoryCommandOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
             var command = NewCommand(kind, request.CommandId, request.AccessoryId);
             command.TargetState = request.TargetState ?? "";
-            var queued = kind == AccessoryCommandKind.SetState && entry.Content.Data.Data.AccessoryType == "turnout" &&
+            var queued = kind == AccessoryCommandKind.SetAccessoryState && entry.Content.Data.Data.AccessoryType == "turnout" &&
                 turnoutCommandIntervalMs > 0;
             commands[request.CommandId] = new(kind, request, queued ? null : timeProvider.GetUtcNow().AddMilliseconds(runtimeOptions.Value.CommandTimeoutMs), completion, queued ? command : null, executionId, selected!.Session);
             entry.LatestCommand = request.CommandId;
-            Update(entry, entry.State with { DesiredState = kind == AccessoryCommandKind.SetState ? request.TargetState : entry.State.DesiredState, LastCommandUtc = timeProvider.GetUtcNow(), CommandStatus = "pending", Error = null });
+            Update(entry, entry.State with { DesiredState = kind == AccessoryCommandKind.SetAccessoryState ? request.TargetState : entry.State.DesiredState, LastCommandUtc = timeProvider.GetUtcNow(), CommandStatus = "pending", Error = null });
             if (queued)
             {
                 turnoutQueue.Enqueue(request.CommandId);
@@ -426,13 +426,13 @@ public sealed class AccessoryRuntimeRegistry(IActiveSetupContext active, Content
         if (full) entry.NeedsSynchronization = false;
         Guid.TryParse(value.CommandId, out var commandId);
         if (!full && commandId != default && commands.TryGetValue(commandId, out var pending) && pending.Request.AccessoryId == entry.State.AccessoryId)
-            Finish(commandId, pending.Kind == AccessoryCommandKind.RequestState || value.ObservedState == pending.Request.TargetState,
-                pending.Kind == AccessoryCommandKind.SetState && value.ObservedState != pending.Request.TargetState ? "state_mismatch" : null);
+            Finish(commandId, pending.Kind == AccessoryCommandKind.RequestAccessoryState || value.ObservedState == pending.Request.TargetState,
+                pending.Kind == AccessoryCommandKind.SetAccessoryState && value.ObservedState != pending.Request.TargetState ? "state_mismatch" : null);
         if (!full && value.Revision <= entry.ObservedRevision) return;
         entry.ObservedRevision = value.Revision; var resync = full || commandId == default;
         if (resync) { FailPending(full ? "resynchronized" : "external_change", entry.State.AccessoryId); entry.LatestCommand = null; }
         var synchronizationFailed = !resync && entry.LatestCommand == commandId && commands.TryGetValue(commandId, out var retained) &&
-            retained.Kind == AccessoryCommandKind.SetState && retained.Request.TargetState != value.ObservedState;
+            retained.Kind == AccessoryCommandKind.SetAccessoryState && retained.Request.TargetState != value.ObservedState;
         var current = resync || entry.LatestCommand == commandId;
         Update(entry, entry.State with { ObservedState = value.ObservedState, DesiredState = current && !synchronizationFailed ? value.ObservedState : entry.State.DesiredState, Availability = "available", LastObservedUpdateUtc = timeProvider.GetUtcNow(), ObservationSource = value.ObservationSource, CommandStatus = synchronizationFailed ? "failed" : current ? "idle" : entry.State.CommandStatus, Error = synchronizationFailed ? "state_mismatch" : current ? null : entry.State.Error }, entry.State.Availability != "available");
         log.LogDebug("Accessory state update: {AccessoryId} = {State}, revision {Revision}", entry.State.AccessoryId, value.ObservedState, value.Revision);

@@ -175,7 +175,7 @@ public sealed partial class RollingStockFileTransferService
         var active = OptionalBool(Value("active"), "active") ?? true;
         var scale = set.Contains("scale") ? Scale(values["scale"]) : "unknown";
         var locomotiveType = set.Contains("locomotive-type") ? LocomotiveTypeValue(values["locomotive-type"]) : LocomotiveType.Unknown;
-        var protocol = set.Contains("decoder-protocol") ? Protocol(values["decoder-protocol"]) : DecoderProtocol.Unspecified;
+        var protocol = set.Contains("decoder-protocol") ? Protocol(values["decoder-protocol"]) : DecoderProtocol.Unknown;
         var address = OptionalInt(Value("decoder-address"), "decoder-address", 0, 16_383);
         var speed = OptionalInt(Value("speed-steps"), "speed-steps", 0, 128);
         if (speed is not (null or 14 or 27 or 28 or 31 or 128)) throw new RowException("speed-steps", "unsupported");
@@ -248,7 +248,7 @@ public sealed partial class RollingStockFileTransferService
     }
     private static string Scale(string value) => Normalize(value) switch { "unknown" or "unbekannt" or "" => "unknown", "z" or "1220" => "z", "n" or "1160" => "n", "tt" or "1120" => "tt", "h0" or "ho" or "187" => "h0", "s" or "164" => "s", "0" or "145" => "0", "1" or "132" => "1", "2" or "1225" => "2", _ => throw new RowException("scale", "unsupported") };
     private static LocomotiveType LocomotiveTypeValue(string value) => Normalize(value) switch { "unknown" or "unbekannt" or "" => LocomotiveType.Unknown, "electric" or "elektro" or "elok" => LocomotiveType.Electric, "diesel" or "diesellok" => LocomotiveType.Diesel, "steam" or "dampflok" or "dampf" => LocomotiveType.Steam, "multipleunit" or "triebzug" => LocomotiveType.MultipleUnit, "railcar" or "triebwagen" => LocomotiveType.Railcar, "shunter" or "rangierlok" => LocomotiveType.Shunter, "other" or "andere" => LocomotiveType.Other, _ => throw new RowException("locomotive-type", "unsupported") };
-    private static DecoderProtocol Protocol(string value) => Normalize(value) switch { "unknown" or "unbekannt" or "" => DecoderProtocol.Unspecified, "dcc" => DecoderProtocol.Dcc, "mfx" or "m4" => DecoderProtocol.Mfx, "mm" or "motorola" or "marklinmotorola" => DecoderProtocol.MarklinMotorola, "selectrix" or "sx1" or "sx" => DecoderProtocol.Selectrix, "other" or "andere" => DecoderProtocol.Other, _ => throw new RowException("decoder-protocol", "unsupported") };
+    private static DecoderProtocol Protocol(string value) => Normalize(value) switch { "unknown" or "unbekannt" or "" => DecoderProtocol.Unknown, "dcc" => DecoderProtocol.Dcc, "mfx" or "m4" => DecoderProtocol.Mfx, "mm" or "motorola" or "marklinmotorola" => DecoderProtocol.Motorola, "selectrix" or "sx1" or "sx" => DecoderProtocol.Selectrix, "other" or "andere" => DecoderProtocol.Other, _ => throw new RowException("decoder-protocol", "unsupported") };
     private static string SafeFileName(string value)
     {
         var result = new string(value.Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '-' : character).ToArray()).Trim(' ', '.');

@@ -55,7 +55,7 @@ public sealed class RollingStockImportService(DigitalSystemService systems, IRol
         if (sources.Select(item => item.ExternalReference).Distinct(StringComparer.Ordinal).Count() != sources.Count)
             throw new ContentValidationException("The file contains duplicate external identities.");
         var targets = await _repository.ListTargetsAsync(libraryId, null, definitionId, cancellationToken);
-        var matched = RollingStockImportMatcher.Match(sources, targets, allowStableIdentityMerge: true);
+        var matched = RollingStockImportMatcher.Match(sources, targets, includeFavorites: true);
         return StorePreview(null, definitionId, libraryId, matched, "file", sourceName);
     }
 
@@ -150,13 +150,13 @@ public sealed class RollingStockImportService(DigitalSystemService systems, IRol
         new DecoderData("", "", protocol, value.Address, speedSteps, "").Validate();
         LocomotiveType type;
         try { type = RollingStockValues.Parse<LocomotiveType>(value.LocomotiveType); }
-        catch (ContentValidationException) { type = LocomotiveType.Lok; }
+        catch (ContentValidationException) { type = LocomotiveType.Unknown; }
         var functions = value.Functions.Select(function => new RollingStockImportFunction(function.FunctionNumber,
             function.Description ?? "", string.IsNullOrWhiteSpace(function.Name) ? $"F{function.FunctionNumber}" : function.Name.Trim(),
             RollingStockCatalog.FunctionIcons.Any(icon => icon.Key == function.IconKey) ? function.IconKey : "generic",
-            function.Momentary ? FunctionMode.Momentary : FunctionMode.Latching)).Select(function => function with
+            function.Momentary ? FunctionMode.Momentary : FunctionMode.Toggle)).Select(function => function with
             {
-                Name = new FunctionData(function.Number, function.Name, FunctionIconType.System, function.IconKey, null, function.Mode).Validate().Name!,
+                Name = new FunctionData(function.Number, function.Name, FunctionIconType.BuiltIn, function.IconKey, null, function.Mode).Validate().Name!,
             }).ToArray();
         if (functions.Select(function => function.Number).Distinct().Count() != functions.Length)
             throw new ContentException(502, "invalid_adapter_data", "The adapter returned duplicate function numbers.");

@@ -86,7 +86,7 @@ public sealed class DigitalSystemRuntimeRegistry
             if (!transports.TryGetValue(session.AdapterId, out var current) || current.Session != session) return;
             hardwareAvailability[session.AdapterId] = (session, available);
             if (selected?.Session != session) return;
-            if (available) { selected.Send(New(AdapterV1.DigitalSystemCommandKind.Query, Guid.NewGuid())); }
+            if (available) { selected.Send(New(AdapterV1.DigitalSystemCommandKind.RequestDigitalSystemState, Guid.NewGuid())); }
             else Select(null);
         }
     }
@@ -113,7 +113,7 @@ public sealed class DigitalSystemRuntimeRegistry
         revision++;
         if (selected is not null)
         {
-            var command = New(AdapterV1.DigitalSystemCommandKind.Query, Guid.NewGuid());
+            var command = New(AdapterV1.DigitalSystemCommandKind.RequestDigitalSystemState, Guid.NewGuid());
             selected.Send(command);
         }
         _ = Notifications.Writer.TryWrite(SnapshotCore());
@@ -123,7 +123,7 @@ public sealed class DigitalSystemRuntimeRegistry
     {
         lock (gate)
         {
-            if (request.CommandId == Guid.Empty || kind is AdapterV1.DigitalSystemCommandKind.Unspecified or AdapterV1.DigitalSystemCommandKind.Query) throw new ContentException(400, "invalid_command", "Invalid digital-system command.");
+            if (request.CommandId == Guid.Empty || kind is AdapterV1.DigitalSystemCommandKind.DigitalSystemCommandUnspecified or AdapterV1.DigitalSystemCommandKind.RequestDigitalSystemState) throw new ContentException(400, "invalid_command", "Invalid digital-system command.");
             if (request.ContextId is { } requestedContext && requestedContext != contextId) throw new ContentException(409, "control_context", "The control context has changed.");
             if (selected is null || availability != "available") throw new ContentException(409, "control_unavailable", "Digital-system control is unavailable.");
             selected.Send(New(kind, request.CommandId));
@@ -151,13 +151,13 @@ public sealed class DigitalSystemRuntimeRegistry
             observedRevision = observation.Revision;
             state = observation.State switch
             {
-                AdapterV1.DigitalSystemState.TrackPowerOn => "track-power-on",
-                AdapterV1.DigitalSystemState.TrackPowerOff => "track-power-off",
-                AdapterV1.DigitalSystemState.EmergencyIdle => "emergency-idle",
-                AdapterV1.DigitalSystemState.Busy => "busy",
-                AdapterV1.DigitalSystemState.Shutdown => "shutdown",
-                AdapterV1.DigitalSystemState.ProgrammingMode => "programming-mode",
-                AdapterV1.DigitalSystemState.ShortCircuit => "short-circuit",
+                AdapterV1.DigitalSystemState.DigitalSystemTrackPowerOn => "track-power-on",
+                AdapterV1.DigitalSystemState.DigitalSystemTrackPowerOff => "track-power-off",
+                AdapterV1.DigitalSystemState.DigitalSystemEmergencyIdle => "emergency-idle",
+                AdapterV1.DigitalSystemState.DigitalSystemBusy => "busy",
+                AdapterV1.DigitalSystemState.DigitalSystemShutdown => "shutdown",
+                AdapterV1.DigitalSystemState.DigitalSystemProgrammingMode => "programming-mode",
+                AdapterV1.DigitalSystemState.DigitalSystemShortCircuit => "short-circuit",
                 _ => "unknown",
             };
             availability = "available";

@@ -50,7 +50,7 @@ public static class AccessoryEndpoints
         v1.MapPost("/accessories/{id:guid}/test", (Guid id, AccessoryCommandRequest request, AccessoryRuntimeRegistry runtime) =>
         {
             if (request.AccessoryId != id) throw new ContentValidationException("Accessory identity does not match.");
-            return runtime.Apply(AccessoryCommandKind.Test, request).Accepted;
+            return runtime.Apply(AccessoryCommandKind.SetAccessoryState, request).Accepted;
         });
         v1.MapGet("/track-plans/{planId:guid}/accessory-routes", async (Guid planId, AccessoryRouteService service, CancellationToken ct) => (await service.ListAsync(planId, ct)).Select(ToDto));
         v1.MapGet("/accessory-routes/{id:guid}", async (Guid id, AccessoryRouteService service, CancellationToken ct) => (await service.GetAsync(id, ct)).ToDto());

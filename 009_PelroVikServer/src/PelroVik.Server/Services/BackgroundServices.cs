@@ -66,7 +66,7 @@ public sealed class DigitalSystemRoutingService(
                 {
                     var assignments = await systems.ListSetupSystemsAsync(setup.Setup.Id, stoppingToken);
                     adapter = assignments.SingleOrDefault(assignment => assignment.DigitalSystem.Enabled
-                        && assignment.Roles.HasFlag(Domain.DigitalSystemRole.Station))?.DigitalSystem.AdapterId;
+                        && assignment.Roles.HasFlag(Domain.DigitalSystemRole.TrackPower))?.DigitalSystem.AdapterId;
                 }
                 runtime.Configure(adapter);
                 setupRevision = snapshot.Revision;

@@ -41,7 +41,7 @@ public sealed class ControlContentService(
                     if (setup is not null)
                     {
                         var endpoint = (await systems.ListSetupSystemsAsync(setup.Setup.Id, stoppingToken))
-                            .SingleOrDefault(value => value.DigitalSystem.Enabled && value.Roles.HasFlag(DigitalSystemRole.Control));
+                            .SingleOrDefault(value => value.DigitalSystem.Enabled && value.Roles.HasFlag(DigitalSystemRole.LocomotiveControl));
                         adapterId = endpoint?.DigitalSystem.AdapterId;
                         digitalSystemId = endpoint?.DigitalSystem.Id;
                         for (var page = 1; ; page++)

@@ -38,7 +38,7 @@ public sealed class AccessoryContentService(
                     {
                         var binding = (await systems.ListSetupSystemsAsync(setup.Setup.Id, stoppingToken))
                             .SingleOrDefault(value => value.DigitalSystem.Enabled
-                                && value.Roles.HasFlag(DigitalSystemRole.ActuatorCommands));
+                                && value.Roles.HasFlag(DigitalSystemRole.AccessoryControl));
                         adapterId = binding?.DigitalSystem.AdapterId;
                         digitalSystemId = binding?.DigitalSystem.Id;
                         turnoutCommandIntervalMs = binding?.DigitalSystem.TurnoutCommandIntervalMs ?? 100;

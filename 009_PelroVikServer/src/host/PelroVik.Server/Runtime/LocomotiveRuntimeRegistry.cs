@@ -134,7 +134,7 @@ public sealed class LocomotiveRuntimeRegistry
             foreach (var key in momentary.Where(p => p.Value <= clock.GetUtcNow()).Select(p => p.Key).ToArray())
             {
                 momentary.Remove(key);
-                if (entries.ContainsKey(key.Item1)) ApplyCore(LocomotiveCommandKind.Function, new(Guid.NewGuid(), key.Item1, null, null, key.Item2, false, null, null));
+                if (entries.ContainsKey(key.Item1)) ApplyCore(LocomotiveCommandKind.SetLocomotiveFunction, new(Guid.NewGuid(), key.Item1, null, null, key.Item2, false, null, null));
             }
         }
     }
@@ -207,7 +207,7 @@ public sealed class LocomotiveRuntimeRegistry
             if (selected?.Session != session || command.ContextId != contextId.ToString()) return true;
             if (!Guid.TryParse(command.CommandId, out var commandId) || command.Kind != LocomotiveCommandKind.EmergencyStopAll && !Guid.TryParse(command.LocomotiveId, out _)) return true;
             var locomotiveId = Guid.TryParse(command.LocomotiveId, out var parsed) ? parsed : Guid.Empty;
-            var direction = command.Direction switch { LocomotiveDirection.LocomotiveForward => "forward", LocomotiveDirection.LocomotiveReverse => "reverse", _ => (string?)null };
+            var direction = command.Direction switch { LocomotiveDirection.Forward => "forward", LocomotiveDirection.Reverse => "reverse", _ => (string?)null };
             try { Apply(command.Kind, new(commandId, locomotiveId, command.NormalizedSpeed, direction, command.FunctionNumber, command.FunctionOn, contextId, null)); }
             catch (ContentException error) { logger.LogWarning("External locomotive command {CommandId} from adapter {AdapterId} was rejected: {Error}", command.CommandId, session.AdapterId, error.Message); }
             return true;
@@ -229,7 +229,7 @@ public sealed class LocomotiveRuntimeRegistry
         var state = entry.State;
         switch (kind)
         {
-            case LocomotiveCommandKind.SetSpeed:
+            case LocomotiveCommandKind.SetLocomotiveSpeed:
                 if (request.Speed is not { } speed || !double.IsFinite(speed) || speed < 0 || speed > 1) throw Invalid();
                 if (entry.Pending.ContainsKey("direction")) throw new ContentException(409, "control_direction_pending", "Wait for the direction change before setting speed.");
                 command.NormalizedSpeed = speed;
@@ -238,14 +238,14 @@ public sealed class LocomotiveRuntimeRegistry
                 speeds[request.LocomotiveId] = (command, speeds.TryGetValue(request.LocomotiveId, out var old) ? old.DueUtc : clock.GetUtcNow() + SpeedInterval);
                 logger.LogDebug("Locomotive speed command {CommandId} for {LocomotiveId}: {Speed}", request.CommandId, request.LocomotiveId, speed);
                 return;
-            case LocomotiveCommandKind.SetDirection:
-                command.Direction = request.Direction switch { "forward" => LocomotiveDirection.LocomotiveForward, "reverse" => LocomotiveDirection.LocomotiveReverse, _ => throw Invalid() };
+            case LocomotiveCommandKind.SetLocomotiveDirection:
+                command.Direction = request.Direction switch { "forward" => LocomotiveDirection.Forward, "reverse" => LocomotiveDirection.Reverse, _ => throw Invalid() };
                 if (request.Direction == state.DesiredDirection) return;
-                var stop = NewCommand(LocomotiveCommandKind.HorizontalStop, Guid.NewGuid(), request.LocomotiveId); command.Sequence = ++sequence;
+                var stop = NewCommand(LocomotiveCommandKind.StopLocomotive, Guid.NewGuid(), request.LocomotiveId); command.Sequence = ++sequence;
                 speeds.Remove(request.LocomotiveId); entry.Pending["direction"] = request.CommandId; entry.Pending["speed"] = Guid.Parse(stop.CommandId); entry.DirectionAfterStop = (Guid.Parse(stop.CommandId), command);
                 Update(entry, state with { DesiredSpeed = 0, DesiredDirection = request.Direction!, LastCommandUtc = clock.GetUtcNow() });
                 selected!.Send(stop); return;
-            case LocomotiveCommandKind.Function:
+            case LocomotiveCommandKind.SetLocomotiveFunction:
                 if (request.FunctionNumber is not { } number || request.On is not { } on) throw Invalid();
                 var function = entry.Content.Functions.SingleOrDefault(f => f.Data.FunctionNumber == number) ?? throw Invalid();
                 command.FunctionNumber = number; command.FunctionOn = on;
@@ -253,7 +253,7 @@ public sealed class LocomotiveRuntimeRegistry
                 if (function.Data.Mode == "momentary" && on) momentary[(request.LocomotiveId, number)] = clock.GetUtcNow() + MomentaryTimeout;
                 else momentary.Remove((request.LocomotiveId, number));
                 Update(entry, state with { LastCommandUtc = clock.GetUtcNow(), FunctionStates = [.. state.FunctionStates.Select(f => f.FunctionNumber != number ? f : f with { DesiredState = on ? "on" : "off" })] }); break;
-            case LocomotiveCommandKind.HorizontalStop: case LocomotiveCommandKind.EmergencyStopLocomotive: speeds.Remove(request.LocomotiveId); SetDesiredStop(entry, command); break;
+            case LocomotiveCommandKind.StopLocomotive: case LocomotiveCommandKind.EmergencyStopLocomotive: speeds.Remove(request.LocomotiveId); SetDesiredStop(entry, command); break;
             case LocomotiveCommandKind.ClearEmergencyStop: break;
             default: throw Invalid();
         }
@@ -283,7 +283,7 @@ public sealed class LocomotiveRuntimeRegistry
 
     private void ReleaseMomentaries()
     {
-        if (selected is not null) foreach (var item in momentary.Keys) { var c = NewCommand(LocomotiveCommandKind.Function, Guid.NewGuid(), item.Item1); c.FunctionNumber = item.Item2; c.FunctionOn = false; selected.Send(c); }
+        if (selected is not null) foreach (var item in momentary.Keys) { var c = NewCommand(LocomotiveCommandKind.SetLocomotiveFunction, Guid.NewGuid(), item.Item1); c.FunctionNumber = item.Item2; c.FunctionOn = false; selected.Send(c); }
         momentary.Clear();
     }
 
@@ -327,7 +327,7 @@ public sealed class LocomotiveRuntimeRegistry
     }
 
     private static bool ValidObservation(LocomotiveObservation value) => Guid.TryParse(value.LocomotiveId, out _) && double.IsFinite(value.Speed) && value.Speed is >= 0 and <= 1 && value.Revision >= 0 &&
-        value.Direction is LocomotiveDirection.LocomotiveUnknownDirection or LocomotiveDirection.LocomotiveForward or LocomotiveDirection.LocomotiveReverse &&
+        value.Direction is LocomotiveDirection.DirectionUnknown or LocomotiveDirection.Forward or LocomotiveDirection.Reverse &&
         value.Functions.Keys.All(n => n >= 0) && (value.CommandId.Length == 0 || Guid.TryParse(value.CommandId, out _));
 
     private void ObserveOne(LocomotiveObservation value, bool full)
@@ -336,7 +336,7 @@ public sealed class LocomotiveRuntimeRegistry
         entry.ObservedRevision = value.Revision;
         var stopConfirmed = entry.DirectionAfterStop is { } after && value.CommandId == after.Id.ToString() && value.Speed == 0;
         var directionCommand = entry.Pending.GetValueOrDefault("direction");
-        var direction = value.Direction switch { LocomotiveDirection.LocomotiveForward => "forward", LocomotiveDirection.LocomotiveReverse => "reverse", _ => "unknown" };
+        var direction = value.Direction switch { LocomotiveDirection.Forward => "forward", LocomotiveDirection.Reverse => "reverse", _ => "unknown" };
         var matches = full || value.CommandId.Length == 0;
         if (matches)
         { entry.Pending.Clear(); speeds.Remove(entry.State.LocomotiveId); }

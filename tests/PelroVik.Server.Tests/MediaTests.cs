@@ -51,6 +51,30 @@ public sealed class MediaTests(ServerFixture server)
         Assert.Equal(new MediaLimitsDto(10485760, 1048576, 8192, 16777216), limits);
     }
 
+    [Fact]
+    public async Task FunctionIconUploadIsListedServedAndUsable()
+    {
+        var library = (await server.Client.GetFromJsonAsync<LibraryDto[]>("api/v1/rolling-stock-libraries"))![0];
+        var path = $"api/v1/rolling-stock-libraries/{library.Id}/function-icons";
+        async Task<HttpResponseMessage> Post(byte[] bytes, string type)
+        {
+            using var form = new MultipartFormDataContent();
+            var file = new ByteArrayContent(bytes);
+            file.Headers.ContentType = new MediaTypeHeaderValue(type);
+            form.Add(file, "file", "icon");
+            return await server.Client.PostAsync(path, form);
+        }
+        var icon = (await Post(Image(64, 64), "image/png").ReadAsync(HttpStatusCode.Created)).Id();
+        var listed = (await server.Client.GetFromJsonAsync<MediaDto[]>(path))!.Single(i => i.Id == icon);
+        using (var codec = SKCodec.Create(new MemoryStream(await server.Client.GetByteArrayAsync(listed.Url.TrimStart('/')))))
+            Assert.Equal(SKEncodedImageFormat.Webp, codec.EncodedFormat);
+        var locomotive = await server.Client.PostAsJsonAsync($"api/v1/rolling-stock-libraries/{library.Id}/locomotives", new LocomotiveRequest { Name = Api.Unique("Icon test") }).ReadAsync(HttpStatusCode.Created);
+        await server.Client.PostAsJsonAsync($"api/v1/locomotives/{locomotive.Id()}/functions", new FunctionRequest { Name = "Horn", IconType = "custom", IconKey = null!, CustomIconId = icon }).ReadAsync(HttpStatusCode.Created);
+        // Icons are PNG or WebP only and have their own, smaller byte limit.
+        Assert.Equal("invalid_image", await Post(Image(64, 64, SKEncodedImageFormat.Jpeg), "image/jpeg").CodeAsync(HttpStatusCode.BadRequest));
+        Assert.Equal("media_too_large", await Post(new byte[2 << 20], "image/png").CodeAsync(HttpStatusCode.RequestEntityTooLarge));
+    }
+
     [Theory]
     [InlineData(64, 32, "image/png", false, 201)]   // accepted
     [InlineData(64, 32, "image/png", false, 413, 100)] // over the byte limit

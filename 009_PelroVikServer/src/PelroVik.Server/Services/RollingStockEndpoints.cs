@@ -121,6 +121,15 @@ public static class RollingStockEndpoints
 
         locomotives.MapGet("/function-icons", async (Guid libraryId, RollingStockService service, CancellationToken ct) =>
             (await service.ListIconsAsync(libraryId, ct)).Select(RollingStockMapping.ToDto));
+        locomotives.MapPost("/function-icons", async (Guid libraryId, HttpContext context, RollingStockService service,
+            IOptions<MediaOptions> limits, CancellationToken ct) =>
+        {
+            var file = await Upload(context, limits.Value.FunctionIconMaxBytes, ct);
+            await using var stream = file.OpenReadStream();
+            var result = RollingStockMapping.ToDto(await service.UploadIconAsync(
+                libraryId, stream, file.Length, file.ContentType, file.FileName, ct));
+            return Results.Created(result.Url, result);
+        });
         locomotives.MapDelete("/function-icons/{iconId:guid}", async (Guid libraryId, Guid iconId, RollingStockService service, CancellationToken ct) =>
         {
             await service.DeleteIconAsync(libraryId, iconId, ct); return Results.NoContent();

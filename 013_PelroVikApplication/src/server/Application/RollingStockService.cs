@@ -248,6 +248,31 @@ public sealed class RollingStockService(
             }
             return value;
         }, ct);
+    public Task<CustomFunctionIcon> UploadIconAsync(
+        Guid libraryId,
+        Stream input,
+        long length,
+        string type,
+        string? name,
+        CancellationToken ct)
+        => mutations.RunAsync(async () =>
+        {
+            await RequireLibrary(libraryId, ct);
+            MediaData data = await media.StoreAsync(
+                input, length, type, name, true, ct);
+            var value = new CustomFunctionIcon(Guid.CreateVersion7(),
+                libraryId, data, clock.GetUtcNow());
+            try
+            {
+                await repository.AddIconAsync(value, ct);
+            }
+            catch
+            {
+                await TryRemoveUpload(value.Id, data.StorageKey, true);
+                throw;
+            }
+            return value;
+        }, ct);
     public Task<LocomotiveImage> ImportExternalImageAsync(
         Guid id,
         Stream input,

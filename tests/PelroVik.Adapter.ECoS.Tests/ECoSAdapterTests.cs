@@ -200,6 +200,22 @@ public sealed class ECoSAdapterTests
     }
 
     [Fact]
+    public async Task Emergency_stop_all_switches_the_station_off_and_reports_it_in_the_system_context()
+    {
+        await using var station = ECoSStationStub.Start(0);
+        await using var adapter = new RunningAdapter(station.Port);
+        await adapter.StartAsync();
+        adapter.Runtime.Handle(new DigitalSystemCommand { CommandId = "state", ContextId = "system", Kind = DigitalSystemCommandKind.RequestDigitalSystemState });
+        await adapter.NextAsync(message => message.DigitalSystemStateChanged?.CommandId == "state");
+
+        adapter.Runtime.Handle(new LocomotiveCommand { CommandId = "stop", ContextId = "ctx", Sequence = 1, Kind = LocomotiveCommandKind.EmergencyStopAll });
+        var observed = (await adapter.NextAsync(message => message.DigitalSystemStateChanged?.CommandId == "stop")).DigitalSystemStateChanged;
+
+        Assert.Contains("set(1, stop)", station.Received);
+        Assert.Equal((DigitalSystemState.DigitalSystemTrackPowerOff, "system"), (observed.State, observed.ContextId));
+    }
+
+    [Fact]
     public async Task Roster_is_read_from_the_station_as_rolling_stock()
     {
         await using var station = ECoSStationStub.Start(0);

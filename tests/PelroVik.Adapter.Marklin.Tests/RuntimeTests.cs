@@ -122,6 +122,13 @@ public sealed class RuntimeTests
 
         Assert.Equal(DigitalSystemState.DigitalSystemTrackPowerOn, observation.State);
         Assert.Equal(MarklinSystemSubcommand.Go, stub.SystemState);
+
+        // Emergency stop all comes as a locomotive command; the system state it leaves is reported in the system context.
+        var stop = Command(LocomotiveCommandKind.EmergencyStopAll);
+        adapter.Runtime.Handle(stop);
+        var halted = await adapter.NextAsync(message =>
+            message.DigitalSystemStateChanged is { } value && value.CommandId == stop.CommandId ? value : null);
+        Assert.Equal((DigitalSystemState.DigitalSystemEmergencyIdle, command.ContextId), (halted.State, halted.ContextId));
     }
 
     [Fact]

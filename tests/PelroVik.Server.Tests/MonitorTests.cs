@@ -18,6 +18,9 @@ public sealed class MonitorTests(ServerFixture server)
         var entry = Assert.Single(snapshot!.Entries);
         Assert.Equal(("http", "GET /api/v1/setups", "200"), (entry.SystemId, entry.Operation, entry.Outcome));
         Assert.Contains(snapshot.Systems, system => system.Id == "http");
+        var refused = Guid.NewGuid().ToString("N"); // a validation error is recorded as the 400 the client gets
+        using (var response = await server.Client.PostAsJsonAsync($"api/v1/rolling-stock-libraries?marker={refused}", new ContentRequest("", "", ""))) Assert.Equal(400, (int)response.StatusCode);
+        Assert.Equal("400 validation", Assert.Single((await server.Client.GetFromJsonAsync<MonitorSnapshot>($"api/v1/monitor?search={refused}"))!.Entries).Outcome);
 
         using var export = await server.Client.GetAsync($"api/v1/monitor/export?search={marker}");
         Assert.Equal("application/json", export.Content.Headers.ContentType!.MediaType);

@@ -167,7 +167,7 @@ public sealed class MarklinAdapterRuntime :
             if (command.Kind == LocomotiveCommandKind.EmergencyStopAll)
             {
                 await session.ExecuteAsync(MarklinCanCommands.SystemHalt(), cancellationToken: stoppingToken);
-                PublishSystem(MarklinSystemState.Halt, command.CommandId, command.ContextId);
+                PublishSystem(MarklinSystemState.Halt, command.CommandId, CurrentSystemContext());
                 return;
             }
             if (!Guid.TryParse(command.LocomotiveId, out var locomotiveId) ||

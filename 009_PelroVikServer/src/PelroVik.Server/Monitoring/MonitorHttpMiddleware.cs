@@ -32,7 +32,7 @@ public sealed class MonitorHttpMiddleware(RequestDelegate next, CommunicationMon
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            monitor.Record(SystemId, SystemName, "HTTP", "in", operation, context.TraceIdentifier, "error: " + exception.GetType().Name, payload);
+            monitor.Record(SystemId, SystemName, "HTTP", "in", operation, context.TraceIdentifier, exception is PelroVik.Domain.ContentValidationException ? "400 validation" : "error: " + exception.GetType().Name, payload);
             throw;
         }
     }

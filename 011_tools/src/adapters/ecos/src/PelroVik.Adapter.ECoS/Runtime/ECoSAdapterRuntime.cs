@@ -116,7 +116,7 @@ public sealed partial class ECoSAdapterRuntime :
             {
                 await session.SetSystemPowerAsync(false, stoppingToken);
                 await session.RefreshSystemAsync(stoppingToken);
-                PublishSystem(session.SystemState, command.CommandId, command.ContextId);
+                PublishSystem(session.SystemState, command.CommandId);
                 return;
             }
             if (!Guid.TryParse(command.LocomotiveId, out var id) || !TryLocomotive(id, out var binding)) return;

@@ -75,13 +75,13 @@ public sealed class LocoNetCommandStation
         }
     }
 
-    /// <summary>The slot holding <paramref name="address"/> (0 if none) and its speed byte.</summary>
-    public (int Slot, byte Speed, bool InUse) Locomotive(int address)
+    /// <summary>The slot holding <paramref name="address"/> (0 if none), its speed byte and its direction (DIRF 0x20 set is reverse).</summary>
+    public (int Slot, byte Speed, bool InUse, bool Forward) Locomotive(int address)
     {
         lock (gate)
         {
             var index = Array.FindIndex(slots, 1, slot => slot.Status != 0 && slot.Address == address);
-            return index < 0 ? (0, (byte)0, false) : (index, slots[index].Speed, (slots[index].Status & 0x30) == 0x30);
+            return index < 0 ? (0, (byte)0, false, true) : (index, slots[index].Speed, (slots[index].Status & 0x30) == 0x30, (slots[index].DirectionFunctions & 0x20) == 0);
         }
     }
 

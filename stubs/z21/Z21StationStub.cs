@@ -148,7 +148,7 @@ public sealed class Z21StationStub : IAsyncDisposable
                 loco.Direction = speed.Direction;
                 loco.Stop = speed.StopKind;
                 // The inverse of Z21SpeedCodec.Encode, so that the reported step is the commanded one.
-                loco.Speed = speed.Step == 0 ? 0 : (speed.Step - 1) / (double)(Z21SpeedCodec.MaximumStep(loco.SpeedSteps) - 1);
+                loco.Speed = speed.Normalized;
                 LocomotiveChanged(client, address, broadcast); break;
             }
             case 0xE4 when data.Length == 4 && data[0] == 0xF8:

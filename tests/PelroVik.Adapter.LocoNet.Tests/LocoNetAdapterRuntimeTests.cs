@@ -11,7 +11,7 @@ namespace PelroVik.Adapter.LocoNet.Tests;
 public class LocoNetAdapterRuntimeTests
 {
     [Fact]
-    public async Task LocomotiveCommandAcquiresASlotSetsTheSpeedAndIsObserved()
+    public async Task LocomotiveCommandAcquiresASlotSetsTheSpeedAndDirectionAndIsObserved()
     {
         await using var rig = await AdapterRig.StartAsync();
         var context = Guid.NewGuid().ToString();
@@ -27,8 +27,14 @@ public class LocoNetAdapterRuntimeTests
         var observed = (await rig.Next(message => message.LocomotiveStateChanged?.CommandId == speed.CommandId)).LocomotiveStateChanged;
 
         Assert.Equal(0.5, observed.Speed, 3);
-        Assert.Equal((1, (byte)64, true), rig.Station.Locomotive(3));
-        Assert.Equal(["BF0003", "BA0101", "A00140"], rig.Station.Received.Select(frame => frame.Hex[..6]));
+        Assert.Equal(LocomotiveDirection.Forward, observed.Direction); // a fresh slot (DIRF 0) reads forward
+
+        var direction = new LocomotiveCommand { CommandId = Guid.NewGuid().ToString(), ContextId = context, LocomotiveId = id, Kind = LocomotiveCommandKind.SetLocomotiveDirection, Direction = LocomotiveDirection.Forward };
+        rig.Runtime.Handle(direction);
+        await rig.Next(message => message.LocomotiveStateChanged?.CommandId == direction.CommandId);
+
+        Assert.Equal((1, (byte)64, true, true), rig.Station.Locomotive(3));
+        Assert.Equal(["BF0003", "BA0101", "A00140", "A10100"], rig.Station.Received.Select(frame => frame.Hex[..6]));
     }
 
     [Fact]

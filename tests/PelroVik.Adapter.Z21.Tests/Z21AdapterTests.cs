@@ -98,7 +98,7 @@ public class Z21AdapterTests
             var expected = Z21Commands.SetLocomotiveDrive(3, 0.5, Z21SpeedStepMode.Dcc128, Z21Direction.Forward, Z21StopKind.None).Encode();
             Assert.Contains(station.ReceivedPackets, packet => packet.Encode().AsSpan().SequenceEqual(expected));
             Assert.Equal((locomotiveId, LocomotiveDirection.Forward, false), (observation.LocomotiveId, observation.Direction, observation.EmergencyStopped));
-            Assert.Equal(Z21SpeedCodec.Decode(Z21SpeedCodec.Encode(0.5, Z21SpeedStepMode.Dcc128), Z21SpeedStepMode.Dcc128).Normalized, observation.Speed);
+            Assert.Equal(0.5, observation.Speed);
             Assert.Equal("observed", observation.FunctionConfidence[1]);
         }
         finally { await connection.StopAsync(CancellationToken.None); }

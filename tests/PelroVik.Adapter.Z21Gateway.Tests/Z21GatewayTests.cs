@@ -64,13 +64,19 @@ public sealed class Z21GatewayTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ADriveCommandFromAZ21AppBecomesAServerLocomotiveCommand()
+    public async Task ADriveCommandFromAZ21AppBecomesAServerLocomotiveCommandAndItsStepComesBack()
     {
-        await SendAsync(Z21Commands.SetLocomotiveDrive(3, 0.5, Z21SpeedStepMode.Dcc128, Z21Direction.Forward, Z21StopKind.None));
+        await SendAsync(Z21Commands.SetBroadcastFlags(Z21BroadcastFlags.DrivingAndSwitching));
+        await SendAsync(Z21Commands.GetLocomotiveInfo(3));
+        await ReceiveAsync();
+        await SendAsync(Z21Commands.SetLocomotiveDrive(3, 63 / 126.0, Z21SpeedStepMode.Dcc128, Z21Direction.Forward, Z21StopKind.None));
 
         var command = Next(message => message.ExternalLocomotiveCommand is not null).ExternalLocomotiveCommand;
         Assert.Equal((locomotiveId, context, LocomotiveCommandKind.SetLocomotiveSpeed), (command.LocomotiveId, command.ContextId, command.Kind));
-        Assert.Equal(Z21SpeedCodec.Decode(Z21SpeedCodec.Encode(0.5, Z21SpeedStepMode.Dcc128), Z21SpeedStepMode.Dcc128).Normalized, command.NormalizedSpeed);
+        Assert.Equal(63 / 126.0, command.NormalizedSpeed); // step 63 sent
+
+        runtime.Handle(new LocomotiveCommand { CommandId = Guid.NewGuid().ToString(), ContextId = context, LocomotiveId = locomotiveId, Kind = LocomotiveCommandKind.SetLocomotiveSpeed, NormalizedSpeed = command.NormalizedSpeed });
+        Assert.Equal(63 / 126.0, Assert.IsType<Z21LocomotiveInfo>(await ReceiveAsync()).NormalizedSpeed); // step 63 back
     }
 
     [Theory]

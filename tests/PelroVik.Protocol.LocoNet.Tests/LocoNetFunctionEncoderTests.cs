@@ -23,7 +23,7 @@ public class LocoNetFunctionEncoderTests
         var f13 = LocoNetFunctionEncoder.EncodeUhlenbrock(4, 13, state);
         var f20 = LocoNetFunctionEncoder.EncodeUhlenbrock(4, 28, state);
 
-        Assert.Equal("A10432", traditional.Hex[..6]);
+        Assert.Equal("A10412", traditional.Hex[..6]);
         Assert.Equal("A20409", sound.Hex[..6]);
         Assert.Equal("A30402", f9.Hex[..6]);
         Assert.Equal("D420040841", f13.Hex[..10]);

@@ -4,7 +4,7 @@ public class Z21CodecTests
 {
     [Theory]
     [InlineData(Z21SpeedStepMode.Dcc14, 1.0, Z21Direction.Forward, 0x8F, 14)]
-    [InlineData(Z21SpeedStepMode.Dcc28, 1.0 / 27, Z21Direction.Reverse, 0x12, 2)]
+    [InlineData(Z21SpeedStepMode.Dcc28, 2.0 / 28, Z21Direction.Reverse, 0x12, 2)]
     [InlineData(Z21SpeedStepMode.Dcc28, 1.0, Z21Direction.Forward, 0x9F, 28)]
     [InlineData(Z21SpeedStepMode.Dcc128, 1.0, Z21Direction.Reverse, 0x7F, 126)]
     public void SpeedStepsEncodeAndDecode(Z21SpeedStepMode mode, double normalized, Z21Direction direction, byte raw, int step)

@@ -20,7 +20,7 @@ public static class Z21SpeedCodec {
         if (stop == Z21StopKind.Emergency) return (byte)(sign | 0x01);
         if (stop == Z21StopKind.Normal || normalized == 0) return (byte)sign;
         int maximum = MaximumStep(mode);
-        int step = Math.Clamp(1 + (int)Math.Round(normalized * (maximum - 1), MidpointRounding.AwayFromZero), 1, maximum);
+        int step = Math.Clamp((int)Math.Round(normalized * maximum, MidpointRounding.AwayFromZero), 1, maximum);
         return (byte)(sign | EncodeStep(step, mode));
     }
 

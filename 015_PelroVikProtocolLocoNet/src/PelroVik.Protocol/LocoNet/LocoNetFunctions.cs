@@ -65,7 +65,7 @@ public static class LocoNetFunctionEncoder
         bool forward,
         LocoNetFunctionState functions)
     {
-        byte bits = forward ? (byte)0x20 : (byte)0;
+        byte bits = forward ? (byte)0 : (byte)0x20;
         if (functions[0])
         {
             bits |= 0x10;

@@ -13,7 +13,7 @@ public sealed record LocomotiveDirectionFunctionsMessage(LocoNetFrame Value, byt
     /// <summary>
     /// Gets a value indicating whether the locomotive is driving forward.
     /// </summary>
-    public bool Forward => (DirectionFunctions & 0x20) != 0;
+    public bool Forward => (DirectionFunctions & 0x20) == 0;
 
     /// <summary>
     /// Gets a value indicating whether F0 is engaged.

@@ -539,7 +539,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                 slots[data.Slot] = state;
                 state.Speed = data.Speed;
                 state.Emergency = data.Speed == 1;
-                state.Forward = (data.DirectionFunctions & 0x20) != 0;
+                state.Forward = (data.DirectionFunctions & 0x20) == 0;
                 state.Functions[0] = (data.DirectionFunctions & 0x10) != 0;
                 for (var i = 1; i <= 4; i++)
                     state.Functions[i] = (data.DirectionFunctions & (1 << (i - 1))) != 0;

@@ -1,6 +1,5 @@
 using PelroVik.Adapter.LocoNet;
 using PelroVik.Contracts;
-using PelroVik.Stubs.LocoNet;
 
 namespace PelroVik.Adapter.LocoNet.Tests;
 
@@ -18,7 +17,7 @@ public class LocoNetProgramTests
     }
 
     [Theory]
-    [InlineData("--help", 0, "--test-connection")]
+    [InlineData("--help", 0, "--list-ports")]
     [InlineData("--version", 0, null)]
     [InlineData("--baud-rate", 2, "Missing value for --baud-rate.")]
     [InlineData("--bogus", 2, "Unknown argument: --bogus")]
@@ -27,29 +26,6 @@ public class LocoNetProgramTests
         var (exit, output) = await Run(argument);
         Assert.Equal(code, exit);
         Assert.Contains(text ?? FoundationVersions.Application, output);
-    }
-
-    [Fact]
-    public async Task TestConnectionReadsTheTrackStatusOfTheStandIn()
-    {
-        var station = new LocoNetCommandStation();
-        using var port = new PseudoTerminalPort(station);
-
-        var (exit, output) = await Run("--test-connection", "--serial-port", port.SlavePath);
-
-        Assert.Equal(0, exit);
-        Assert.Contains("Connected", output);
-        Assert.Contains("Track power: on", output);
-        Assert.Equal("BB0000", Assert.Single(station.Received).Hex[..6]);
-    }
-
-    [Fact]
-    public async Task TestConnectionFailsClearlyWithoutACommandStation()
-    {
-        var (exit, output) = await Run("--test-connection", "--serial-port", Path.Combine(Path.GetTempPath(), $"no-loconet-{Guid.NewGuid():N}"));
-
-        Assert.Equal(1, exit);
-        Assert.Contains("Connection failed:", output);
     }
 
     [Fact]

@@ -6,47 +6,15 @@ namespace PelroVik.Contracts.Tests;
 public class AdapterV1RoundTripTests
 {
     [Fact]
-    public void AdapterMessageWithRegisterSurvivesBinaryRoundTrip()
+    public void FirstCommitMessageClassesWriteTheSchemasFieldNumbers()
     {
-        var message = new AdapterMessage
-        {
-            ProtocolVersion = 1,
-            Register = new Register
-            {
-                AdapterId = "marklin-1",
-                AdapterType = "marklin-can",
-                ProtocolVersion = 1,
-                Connection = new AdapterConnectionSettings { Host = "127.0.0.1", Port = 15731 },
-            },
-        };
+        // The first commit's hand-kept classes must write the descriptor's numbers, which the generated rest reads:
+        // AdapterMessage.register 10, .locomotive_state_changed 20, .full_state_snapshot 23; Register.adapter_id 1,
+        // .connection 7; AdapterConnectionSettings.port 2; LocomotiveObservation.speed 2; FullStateSnapshot.command_id 1.
+        static string Hex(AdapterMessage message) => Convert.ToHexString(message.ToByteArray());
 
-        var parsed = AdapterMessage.Parser.ParseFrom(message.ToByteArray());
-
-        Assert.Equal(AdapterMessage.PayloadOneofCase.Register, parsed.PayloadCase);
-        Assert.Equal(message, parsed);
-        Assert.Equal(15731u, parsed.Register.Connection.Port);
-    }
-
-    [Fact]
-    public void ServerMessageWithLocomotiveCommandSurvivesBinaryRoundTrip()
-    {
-        var message = new ServerMessage
-        {
-            ProtocolVersion = 1,
-            LocomotiveCommand = new LocomotiveCommand
-            {
-                CommandId = "c-1",
-                Kind = LocomotiveCommandKind.SetLocomotiveSpeed,
-                NormalizedSpeed = 0.5,
-                Direction = LocomotiveDirection.Reverse,
-                Locomotives = { new LocomotiveDefinition { DigitalAddress = 3, FunctionNumbers = { 0, 1 } } },
-            },
-        };
-
-        var parsed = ServerMessage.Parser.ParseFrom(message.ToByteArray());
-
-        Assert.Equal(ServerMessage.PayloadOneofCase.LocomotiveCommand, parsed.PayloadCase);
-        Assert.Equal(message, parsed);
-        Assert.Equal(LocomotiveDirection.Reverse, parsed.LocomotiveCommand.Direction);
+        Assert.Equal("52070A01613A021001", Hex(new AdapterMessage { Register = new Register { AdapterId = "a", Connection = new AdapterConnectionSettings { Port = 1 } } }));
+        Assert.Equal("A2010911000000000000E03F", Hex(new AdapterMessage { LocomotiveStateChanged = new LocomotiveObservation { Speed = 0.5 } }));
+        Assert.Equal("BA01030A0163", Hex(new AdapterMessage { FullStateSnapshot = new FullStateSnapshot { CommandId = "c" } }));
     }
 }

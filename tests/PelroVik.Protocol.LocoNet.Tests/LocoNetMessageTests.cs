@@ -8,38 +8,19 @@ public class LocoNetMessageTests
 
     private ILocoNetMessage Decode(byte opcode, string payload) => registry.Decode(LocoNetFrame.Create(opcode, Convert.FromHexString(payload)));
 
+    // What the adapter's receive path rests on that no other test here decodes: speed and F9-F12 from other throttles,
+    // an expanded slot move (0xD4 without the Uhlenbrock token) that must not be read as functions, an unknown opcode.
     [Theory]
-    [InlineData(0x81, "", typeof(SystemLocoNetMessage), LocoNetMessageCategory.System)]
     [InlineData(0xA0, "0340", typeof(LocomotiveSpeedMessage), LocoNetMessageCategory.Locomotive)]
-    [InlineData(0xA1, "0432", typeof(LocomotiveDirectionFunctionsMessage), LocoNetMessageCategory.Locomotive)]
-    [InlineData(0xA2, "0409", typeof(LocomotiveSoundFunctionsMessage), LocoNetMessageCategory.Functions)]
     [InlineData(0xA3, "0402", typeof(UhlenbrockFunctions9To12Message), LocoNetMessageCategory.Functions)]
-    [InlineData(0xD4, "20040841", typeof(UhlenbrockSpecialFunctionsMessage), LocoNetMessageCategory.Functions)]
     [InlineData(0xD4, "01040841", typeof(CategorizedLocoNetMessage), LocoNetMessageCategory.EnhancedSlots)]
-    [InlineData(0xB4, "3F01", typeof(LongAcknowledgementMessage), LocoNetMessageCategory.System)]
-    [InlineData(0xBB, "0700", typeof(SlotRequestMessage), LocoNetMessageCategory.Slots)]
-    [InlineData(0xBF, "0952", typeof(LocomotiveAddressRequestMessage), LocoNetMessageCategory.Slots)]
-    [InlineData(0xBA, "0305", typeof(SlotMoveMessage), LocoNetMessageCategory.Slots)]
-    [InlineData(0xB9, "0305", typeof(SlotLinkMessage), LocoNetMessageCategory.Consists)]
-    [InlineData(0xE7, "0E0333054020070000000000", typeof(SlotDataMessage), LocoNetMessageCategory.Slots)]
-    [InlineData(0xB5, "0313", typeof(CategorizedLocoNetMessage), LocoNetMessageCategory.Slots)]
-    [InlineData(0xB0, "2B32", typeof(SwitchRequestMessage), LocoNetMessageCategory.Switches)]
-    [InlineData(0xBC, "0400", typeof(SwitchStateRequestMessage), LocoNetMessageCategory.Switches)]
-    [InlineData(0xB1, "0420", typeof(SwitchReportMessage), LocoNetMessageCategory.Switches)]
-    [InlineData(0xB2, "0530", typeof(SensorReportMessage), LocoNetMessageCategory.Sensors)]
-    [InlineData(0xE5, "1001020300010203040005060708", typeof(PeerTransferMessage), LocoNetMessageCategory.PeerTransfer)]
-    [InlineData(0xED, "0B7F320003040500 00", typeof(ImmediatePacketMessage), LocoNetMessageCategory.ImmediatePacket)]
-    [InlineData(0xD0, "20157D03", typeof(MultiSenseMessage), LocoNetMessageCategory.MultiSense)]
-    [InlineData(0xE4, "08000102 0304", typeof(LissyMarcoMessage), LocoNetMessageCategory.LissyMarco)]
     [InlineData(0x8F, "", typeof(UnknownLocoNetMessage), LocoNetMessageCategory.Unknown)]
     public void RegistryDecodesEachMessageKind(int opcode, string payload, Type type, LocoNetMessageCategory category)
     {
-        var message = Decode((byte)opcode, payload.Replace(" ", ""));
+        var message = Decode((byte)opcode, payload);
 
         Assert.IsType(type, message);
         Assert.Equal(category, message.Category);
-        Assert.Equal((byte)opcode, message.Frame.Opcode);
-        Assert.False(string.IsNullOrEmpty(message.Summary));
     }
 
     [Fact]

@@ -6,7 +6,6 @@ public sealed record LocoNetCommandLine(
 	bool Help,
 	bool Version,
 	bool ListPorts,
-	bool TestConnection,
 	bool Diagnostics,
 	string? Config,
 	IReadOnlyList<string> ConfigurationArguments,
@@ -20,7 +19,6 @@ public sealed record LocoNetCommandLine(
 		var help = false;
 		var version = false;
 		var listPorts = false;
-		var testConnection = false;
 		var diagnostics = false;
 
 		for (var index = 0; index < args.Length; index++)
@@ -37,10 +35,6 @@ public sealed record LocoNetCommandLine(
 			else if (argument is "--list-ports")
 			{
 				listPorts = true;
-			}
-			else if (argument is "--test-connection")
-			{
-				testConnection = true;
 			}
 			else if (argument is "--diagnostics")
 			{
@@ -84,6 +78,6 @@ public sealed record LocoNetCommandLine(
 			}
 		}
 
-		return new LocoNetCommandLine(help, version, listPorts, testConnection, diagnostics, configPath, configurationArguments, error);
+		return new LocoNetCommandLine(help, version, listPorts, diagnostics, configPath, configurationArguments, error);
 	}
 }

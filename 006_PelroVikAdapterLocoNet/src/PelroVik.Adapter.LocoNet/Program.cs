@@ -34,7 +34,7 @@ public static class LocoNetProgram
         builder.Services.AddSingleton(TimeProvider.System);
         builder.Services.AddOptions<AdapterOptions>()
             .Configure(options => ConfigureAdapter(builder.Configuration, options))
-            .Validate(options => command.Diagnostics || command.TestConnection || options.IsValid(), "Configure PelroVik:Adapter:Id and PelroVik:Server:GrpcUrl.")
+            .Validate(options => command.Diagnostics || options.IsValid(), "Configure PelroVik:Adapter:Id and PelroVik:Server:GrpcUrl.")
             .ValidateOnStart();
         builder.Services.AddOptions<LocoNetOptions>()
             .Configure(options => ConfigureLocoNet(builder.Configuration, options))
@@ -65,8 +65,7 @@ public static class LocoNetProgram
         builder.Services.AddSingleton<IAdapterSystemCommandHandler>(provider => provider.GetRequiredService<LocoNetAdapterRuntime>());
         builder.Services.AddHostedService(provider => provider.GetRequiredService<LocoNetAdapterRuntime>());
         builder.Services.AddHostedService<LocoNetCaptureService>();
-        builder.Services.AddSingleton<LocoNetConnectionService>();
-        builder.Services.AddHostedService(provider => provider.GetRequiredService<LocoNetConnectionService>());
+        builder.Services.AddHostedService<LocoNetConnectionService>();
         builder.Services.AddHostedService<AdapterWorker>();
 
         using var host = builder.Build();
@@ -74,17 +73,6 @@ public static class LocoNetProgram
         var loconet = host.Services.GetRequiredService<IOptions<LocoNetOptions>>().Value;
         PrintStartup(adapter, loconet);
         if (command.Diagnostics) { PrintDiagnostics(adapter, loconet); return 0; }
-        if (command.TestConnection)
-        {
-            try
-            {
-                var probe = await host.Services.GetRequiredService<LocoNetConnectionService>().TestConnectionAsync(CancellationToken.None);
-                Console.WriteLine("Connected");
-                Console.WriteLine($"Track power: {(probe.TrackPowerOn ? "on" : "off")}{(probe.EmergencyStop ? ", emergency stop" : "")}");
-                return 0;
-            }
-            catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { Console.Error.WriteLine("Connection failed: " + ex.Message); return 1; }
-        }
         await host.RunAsync();
         return 0;
     }
@@ -144,7 +132,6 @@ public static class LocoNetProgram
           --display-name <name>   Adapter display name
           --config <path>         Additional JSON configuration file
           --list-ports            List available serial ports and exit
-          --test-connection       Ask the command station for its track status and exit
           --diagnostics           Print platform/configuration diagnostics and exit
           --version               Print version and exit
           --help                  Show this help

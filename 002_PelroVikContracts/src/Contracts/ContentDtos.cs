@@ -81,19 +81,6 @@ public record UserRequest(bool IsActive, Guid ReadCollectionId, Guid WriteCollec
 public record UserLoginRequest(string Username, string Password);
 public record UserSessionDto(bool Authenticated, UserDto? User);
 
-public static class SponsoringLevels
-{
-    public const string None = "";
-
-    public const string Supporter = "supporter";
-
-    public const string Donor = "donor";
-
-    public const string Sponsor = "sponsor";
-
-    public const string Patron = "patron";
-}
-
 public record SponsoringDto(
     string SponsorLevel,
     bool IsSponsor,
@@ -142,7 +129,6 @@ public record SystemStatus(
     SetupDto? ActiveSetup,
     string? ConnectionName,
     int MinimumTrackPanelCards);
-public record ContentDto<TItem>(IReadOnlyList<TItem> Items, int Page, int PageSize, int TotalCount);
 public record LocomotiveRequest(string TemplateId, int Adresse, string Seite, int Version, string Serial, string Name, string? Road = null, string? Railroad = null, string? Series = null, string? Class = null, string? Comment = null, Guid? MediaId = null, string? AdditionalData = null)
 {
     public string? LongAddress { get; init; }
@@ -263,13 +249,6 @@ public record LocomotiveDatabaseImageDto(
     string? Manufacturer = null,
     string? DeviceVersion = null,
     string? Protocol = null);
-
-public record LocomotiveDatabaseImageSearchDto(
-    bool Found,
-    bool Searched,
-    int StartIndex,
-    string? Message,
-    IReadOnlyList<LocomotiveDatabaseImageDto> Images);
 
 public record LocomotiveDatabaseSearchDto(IReadOnlyList<LocomotiveDatabaseImageDto> Images, int TotalCount)
 {

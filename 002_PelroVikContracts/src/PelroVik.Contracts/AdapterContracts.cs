@@ -15,11 +15,3 @@ public sealed record AdapterStatus(
     DateTimeOffset? LastHeartbeatUtc,
     string? Reason,
     AdapterHardwareStatus? Hardware = null);
-
-[JsonSerializable(typeof(AdapterCapabilities))]
-[JsonSerializable(typeof(AdapterHardwareStatus))]
-[JsonSerializable(typeof(AdapterStatus))]
-[JsonSerializable(typeof(DateTimeOffset))]
-[JsonSerializable(typeof(DateTimeOffset?))]
-[JsonSerializable(typeof(Guid))]
-public sealed partial class ObraLinAdapterJsonContext : JsonSerializerContext;

@@ -21,8 +21,6 @@ public record AdapterCapabilities(
     bool LocoNetGateway,
     bool CanFeedback);
 
-public record AdapterDescriptor(AdapterCapabilities Capabilities);
-
 public record ControlSnapshot(
     LocomotiveRuntimeUpdate[] Updates,
     AccessoryRuntimeUpdate[] AccessoryUpdates,
@@ -137,16 +135,4 @@ public record ComponentDiagnosticsSnapshot(
         => $"{Component}; PID={ProcessId}; Heap={ManagedHeapBytes / (1024.0 * 1024):0.#} MB; "
         + $"Working={WorkingSetBytes / (1024.0 * 1024):0.#} MB; Sessions={ActiveSessions}; "
         + $"In={InboundQueueCount}; Out={OutboundQueueCount}; Accessory={AccessoryWorkerQueueCount}";
-}
-
-/// <summary>Client-owned adapter session used by the hosted client runtime.</summary>
-public interface IClientAdapterSession : IAsyncDisposable
-{
-    string? Name { get; }
-    bool Connected { get; }
-    bool TrackPowerOn { get; }
-    ControlSnapshot CurrentSnapshot { get; }
-    Task<ControlCommandResult> StartAsync(CancellationToken cancellationToken = default);
-    Task<ControlCommandResult> ControlAsync(ControlCommandRequest request, CancellationToken cancellationToken = default);
-    Task<ControlCommandResult> StopTrackSignalAsync(CancellationToken cancellationToken = default);
 }

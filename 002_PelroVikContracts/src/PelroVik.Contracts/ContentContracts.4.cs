@@ -27,21 +27,6 @@ public sealed record FeedbackDiagnosticsSnapshot(
     FeedbackDiagnosticsSnapshot? LastPoll,
     ComponentDiagnosticsSnapshot? Component);
 
-public sealed record FeedbackModuleDiagnosticsSnapshot(
-    Guid ModuleId,
-    int ModuleAddress,
-    string Status,
-    ulong RawMask,
-    ulong? PreviousRawMask,
-    double? PollLatencyMs,
-    int? ConfiguredAddress,
-    int? ConfigIndex,
-    int? ObservedAddress,
-    bool? ReadSucceeded,
-    bool? AddressMatched,
-    bool? TargetRerouted,
-    int SameStateReads);
-
 public sealed record BackupPreviewDto(
     string SchemaVersion,
     string Kind,

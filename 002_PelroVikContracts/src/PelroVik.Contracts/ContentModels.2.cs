@@ -44,28 +44,6 @@ public sealed record SponsoringLicenseResult(SponsoringDto? Activated, string[] 
 
 public sealed record SponsoringAdminStatus(SponsoringDto? ActiveLicense, bool PrivateKeyCustomized, bool FactoryPrivateKeyAvailable);
 
-public sealed class Base64JsonConverter : JsonConverter<byte[]>
-{
-    public override byte[]? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        string value = reader.GetString() ?? "";
-        try
-        {
-            byte[] raw = Convert.FromBase64String(value);
-            return raw;
-        }
-        catch (FormatException)
-        {
-            return null;
-        }
-    }
-
-    public override void Write(Utf8JsonWriter writer, byte[] value, JsonSerializerOptions options)
-    {
-        string encoded = Convert.ToBase64String(value);
-        writer.WriteStringValue(encoded);
-    }
-}
 public sealed record TrackPanelRequest(
     string Name,
     string Description,

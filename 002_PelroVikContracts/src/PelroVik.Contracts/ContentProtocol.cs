@@ -13,25 +13,6 @@ public static class ContentProtocol
 
 public sealed record ContentRequest(Guid ClientId, string Method, string Path, string Body);
 
-public sealed record FeedbackDiagnosticsEntry(
-    long Sequence,
-    string Level,
-    string Component,
-    string Category,
-    string Message,
-    DateTime TimestampUtc,
-    Guid? ClientId,
-    string? ApiMethod,
-    string? ApiPath,
-    string Summary);
-
-public sealed record FeedbackDiagnosticsSource(
-    bool Enabled,
-    long LastSequence,
-    int Capacity,
-    bool IsHistoryComplete,
-    string Detail);
-
 public sealed record FeedbackDiagnosticsSnapshot(
     FeedbackDiagnosticsSource Source,
     FeedbackDiagnosticsEntry[] Entries);

@@ -29,15 +29,6 @@ public sealed record ControlCommandRequest(
     int? Value,
     Guid? CabControlId);
 
-public enum CatalogChangeKind
-{
-    Created,
-    Updated,
-    Deleted
-}
-
-public sealed record CatalogChange(CatalogChangeKind Kind, Guid Id);
-
 public sealed record AccessoryControlSnapshot(
     Guid AccessoryId,
     bool On,

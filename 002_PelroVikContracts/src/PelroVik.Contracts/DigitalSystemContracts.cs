@@ -16,14 +16,6 @@ public sealed record DigitalSystemRequest(
     DigitalSystemExtensionRequest? Extension = null,
     [property: JsonIgnore] DateTimeOffset? UpdatedAt = null);
 
-public sealed record DigitalSystemExtensionRequest(
-    int ControlMode,
-    int? CentralMaximumSpeed,
-    string AddressPreprocessing,
-    bool LoconetSlotMode,
-    bool SimulatorFeedbackEnabled,
-    TurnoutCommandIntervalRequest? TurnoutCommandInterval);
-
 public sealed record TurnoutCommandIntervalRequest(
     bool Enabled,
     int IntervalMs,

@@ -2,12 +2,6 @@ using System.Collections.Immutable;
 
 namespace PelroVik.Contracts;
 
-public sealed record RollingStockImportPositionPreviewRow(int StartIndex, int FunctionsAffected, IReadOnlyList<string> Names);
-
-public sealed record RollingStockImportFunctionFieldPreview(string Field, string Label, bool FirstProductOnly, string? FirstProductValue, IReadOnlyList<string> DistinctValues, IReadOnlyList<RollingStockImportPositionPreviewRow> PositionPreview);
-
-public sealed record RollingStockImportAppliedPosition(int StartIndex, int FunctionsAffected, int RenamedCount, int CategorySetCount, IReadOnlyList<int> AssignedFunctionKeys, IReadOnlyList<int> WarningFunctionKeys);
-
 public sealed record RollingStockImportPreviewDto(bool Success, string Message, string LanguageCode, string TargetType, string SourceName, string? HeaderPreview, int ProductCount, string? FirstProductNumber, string? ExtractedName, string? ExtractedNumber, string? Series, string? ClassDesignation, int? MinimumSpeed, int? MaximumSpeed, int? Length, bool? Electric, bool? UsesSteamChuff, int? EngineType, int? EngineDriver, string? Locodata, string? Decoder, string? MobileDecoder, IReadOnlyList<string> ResolvedDecoders, IReadOnlyList<RollingStockImportFunctionFieldPreview> FieldPreviews);
 
 public sealed record RollingStockImportResultDto(bool Success, string Message, Guid? ProductId, Guid? DecoderVariantId, Guid? LocomotiveId, IReadOnlyList<string> ResolvedDecoders, IReadOnlyList<int> UnknownEngineTypes, IReadOnlyList<int> UnknownGenericFunctionKeys, IReadOnlyList<RollingStockImportAppliedPosition> AppliedPositions, IReadOnlyList<int> ManuallyAssignedFunctionKeys);

@@ -58,11 +58,6 @@ public sealed record RollingStockTransferFieldDto(
     bool RequiredForImport,
     IReadOnlyList<RollingStockTransferDiagnosticDto> Diagnostics);
 
-public sealed record RollingStockTransferDiagnosticDto(
-    string Severity,
-    string MessageType,
-    IReadOnlyDictionary<string, string?>? Parameters);
-
 public sealed record RollingStockFileInspectionDto(
     string FileName,
     int OccurrenceCount,
@@ -107,12 +102,3 @@ public sealed record RollingStockFileApplyRequest(
     Guid DefinitionId,
     bool IncludeUnnamedOccurrences,
     RollingStockFileDecisionRequest[] Decisions);
-
-public sealed record RollingStockFileDecisionRequest(
-    string ParsableId,
-    int OccurrenceIndex,
-    string DisplayName,
-    string StateCode,
-    IReadOnlyDictionary<string, string> SourceBindings,
-    string Action,
-    string? ResolutionJson);

@@ -628,17 +628,6 @@ public sealed record DigitalSystemConnectionTestDto(
 public sealed record RollingStockImportPreviewRequest(string Json);
 
 /// <summary>
-/// Per-entry outcome of a dry run. Decoder indices refer to the submitted entry
-/// array. A rejection is retained here so the request itself remains readable.
-/// </summary>
-public sealed record RollingStockImportValidationDto(
-    int EntryIndex,
-    string Kind,
-    string? Identifier,
-    string Action,
-    string? Reason);
-
-/// <summary>
 /// Validation and candidate-version preview with no persistent side effects.
 /// Full API responses also add a cryptographic version value and record stamps.
 /// </summary>
@@ -721,12 +710,6 @@ public sealed record RollingStockTransferDefinitionDto(
 public sealed record RollingStockFilePreviewRequest(
     Guid ImportDestinationId,
     string? RailwayFileTextAsJson);
-
-/// <summary>
-/// One profile's precise dry-run liveness retained by the public HTTP host until Apply.
-/// It is the same JACK identity consumed by RailwayFileRuntimeServices.ConfigureJackProfile.
-/// </summary>
-public sealed record RollingStockFileCompositionLiveProfileDto(string ProfileIdentity);
 
 /// <summary>
 /// Complete side-effect-free inspection of one semantic document. Composition advisories include

@@ -200,7 +200,6 @@ public sealed record TrackElementRequest(
     string Id, string Name, string Type, int X, int Y, int Direction,
     string? Digital, string? Configuration, int? HardwareOutput,
     DecoderFunctionOwnerRequest? FunctionOwner);
-public sealed record DecoderFunctionOwnerRequest(Guid LocomotiveId, int Function);
 public sealed record DigitalSystemRequest(
     string DisplayName, string ProtocolFamily, string Host, int Port, int ConnectTimeoutMs,
     int RequestTimeoutMs, int HeartbeatTimeoutMs, int ReconnectIntervalMs,
@@ -209,8 +208,6 @@ public sealed record DigitalSystemRequest(
     IReadOnlyList<TurnoutCommandIntervalRequest>? TurnoutCommandIntervals);
 public sealed record TurnoutCommandIntervalRequest(int IntervalMs, int Direction);
 public sealed record DigitalSystemEnabledRequest(bool Enabled);
-public enum DigitalFeedbackControllerKind
-{ Unspecified = 0, Official = 1, Z21Lan = 2, RpsSx = 3, Ecos = 4 }
 public sealed record DigitalSystemDto(
     Guid Id, string DisplayName, string ProtocolFamily, DigitalFeedbackControllerKind FeedbackControllerKind,
     string Host, int Port, int ConnectTimeoutMs,
@@ -274,14 +271,11 @@ public sealed record RollingStockFileInspectionDto(
     RollingStockTransferDefinitionDto? SelectedDefinition, RollingStockTransferFieldDto[] Fields);
 public sealed record RollingStockFilePreviewRequest(
     string CandidateKind, long CandidateId, Guid DefinitionId, FunctionCatalogConfirmationRequest Confirmation);
-public sealed record FunctionCatalogConfirmationRequest(
-    int ProvisionalSelectionCount, int UnknownTargetCount, string? ConfirmationToken);
 public sealed record RollingStockFilePreviewDto(
     bool Accepted, string Status, string? ErrorCode, string? ErrorMessage,
     int RowsRead, int ChangedRows, int AppliedRows, int IgnoredRows, int WarningCount,
     int ProvisionalSelectionCount, int UnknownTargetCount, string PreviewHandle,
     IReadOnlyList<RollingStockTransferWarningDto> Warnings);
-public sealed record RollingStockTransferWarningDto(string Kind, string Message, int RowOrdinal);
 public sealed record RollingStockFileApplyRequest(
     string CandidateKind, long CandidateId, string PreviewHandle, bool ConfirmedClose,
     FunctionCatalogConfirmationRequest? FunctionCatalogConfirmation = null);

@@ -117,18 +117,6 @@ namespace PelroVik.Contracts
         DateTimeOffset DesiredUpdatedAt,
         DateTimeOffset EffectiveUpdatedAt);
 
-    public enum RuntimeUpdateKind
-    {
-        SpeedRequested,
-        SpeedChanged,
-        DirectionRequested,
-        DirectionChanged,
-        FunctionChanged,
-        ThrottleLockChanged,
-        DirectionLockChanged,
-        ConsistChanged
-    }
-
     public sealed record LocomotiveRuntimeUpdate(
         RuntimeUpdateKind Kind,
         Guid LocomotiveId,
@@ -140,21 +128,6 @@ namespace PelroVik.Contracts
         bool? FunctionActive,
         string? Actor);
 
-    public enum ControlCommandKind
-    {
-        SetSpeed,
-        SetDirection,
-        SetFunction,
-        LockThrottle,
-        UnlockThrottle,
-        LockDirection,
-        UnlockDirection,
-        TakeOver,
-        Notch,
-        AddConsist,
-        RemoveConsist
-    }
-
     public sealed record ControlCommandRequest(
         ControlCommandKind Kind,
         int Value,
@@ -162,15 +135,6 @@ namespace PelroVik.Contracts
         bool Active,
         Guid? SourceLocomotiveId,
         string? Actor);
-
-    public enum ControlCommandResultKind
-    {
-        Accepted,
-        LockConflict,
-        TakenOver,
-        Released,
-        ConsistChanged
-    }
 
     public sealed record ControlCommandResult(
         bool Accepted,

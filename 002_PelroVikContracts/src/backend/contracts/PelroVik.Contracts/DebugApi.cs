@@ -125,38 +125,6 @@ public sealed record MonitorSnapshot
     public string HardwareBusLoad { get; init; } = "0%";
 }
 
-public sealed record FeedbackEntry
-{
-    public Guid ModuleId { get; init; }
-
-    public string Source { get; init; } = "";
-
-    public Guid AccessoryId { get; init; }
-
-    public string AccessoryName { get; init; } = "";
-
-    public string Hex { get; init; } = "";
-
-    public string Binary { get; init; } = "";
-
-    public string ActivePorts { get; init; } = "";
-
-    public string Occupied { get; init; } = "";
-
-    public bool Active { get; init; }
-
-    public DateTimeOffset UpdatedAt { get; init; }
-}
-
-public sealed record MonitorHardwareNode
-{
-    public Guid Id { get; init; }
-
-    public string State { get; init; } = "";
-
-    public string Detail { get; init; } = "";
-}
-
 public sealed record MonitorExport
 {
     public DateTimeOffset ExportedAt { get; init; }

@@ -3,13 +3,6 @@ using System.Text;
 
 namespace PelroVik.Contracts;
 
-public sealed record SoundLocomotiveCandidate(
-    Guid Id,
-    string ProfileName,
-    string DecoderType,
-    bool HasSoundFunction,
-    IReadOnlyList<Guid> CollectionIds);
-
 public static class SimulatorLogic
 {
     public static (int Width, int Height) DirectionalElementSize(SimulatorTrackElementKind kind)

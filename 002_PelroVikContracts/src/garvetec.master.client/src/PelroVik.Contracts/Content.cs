@@ -10,12 +10,6 @@ public sealed record FeedbackDiagnosticsSnapshot(int TrackedSensorCount, int Tra
 public sealed record MobileRegistrationDefaults(bool AllowPublicMobileSelfRegistration, bool NewMobileRegistrationsEnabled = true);
 
 
-public static class ContentJsonOptions
-{
-    public static readonly JsonSerializerOptions Options = ContentJsonContext.Default.Options;
-    public static readonly JsonSerializerOptions RestoreRequestOptions = ContentJsonContext.Default.Options;
-}
-
 [JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
 [JsonSerializable(typeof(ContentRequest))]
 [JsonSerializable(typeof(FeedbackDiagnosticsSnapshot))]

@@ -154,32 +154,6 @@ public sealed record DecoderDto(
     DateTime CreatedUtc,
     DateTime ModifiedUtc);
 
-public sealed record FilterGroupRequest(
-    Guid? Id,
-    string OperatorName,
-    IReadOnlyList<FilterConditionRequest> Conditions);
-
-public sealed record FilterConditionRequest(
-    string FieldCode,
-    string OperatorName,
-    string? FirstValue,
-    string? SecondValue);
-
-public sealed record FilterFieldValueDto(string Value, string DisplayName);
-
-public sealed record FilterConditionDto(
-    Guid Id,
-    string FieldCode,
-    string OperatorName,
-    string? FirstValue,
-    string? SecondValue,
-    FilterFieldValueDto[] Values);
-
-public sealed record FilterGroupDto(
-    Guid Id,
-    string OperatorName,
-    FilterConditionDto[] Conditions);
-
 public sealed record CollectionRequest(
     Guid? ContentBookId,
     Guid ExpectedRevision,
@@ -319,25 +293,6 @@ public sealed record LocomotiveRuntimeUpdate(
     double AccelerationKmHPerSecond,
     bool Forward,
     long HandoffGenerationOffsetTicks = 0);
-
-public sealed record MonitorTelegram(
-    double Brutto,
-    double Netto,
-    double TargetSpeed,
-    double Setpoint,
-    double Limit,
-    double Loss,
-    double RouteMaximumTotal,
-    double RouteMaximumRemaining,
-    double Acceleration,
-    bool Braking,
-    bool StandardMaximum,
-    bool HighSpeed,
-    bool Address,
-    int AddressValue,
-    byte OwnLocoFailure,
-    int TractionMagnitude,
-    int TractionReverseBit);
 
 public sealed record ControlCommandRequest(
     long BaseVersion,

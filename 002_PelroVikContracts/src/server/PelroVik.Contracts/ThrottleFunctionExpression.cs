@@ -1,0 +1,10 @@
+namespace PelroVik.Contracts;
+
+// No first-commit file defines these: written from what ThrottleFunctionData uses of them.
+public enum ThrottleFunctionType { Switch }
+public enum ThrottleFunctionExpressionMode { Present }
+
+public sealed class ThrottleFunctionExpression
+{
+    public ThrottleFunctionExpressionMode Mode { get; set; }
+}

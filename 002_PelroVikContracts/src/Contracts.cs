@@ -661,6 +661,4 @@ public sealed partial class ContentJsonContext : JsonSerializerContext
         },
     ];
 
-    public System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::PelroVik.Contracts.RollingStockTransferDefinitionDto> RollingStockTransferDefinitionDto =>
-        _RollingStockTransferDefinitionDto ??= (System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::PelroVik.Contracts.RollingStockTransferDefinitionDto>)Options.GetTypeInfo(typeof(global::PelroVik.Contracts.RollingStockTransferDefinitionDto));
 }

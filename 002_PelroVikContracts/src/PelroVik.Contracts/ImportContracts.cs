@@ -10,7 +10,7 @@ public sealed record RollingStockTransferFieldDto(string Key, string Name, int F
 
 public sealed record RollingStockTransferDefinitionDto(Guid Id, string Name, string? FilePath, int LanguageCode, string DelimiterText, string DelimiterKey, bool ContainsHeader, int FirstRow, int LastRow, IReadOnlyList<RollingStockFileColumnDto> Columns)
 {
-    public string DelimiterKey { get; init; } = DelimiterText.EndsWith("\\t", StringComparison.Ordinal) ? "tab" : "";
+    public string DelimiterKey { get; init; } = string.IsNullOrEmpty(DelimiterKey) && DelimiterText.EndsWith("\\t", StringComparison.Ordinal) ? "tab" : DelimiterKey;
 }
 
 public sealed record RollingStockFileColumnDto(int Index, string BestField, IReadOnlyList<string> Values, string FirstValue);

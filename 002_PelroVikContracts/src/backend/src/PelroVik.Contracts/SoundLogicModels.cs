@@ -120,7 +120,7 @@ public static class SimulatorLogic
 
     public static Vector3 SoundListenerDirection(IReadOnlyList<Vector3> cameraPoints, bool firstPerson)
     {
-        if (cameraPoints.Count > 1)
+        if (cameraPoints.Count > 1 && cameraPoints[^1] != cameraPoints[^2])
         {
             return Vector3.Normalize(cameraPoints[^1] - cameraPoints[^2]);
         }

@@ -611,7 +611,6 @@ public sealed record DigitalSystemDto(
     string DualCanToken,
     string DualCanRoster,
     int? LanNegotiatedSetMask,
-    Guid Revision,
     DateTime CreatedUtc,
     DateTime ModifiedUtc);
 

@@ -226,13 +226,15 @@ public sealed class MarklinSession : IAsyncDisposable
                 try { frame = MarklinCanFrame.DecodeNetworkDatagram(datagram.Data.Span); }
                 catch (MarklinCanProtocolException) { diagnostics.Invalid(); continue; }
                 diagnostics.Received();
-                var message = MarklinCanMessageRegistry.Decode(frame);
+                MarklinCanMessage message;
+                try { message = MarklinCanMessageRegistry.Decode(frame); }
+                catch (MarklinCanProtocolException) { diagnostics.Invalid(); continue; }
                 Record(MarklinCanFrameDirection.Receive, frame, message.GetType().Name);
                 Dispatch(frame, message);
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
-        catch (Exception exception) when (exception is SocketException or IOException or ObjectDisposedException)
+        catch (Exception exception)
         {
             End(exception);
         }

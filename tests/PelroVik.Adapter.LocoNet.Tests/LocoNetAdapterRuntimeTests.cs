@@ -38,6 +38,22 @@ public class LocoNetAdapterRuntimeTests
     }
 
     [Fact]
+    public async Task FullStateIsPublishedWhenALocomotiveGetsNoSlot()
+    {
+        await using var rig = await AdapterRig.StartAsync();
+        for (var address = 1001; address <= 1119; address++) // every one of the stand-in's slots 1-119 taken
+            rig.Station.Receive(LocomotiveAddressRequestMessage.Create(address).Frame.Bytes.Span);
+        var id = Guid.NewGuid().ToString();
+        var sync = new LocomotiveCommand { CommandId = Guid.NewGuid().ToString(), ContextId = Guid.NewGuid().ToString(), Kind = LocomotiveCommandKind.RequestFullState };
+        sync.Locomotives.Add(new LocomotiveDefinition { LocomotiveId = id, DigitalAddress = 3 });
+        rig.Runtime.Handle(sync);
+
+        var snapshot = (await rig.Next(message => message.FullStateSnapshot is not null)).FullStateSnapshot;
+        Assert.Equal(id, Assert.Single(snapshot.Locomotives).LocomotiveId);
+        Assert.Equal(0, rig.Station.Locomotive(3).Slot);
+    }
+
+    [Fact]
     public async Task AccessoryCommandSwitchesWithLongAcknowledgementOrFailsWithItsReason()
     {
         await using var rig = await AdapterRig.StartAsync();

@@ -194,8 +194,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
 
         foreach (var state in next.Values)
         {
-            if (!await AcquireAsync(state, cancellationToken))
-                return;
+            await AcquireAsync(state, cancellationToken);
         }
 
         var snapshot = new FullStateSnapshot { CommandId = command.CommandId, ContextId = command.ContextId };
@@ -415,11 +414,15 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                         return;
                     }
                 }
-                state.Outputs[output.Address] = output.Closed;
+                lock (gate)
+                    state.Outputs[output.Address] = output.Closed;
             }
-            state.State = command.TargetState;
-            state.Revision++;
-            Publish(new AdapterMessage { AccessoryStateChanged = AccessoryObservation(state, command.CommandId, command.ContextId) });
+            lock (gate)
+            {
+                state.State = command.TargetState;
+                state.Revision++;
+                Publish(new AdapterMessage { AccessoryStateChanged = AccessoryObservation(state, command.CommandId, command.ContextId) });
+            }
         }
         finally
         {

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -99,6 +100,43 @@ public class LocoNetAdapterRuntimeTests
         rig.Runtime.Handle(new DigitalSystemCommand { CommandId = Guid.NewGuid().ToString(), ContextId = context, Kind = DigitalSystemCommandKind.RequestDigitalSystemState });
         var status = await rig.Next(message => message.DigitalSystemStateChanged is { CommandId: "" });
         Assert.Equal(expected, status.DigitalSystemStateChanged.State);
+    }
+
+    [Fact]
+    public async Task FrameInFlightCompletesAsDisconnectedWhenTheSessionEnds()
+    {
+        var options = Options.Create(new LocoNetOptions { EchoTimeoutMs = 10_000 });
+        var transport = new SilentTransport();
+        var scheduler = new LocoNetSendScheduler(transport, options, new LocoNetDiagnostics(new LocoNetFrameMonitor(options.Value.FrameMonitorCapacity)));
+        using var session = new CancellationTokenSource();
+        var running = scheduler.RunSessionAsync(session.Token);
+        var send = scheduler.EnqueueAsync(LocoNetFrame.Create(0x83));
+        await transport.Written.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await session.CancelAsync();
+
+        Assert.Equal(LocoNetSendStatus.Disconnected, (await send.WaitAsync(TimeSpan.FromSeconds(10))).Status);
+        await running;
+    }
+
+    /// <summary>A serial line that takes every write and never answers, not even with the echo.</summary>
+    private sealed class SilentTransport : ILocoNetTransport
+    {
+        public TaskCompletionSource Written { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool IsConnected => true;
+        public string Endpoint => "silent";
+        public ValueTask ConnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
+        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> bytes, CancellationToken cancellationToken)
+        {
+            Written.TrySetResult();
+            return ValueTask.CompletedTask;
+        }
+        public async IAsyncEnumerable<ReadOnlyMemory<byte>> ReadAllAsync([EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            yield break;
+        }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     /// <summary>The adapter's classes wired as Program.cs wires them, on a serial port whose far end is the stand-in.</summary>

@@ -164,6 +164,7 @@ public sealed class LocoNetSendScheduler
                 catch (TimeoutException) { diagnostics.LackError(); if (attempt > options.RetryCount) return new(LocoNetSendStatus.LackRejected, attempt); }
             }
             catch (OperationCanceledException) when (work.CancellationToken.IsCancellationRequested) { return new(LocoNetSendStatus.Cancelled, attempt); }
+            catch (OperationCanceledException) when (sessionToken.IsCancellationRequested) { return new(LocoNetSendStatus.Disconnected, attempt); }
             catch (IOException) { return new(LocoNetSendStatus.Disconnected, attempt); }
             finally { lock (gate) if (ReferenceEquals(inFlight, current)) inFlight = null; }
         }

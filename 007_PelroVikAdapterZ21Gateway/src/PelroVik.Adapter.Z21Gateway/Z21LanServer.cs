@@ -79,6 +79,13 @@ public sealed class Z21LanServer : BackgroundService
                 _logger.LogWarning("Discarded oversized Z21 UDP datagram");
                 continue;
             }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // An ICMP port-unreachable from one departed client must not
+                // stop the shared socket for every other client.
+                _logger.LogDebug("Ignored Z21 UDP connection reset: {SocketError}", ex.SocketErrorCode);
+                continue;
+            }
             if (result.RemoteEndPoint is not IPEndPoint remote || result.ReceivedBytes < 4 || result.ReceivedBytes > 1472)
             {
                 _logger.LogWarning("Discarded invalid Z21 UDP datagram of {Length} bytes", result.ReceivedBytes);

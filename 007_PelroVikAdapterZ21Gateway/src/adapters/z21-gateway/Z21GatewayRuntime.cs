@@ -550,8 +550,12 @@ public sealed class Z21GatewayRuntime(
 
     private Z21Packet TurnoutPacket(AccessoryState state, int address) => Z21ServerMessages.TurnoutInfo(address,
         state.Definition.StateMappings.FirstOrDefault((mapping) => mapping.State == state.State)
-            ?.OutputCommands.FirstOrDefault((command) => command.Address - 1 == address)?.Closed == true
-            ? Z21TurnoutPosition.Output2 : Z21TurnoutPosition.Output1);
+            ?.OutputCommands.FirstOrDefault((command) => command.Address - 1 == address)?.Closed switch
+        {
+            true => Z21TurnoutPosition.Output2,
+            false => Z21TurnoutPosition.Output1,
+            null => Z21TurnoutPosition.Unknown,
+        });
 
     private Z21GatewayBroadcast SystemDrivingBroadcast() => systemState switch
     {

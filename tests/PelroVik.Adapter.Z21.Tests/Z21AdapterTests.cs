@@ -84,6 +84,8 @@ public class Z21AdapterTests
             var locomotiveId = Guid.NewGuid().ToString();
             var sync = new LocomotiveCommand { CommandId = Guid.NewGuid().ToString(), ContextId = context, Kind = LocomotiveCommandKind.RequestFullState };
             sync.Locomotives.Add(new LocomotiveDefinition { LocomotiveId = locomotiveId, DigitalAddress = 3, DecoderProtocol = "dcc", SpeedSteps = 128, FunctionNumbers = { 0, 1 } });
+            var motorolaId = Guid.NewGuid().ToString();
+            sync.Locomotives.Add(new LocomotiveDefinition { LocomotiveId = motorolaId, DigitalAddress = 4, DecoderProtocol = "mm", SpeedSteps = 14 });
             runtime.Handle(sync);
             Assert.Equal(sync.CommandId, Next(messages, message => message.FullStateSnapshot is not null).FullStateSnapshot.CommandId);
 
@@ -100,6 +102,16 @@ public class Z21AdapterTests
             Assert.Equal((locomotiveId, LocomotiveDirection.Forward, false), (observation.LocomotiveId, observation.Direction, observation.EmergencyStopped));
             Assert.Equal(0.5, observation.Speed);
             Assert.Equal("observed", observation.FunctionConfidence[1]);
+
+            var motorola = new LocomotiveCommand
+            {
+                CommandId = Guid.NewGuid().ToString(), ContextId = context, LocomotiveId = motorolaId,
+                Kind = LocomotiveCommandKind.SetLocomotiveSpeed, NormalizedSpeed = 0.5,
+            };
+            runtime.Handle(motorola);
+            Next(messages, message => message.LocomotiveStateChanged?.CommandId == motorola.CommandId);
+            var mode = Z21Commands.SetLocomotiveMode(4, Z21DecoderMode.Motorola).Encode();
+            Assert.Contains(station.ReceivedPackets, packet => packet.Encode().AsSpan().SequenceEqual(mode));
         }
         finally { await connection.StopAsync(CancellationToken.None); }
     }

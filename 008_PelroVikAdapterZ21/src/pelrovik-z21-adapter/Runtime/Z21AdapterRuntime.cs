@@ -275,7 +275,7 @@ public sealed class Z21AdapterRuntime :
         if (number is < 0 || number > capability.MaximumCommandFunction)
             throw new NotSupportedException(
                 $"F{number} is unavailable on firmware {session.Firmware}.");
-        if (state.Definition.DecoderProtocol.Equals("motorola", StringComparison.OrdinalIgnoreCase) &&
+        if (state.SpeedMode is Z21SpeedStepMode.Motorola14 or Z21SpeedStepMode.Motorola28 &&
             number > 4)
             throw new NotSupportedException(
                 "Motorola locomotive functions are limited to F0-F4.");
@@ -306,7 +306,7 @@ public sealed class Z21AdapterRuntime :
 
     private async Task EnsureLocomotiveModeAsync(Z21Session session, LocomotiveState state)
     {
-        var mode = state.Definition.DecoderProtocol.Equals("motorola", StringComparison.OrdinalIgnoreCase)
+        var mode = state.SpeedMode is Z21SpeedStepMode.Motorola14 or Z21SpeedStepMode.Motorola28
             ? Z21DecoderMode.Motorola
             : Z21DecoderMode.Dcc;
         await session.SendAsync(

@@ -130,8 +130,10 @@ public sealed class RollingStockTests(ServerFixture server)
         var item = Assert.Single(preview.GetProperty("items").EnumerateArray());
         Assert.Equal("new", item.GetProperty("proposedAction").GetString());
         Assert.Equal(["Licht", "F1"], item.GetProperty("source").GetProperty("functions").EnumerateArray().Select(function => function.GetProperty("name").GetString()));
-        var result = await Client.PostAsJsonAsync($"api/v1/digital-systems/{ecos.Id()}/rolling-stock/apply", new RollingStockImportApplyRequest(preview.GetProperty("previewId").GetGuid(),
-            [new RollingStockImportDecisionDto("ecos:1001", "new")])).ReadAsync();
+        var applies = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Client.PostAsJsonAsync($"api/v1/digital-systems/{ecos.Id()}/rolling-stock/apply",
+            new RollingStockImportApplyRequest(preview.GetProperty("previewId").GetGuid(), [new RollingStockImportDecisionDto("ecos:1001", "new")]))));
+        Assert.Equal([HttpStatusCode.OK, HttpStatusCode.Conflict], applies.Select(response => response.StatusCode).Order());
+        var result = await Task.FromResult(applies.Single(response => response.IsSuccessStatusCode)).ReadAsync();
         var locomotive = Assert.Single(result.GetProperty("locomotiveIds").EnumerateArray()).GetGuid();
         Assert.Equal(3, (await Client.GetAsync($"api/v1/locomotives/{locomotive}").ReadAsync()).GetProperty("decoderAddress").GetInt32());
         Assert.Equal("import_preview_expired", await Client.PostAsJsonAsync($"api/v1/digital-systems/{ecos.Id()}/rolling-stock/apply", new RollingStockImportApplyRequest(preview.GetProperty("previewId").GetGuid(),

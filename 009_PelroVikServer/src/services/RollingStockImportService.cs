@@ -109,8 +109,10 @@ public sealed class RollingStockImportService(DigitalSystemService systems, IRol
         }
         var job = new RollingStockImportJob(Guid.CreateVersion7(), digitalSystemId, stored.LibraryId, _clock.GetUtcNow(),
             decisions, definitionId, stored.SourceKind, stored.SourceName);
+        lock (gate)
+            if (!previews.Remove(request.PreviewId))
+                throw new ContentException(409, "import_preview_expired", "Create a new import preview.");
         var result = await _repository.ApplyAsync(job, cancellationToken);
-        lock (gate) previews.Remove(request.PreviewId);
         return new(result.JobId, result.Imported, result.Merged, result.Skipped, result.LocomotiveIds, result.CompletedAtUtc);
     }
 

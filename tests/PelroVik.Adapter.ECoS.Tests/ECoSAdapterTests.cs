@@ -200,6 +200,27 @@ public sealed class ECoSAdapterTests
     }
 
     [Fact]
+    public async Task Failed_locomotive_command_still_releases_its_transient_control()
+    {
+        await using var station = ECoSStationStub.Start(0);
+        await using var adapter = new RunningAdapter(station.Port);
+        await adapter.StartAsync();
+        await BindAsync(adapter);
+
+        adapter.Runtime.Handle(new LocomotiveCommand
+        {
+            CommandId = "c3", ContextId = "ctx", Sequence = 1, LocomotiveId = LocomotiveId,
+            Kind = LocomotiveCommandKind.SetLocomotiveFunction, FunctionNumber = 20, FunctionOn = true
+        });
+        await adapter.NextAsync(message => message.LocomotiveCommandFailed?.CommandId == "c3");
+        var deadline = DateTime.UtcNow + Wait;
+        while (!station.Received.Contains("release(1000, control)") && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+
+        Assert.Contains("release(1000, control)", station.Received);
+    }
+
+    [Fact]
     public async Task Emergency_stop_all_switches_the_station_off_and_reports_it_in_the_system_context()
     {
         await using var station = ECoSStationStub.Start(0);

@@ -80,10 +80,16 @@ public sealed class ECoSControlManager : IAsyncDisposable
                 }
             }
 
-            await action(cancellationToken).ConfigureAwait(false);
-            if (policy is ECoSControlPolicy.CooperativeTransient or ECoSControlPolicy.ForceTransient)
+            try
             {
-                ScheduleRelease(objectId, lease);
+                await action(cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (policy is ECoSControlPolicy.CooperativeTransient or ECoSControlPolicy.ForceTransient)
+                {
+                    ScheduleRelease(objectId, lease);
+                }
             }
         }
         finally { lease.Serial.Release(); }

@@ -6,9 +6,9 @@ namespace PelroVik.Contracts.Tests;
 public class AdapterV1RoundTripTests
 {
     [Fact]
-    public void FirstCommitMessageClassesWriteTheSchemasFieldNumbers()
+    public void HandKeptMessageClassesWriteTheSchemasFieldNumbers()
     {
-        // The first commit's hand-kept classes must write the descriptor's numbers, which the generated rest reads:
+        // The hand-kept message classes must write the descriptor's numbers, which the generated rest reads:
         // AdapterMessage.register 10, .locomotive_state_changed 20, .full_state_snapshot 23; Register.adapter_id 1,
         // .connection 7; AdapterConnectionSettings.port 2; LocomotiveObservation.speed 2; FullStateSnapshot.command_id 1.
         static string Hex(AdapterMessage message) => Convert.ToHexString(message.ToByteArray());

@@ -1,6 +1,6 @@
 namespace PelroVik.Contracts;
 
-// No first-commit file defines these: written from what ThrottleFunctionData uses of them.
+// Written from what ThrottleFunctionData uses of them.
 public enum ThrottleFunctionType { Switch }
 public enum ThrottleFunctionExpressionMode { Present }
 

@@ -192,9 +192,9 @@ public sealed class RollingStockLibraryService(IRollingStockLibraryRepository re
             var metadata = await ContentMetadataResolver.ResolveAsync(name, slug, description,
                 value => repository.SlugExistsAsync(value, id ?? Guid.Empty, ct));
             var previous = id is null ? null : await GetAsync(id.Value, ct);
-            var current = clock.GetUtcNow();
+            var now = clock.GetUtcNow();
             var library = new RollingStockLibrary(id ?? Guid.CreateVersion7(), metadata,
-                previous?.Library.CreatedAtUtc ?? current, current);
+                previous?.Library.CreatedAtUtc ?? now, now);
             await repository.SaveAsync(library, id is null, ct);
             if (id is null) LoggerExtensions.LogInformation(logger, "RollingStockLibrary created: {LibraryId}", library.Id);
             var setup = active.Snapshot.Setup;

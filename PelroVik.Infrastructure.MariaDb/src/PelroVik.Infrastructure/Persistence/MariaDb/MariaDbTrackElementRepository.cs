@@ -27,8 +27,8 @@ LEFT JOIN track_elements e ON e.track_panel_id=p.id WHERE p.id=@id ORDER BY e.la
         revision.Parameters.AddWithValue("id", value.TrackPanelId.ToString()); revision.Parameters.AddWithValue("expected", expectedRevision);
         if(await revision.ExecuteNonQueryAsync(ct)!=1)throw new ContentException(409,"panel_changed","This panel has been changed or deleted.");
         await ContentSql.CommandAsync(c,t,"DELETE FROM track_elements WHERE track_panel_id=@id",ct,("id",value.TrackPanelId));
-        foreach(var m in value.Elements)await ContentSql.CommandAsync(c,t,
+        foreach(var element in value.Elements)await ContentSql.CommandAsync(c,t,
     "INSERT INTO track_elements (id,track_plan_id,track_panel_id,element_type,x,y,rotation,width,height,layer,sort_order,\n    accessory_id,accessory_route_id,target_track_panel_id,configuration,created_at_utc,updated_at_utc)\nVALUES (@id,@plan,@panel,@type,@x,@y,@rotation,@width,@height,@layer,@sort,@accessory,@route,@target,@config,@created,@updated)",ct,
-    ("id",m.Id),("plan",value.TrackPlanId),("panel",value.TrackPanelId),("type",RollingStockValues.Key(m.ElementType)),("x",m.X),("y",m.Y),("rotation",m.Rotation),("width",m.Width),("height",m.Height),("layer",m.Layer),("sort",m.SortOrder),("accessory",m.AccessoryId),("route",m.AccessoryRouteId),("target",m.TargetTrackPanelId),("config",JsonSerializer.Serialize(m.Configuration)),("created",m.CreatedAtUtc),("updated",m.UpdatedAtUtc));
+    ("id",element.Id),("plan",value.TrackPlanId),("panel",value.TrackPanelId),("type",RollingStockValues.Key(element.ElementType)),("x",element.X),("y",element.Y),("rotation",element.Rotation),("width",element.Width),("height",element.Height),("layer",element.Layer),("sort",element.SortOrder),("accessory",element.AccessoryId),("route",element.AccessoryRouteId),("target",element.TargetTrackPanelId),("config",JsonSerializer.Serialize(element.Configuration)),("created",element.CreatedAtUtc),("updated",element.UpdatedAtUtc));
     },ct);
 }

@@ -196,7 +196,7 @@ public sealed class RollingStockLibraryService(IRollingStockLibraryRepository re
             var library = new RollingStockLibrary(id ?? Guid.CreateVersion7(), metadata,
                 previous?.Library.CreatedAtUtc ?? now, now);
             await repository.SaveAsync(library, id is null, ct);
-            if (id is null) LoggerExtensions.LogInformation(logger, "RollingStockLibrary created: {LibraryId}", library.Id);
+            if (id is null) logger.LogInformation("RollingStockLibrary created: {LibraryId}", library.Id);
             var setup = active.Snapshot.Setup;
             if (setup is not null && setup.RollingStockLibrary.Id == library.Id) await active.RefreshMetadataAsync(setup with { RollingStockLibrary = new ContentReference(library.Id, metadata.Name, metadata.Slug) });
             return new LibraryOverview(library, previous?.SetupCount ?? 0);
@@ -206,6 +206,6 @@ public sealed class RollingStockLibraryService(IRollingStockLibraryRepository re
     {
         if ((await GetAsync(id, ct)).SetupCount > 0) throw ContentException.Referenced();
         await repository.DeleteAsync(id, ct);
-        LoggerExtensions.LogInformation(logger, "RollingStockLibrary deleted: {LibraryId}", id);
+        logger.LogInformation("RollingStockLibrary deleted: {LibraryId}", id);
     }, ct);
 }

@@ -35,16 +35,16 @@ public sealed class Z21LanServer : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         Z21GatewayOptions options = _options.Value;
-        Socket value = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        value.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        value.Bind(new IPEndPoint(IPAddress.Parse(options.ListenAddress), options.Port));
-        _socket = value;
+        Socket socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        socket.Bind(new IPEndPoint(IPAddress.Parse(options.ListenAddress), options.Port));
+        _socket = socket;
         _runtime.Broadcast += OnBroadcast;
         _logger.LogInformation("Z21 LAN gateway listening on {Address}:{Port}/udp", options.ListenAddress, BoundPort);
-        Task sender = SendLoopAsync(value, stoppingToken), cleanup = CleanupLoopAsync(stoppingToken);
+        Task sender = SendLoopAsync(socket, stoppingToken), cleanup = CleanupLoopAsync(stoppingToken);
         try
         {
-            await ReceiveLoopAsync(value, stoppingToken);
+            await ReceiveLoopAsync(socket, stoppingToken);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
         catch (SocketException) when (stoppingToken.IsCancellationRequested) { }
@@ -52,7 +52,7 @@ public sealed class Z21LanServer : BackgroundService
         {
             _runtime.Broadcast -= OnBroadcast;
             _outgoing.Writer.TryComplete();
-            value.Dispose();
+            socket.Dispose();
             _socket = null;
             try { await Task.WhenAll(sender, cleanup); }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
@@ -60,7 +60,7 @@ public sealed class Z21LanServer : BackgroundService
             _logger.LogInformation("Z21 LAN gateway stopped");
         }
     }
-    private async Task ReceiveLoopAsync(Socket value, CancellationToken cancellationToken)
+    private async Task ReceiveLoopAsync(Socket socket, CancellationToken cancellationToken)
     {
         byte[] buffer = new byte[65535];
         EndPoint any = new IPEndPoint(IPAddress.Any, 0);
@@ -69,7 +69,7 @@ public sealed class Z21LanServer : BackgroundService
             SocketReceiveFromResult result;
             try
             {
-                result = await value.ReceiveFromAsync(buffer, SocketFlags.None, any, cancellationToken);
+                result = await socket.ReceiveFromAsync(buffer, SocketFlags.None, any, cancellationToken);
             }
             catch (SocketException ex) when (ex.SocketErrorCode == SocketError.MessageSize)
             {
@@ -104,8 +104,8 @@ public sealed class Z21LanServer : BackgroundService
             Client client = Touch(remote);
             foreach (Z21Packet packet in decoded.Packets)
             {
-                if (packet.Header == 0x30 && packet.Payload.Length == 0) { Remove(remote, "logoff"); break; }
-                if (packet.Header == 0x50)
+                if (packet.Header == Z21Headers.Logoff && packet.Payload.Length == 0) { Remove(remote, "logoff"); break; }
+                if (packet.Header == Z21Headers.SetBroadcastFlags)
                 {
                     if (packet.Payload.Length == 4)
                     {
@@ -115,7 +115,7 @@ public sealed class Z21LanServer : BackgroundService
                     _logger.LogWarning("Ignored invalid LAN_SET_BROADCASTFLAGS from {Client}", remote);
                     continue;
                 }
-                if (packet.Header == 0x51 && packet.Payload.Length == 0)
+                if (packet.Header == Z21Headers.GetBroadcastFlags && packet.Payload.Length == 0)
                 {
                     await ReplyAsync(client, Z21ServerMessages.BroadcastFlags(client.Flags), cancellationToken);
                     continue;
@@ -126,10 +126,10 @@ public sealed class Z21LanServer : BackgroundService
             }
         }
     }
-    private async Task SendLoopAsync(Socket value, CancellationToken cancellationToken)
+    private async Task SendLoopAsync(Socket socket, CancellationToken cancellationToken)
     {
         await foreach (Outbound item in _outgoing.Reader.ReadAllAsync(cancellationToken))
-            try { await value.SendToAsync(item.Datagram, SocketFlags.None, item.EndPoint, cancellationToken); }
+            try { await socket.SendToAsync(item.Datagram, SocketFlags.None, item.EndPoint, cancellationToken); }
             catch (SocketException ex) { _logger.LogDebug("Z21 UDP send to {Client} failed: {SocketError}", item.EndPoint, ex.SocketErrorCode); }
     }
     private async Task CleanupLoopAsync(CancellationToken cancellationToken)

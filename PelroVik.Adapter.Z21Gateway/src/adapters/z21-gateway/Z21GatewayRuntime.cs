@@ -272,27 +272,27 @@ public sealed class Z21GatewayRuntime(
         lock (gate)
         {
             var data = packet.Payload.Span;
-            if (packet.Header == 0x0010 && data.Length == 0)
+            if (packet.Header == Z21Headers.SerialNumber && data.Length == 0)
                 return Z21PacketHandling.One(Z21ServerMessages.SerialNumber(options.Value.SerialNumber));
-            if (packet.Header == 0x001A && data.Length == 0)
+            if (packet.Header == Z21Headers.HardwareInfo && data.Length == 0)
                 return Z21PacketHandling.One(Z21ServerMessages.HardwareInfo(
                     Z21HardwareType.Z21New,
                     new Z21FirmwareVersion(1, 43)));
-            if (packet.Header == 0x0018 && data.Length == 0)
+            if (packet.Header == Z21Headers.Code && data.Length == 0)
                 return Z21PacketHandling.One(Z21ServerMessages.Code(Z21LockCode.Unlocked));
-            if (packet.Header == 0x0085 && data.Length == 0)
+            if (packet.Header == Z21Headers.SystemStateGetData && data.Length == 0)
                 return Z21PacketHandling.One(SystemStatePacket());
-            if (packet.Header == 0x0060 && data.Length == 2)
+            if (packet.Header == Z21Headers.GetLocoMode && data.Length == 2)
                 return Z21PacketHandling.One(Z21ServerMessages.LocomotiveMode(
                     data[0] << 8 | data[1], Z21DecoderMode.Dcc));
-            if (packet.Header == 0x0061 && data.Length == 3)
+            if (packet.Header == Z21Headers.SetLocoMode && data.Length == 3)
                 return Z21PacketHandling.Empty;
-            if (packet.Header == 0x0070 && data.Length == 2)
+            if (packet.Header == Z21Headers.GetTurnoutMode && data.Length == 2)
                 return Z21PacketHandling.One(Z21ServerMessages.TurnoutMode(
                     data[0] << 8 | data[1], Z21DecoderMode.Dcc));
-            if (packet.Header == 0x0071 && data.Length == 3)
+            if (packet.Header == Z21Headers.SetTurnoutMode && data.Length == 3)
                 return Z21PacketHandling.Empty;
-            if (packet.Header != 0x0040) return Z21PacketHandling.Empty;
+            if (packet.Header != Z21Headers.XBus) return Z21PacketHandling.Empty;
             Z21XBusMessage xbus;
             try { xbus = Z21XBusMessage.Decode(data); }
             catch (Z21ProtocolException)

@@ -113,8 +113,7 @@ public sealed partial class RollingStockFileTransferService
     {
         await RequireLibraryAsync(libraryId, cancellationToken);
         var definition = await definitions.GetAsync(request.DefinitionId, cancellationToken) ?? throw ContentException.Missing();
-        var result = await importService.ApplyFileAsync(request.DefinitionId, libraryId, request.Import, cancellationToken);
-        return result;
+        return await importService.ApplyFileAsync(request.DefinitionId, libraryId, request.Import, cancellationToken);
     }
     public async Task<(RollingStockExportFile File, string FileName)> ExportAsync(Guid libraryId, Guid definitionId, CancellationToken cancellationToken)
     {

@@ -62,7 +62,7 @@ public static class RollingStockFileTransferEndpoints
             throw new ContentException(403, "request_failed", "Cross-site uploads are not accepted.");
         }
 
-        const int maximum = 10 * 1024 * 1024;
+        const int maximum = RollingStockFileTransferService.MaximumFileBytes;
         if (context.Request.ContentLength is > maximum + 65536)
         {
             throw new ContentException(413, "file_import_too_large", "The uploaded file is too large.");

@@ -17,7 +17,7 @@ public sealed class ECoSProtocolClient
 
     public async Task<ECoSDeviceInformation> GetDeviceInformationAsync(CancellationToken cancellationToken)
     {
-        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.Get(1, ECoSOption.Flag("info")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
+        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.Get(ECoSObjectIds.System, ECoSOption.Flag("info")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
         return new(
             Value(reply, "ProtocolVersion"),
             Value(reply, "ApplicationVersion"),
@@ -27,12 +27,12 @@ public sealed class ECoSProtocolClient
 
     public async Task<ECoSSystemState> GetSystemStateAsync(CancellationToken cancellationToken)
     {
-        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.Get(1, ECoSOption.Flag("status")) with { Priority = ECoSCommandPriority.High }, cancellationToken);
+        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.Get(ECoSObjectIds.System, ECoSOption.Flag("status")) with { Priority = ECoSCommandPriority.High }, cancellationToken);
         return ParseSystemState(reply.Data.SelectMany(line => line.Options).FirstOrDefault(option => option.Name.Equals("status", StringComparison.OrdinalIgnoreCase))?.FirstOrDefault());
     }
 
     public Task<ECoSReply> SetSystemStateAsync(bool powerOn, CancellationToken cancellationToken)
-        => _dispatcher.ExecuteAsync(ECoSCommand.Set(1, ECoSOption.Flag(powerOn ? "go" : "stop")) with { Priority = ECoSCommandPriority.Critical }, cancellationToken);
+        => _dispatcher.ExecuteAsync(ECoSCommand.Set(ECoSObjectIds.System, ECoSOption.Flag(powerOn ? "go" : "stop")) with { Priority = ECoSCommandPriority.Critical }, cancellationToken);
 
     public Task<ECoSReply> RequestViewAsync(ushort objectId, CancellationToken cancellationToken)
         => _dispatcher.ExecuteAsync(ECoSCommand.Request(objectId, ECoSOption.Flag("view")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
@@ -47,12 +47,12 @@ public sealed class ECoSProtocolClient
     public async Task<IReadOnlyList<ECoSLocomotive>> GetLocomotivesAsync(bool subscribe, CancellationToken cancellationToken)
     {
         var reply = await _dispatcher.ExecuteAsync(ECoSCommand.QueryObjects(
-            10,
+            ECoSObjectIds.LocomotiveManager,
             ECoSOption.Flag("name"),
             ECoSOption.Flag("addr"),
             ECoSOption.Flag("protocol")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
         var locomotives = new List<ECoSLocomotive>();
-        foreach (var line in reply.Data.Where(line => line.ObjectId != 10))
+        foreach (var line in reply.Data.Where(line => line.ObjectId != ECoSObjectIds.LocomotiveManager))
         {
             locomotives.Add(await GetLocomotiveAsync(line.ObjectId, cancellationToken));
             if (subscribe) await RequestViewAsync(line.ObjectId, cancellationToken);
@@ -131,11 +131,11 @@ public sealed class ECoSProtocolClient
     public async Task<IReadOnlyList<ECoSAccessory>> GetAccessoriesAsync(bool subscribe, CancellationToken cancellationToken)
     {
         var reply = await _dispatcher.ExecuteAsync(ECoSCommand.QueryObjects(
-            11,
+            ECoSObjectIds.AccessoryManager,
             ECoSOption.Flag("name1"),
             ECoSOption.Flag("addr")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
         var result = new List<ECoSAccessory>();
-        foreach (var line in reply.Data.Where(line => line.ObjectId != 11))
+        foreach (var line in reply.Data.Where(line => line.ObjectId != ECoSObjectIds.AccessoryManager))
         {
             result.Add(await GetAccessoryAsync(line.ObjectId, cancellationToken));
             if (subscribe) await RequestViewAsync(line.ObjectId, cancellationToken);
@@ -165,9 +165,9 @@ public sealed class ECoSProtocolClient
 
     public async Task<IReadOnlyList<ECoSFeedbackModule>> GetFeedbackModulesAsync(bool subscribe, CancellationToken cancellationToken)
     {
-        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.QueryObjects(26, ECoSOption.Flag("ports")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
+        var reply = await _dispatcher.ExecuteAsync(ECoSCommand.QueryObjects(ECoSObjectIds.FeedbackManager, ECoSOption.Flag("ports")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
         var modules = new List<ECoSFeedbackModule>();
-        foreach (var line in reply.Data.Where(line => line.ObjectId != 26))
+        foreach (var line in reply.Data.Where(line => line.ObjectId != ECoSObjectIds.FeedbackManager))
         {
             var count = line.Option("ports")?.Values.FirstOrDefault()?.AsInt32() ?? 0;
             var state = await _dispatcher.ExecuteAsync(ECoSCommand.Get(line.ObjectId, ECoSOption.Flag("state")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
@@ -195,11 +195,11 @@ public sealed class ECoSProtocolClient
     public async Task<IReadOnlyList<ECoSDevice>> GetDevicesAsync(CancellationToken cancellationToken)
     {
         var reply = await _dispatcher.ExecuteAsync(ECoSCommand.QueryObjects(
-            20,
+            ECoSObjectIds.DeviceManager,
             ECoSOption.Flag("name"),
             ECoSOption.Flag("type"),
             ECoSOption.Flag("serial")) with { Priority = ECoSCommandPriority.Low }, cancellationToken);
-        return reply.Data.Where(line => line.ObjectId != 20)
+        return reply.Data.Where(line => line.ObjectId != ECoSObjectIds.DeviceManager)
             .Select(line => new ECoSDevice(line.ObjectId,
                 Value(line, "name"), Value(line, "type"), Value(line, "serial"), line.Options))
             .ToArray();
@@ -214,7 +214,7 @@ public sealed class ECoSProtocolClient
                 .Concat(functions.Select(n => new ECoSOption("func", ECoSOptionValue.Number(n))))
                 .ToArray()) with { Priority = ECoSCommandPriority.High }, cancellationToken);
         var options = reply.Data.Where(d => d.ObjectId == id).SelectMany(d => d.Options).ToArray();
-        if (!int.TryParse(options.FirstOrDefault(o => o.Name == "speed")?.FirstOrDefault(), out var speed) || speed is < 0 or > 127
+        if (!int.TryParse(options.FirstOrDefault(o => o.Name == "speed")?.FirstOrDefault(), out var speed) || speed is < 0 or > ECoSSpeedCodec.Maximum
             || !int.TryParse(options.FirstOrDefault(o => o.Name == "dir")?.FirstOrDefault(), out var direction) || direction is not (0 or 1)
             || functions.Any(n => !options.Any(o => o.Name == "func" && o.Values.Count >= 2 && o.Values[0].Value == n.ToString(System.Globalization.CultureInfo.InvariantCulture) && o.Values[1].Value is "0" or "1")))
             throw new ECoSProtocolException($"Incomplete runtime observation for locomotive {id}.");
@@ -239,8 +239,8 @@ public sealed class ECoSProtocolClient
     {
         if (address is < 1 or > 2048) throw new ArgumentOutOfRangeException(nameof(address));
         var normalized = protocol.Trim().ToLowerInvariant();
-        var xpressNet = normalized == "motorola" || normalized == "mm" || normalized == "mot" ? "MOT" : "DCC";
-        return _dispatcher.ExecuteAsync(ECoSCommand.Set(11, ECoSOption.Scalar("switch", $"{xpressNet}{address}{(green ? 'g' : 'r')}")), cancellationToken);
+        var protocolPrefix = normalized == "motorola" || normalized == "mm" || normalized == "mot" ? "MOT" : "DCC";
+        return _dispatcher.ExecuteAsync(ECoSCommand.Set(ECoSObjectIds.AccessoryManager, ECoSOption.Scalar("switch", $"{protocolPrefix}{address}{(green ? 'g' : 'r')}")), cancellationToken);
     }
 
     public static ECoSSystemState ParseSystemState(string? value) => (value ?? "").Trim().ToUpperInvariant() switch

@@ -23,6 +23,6 @@ public static class ECoSSpeedCodec
     public static ECoSSpeed Decode(int value)
     {
         if (value is < 0 or > Maximum) throw new ArgumentOutOfRangeException(nameof(value));
-        return value == EmergencyStopValue ? new(0, value, true) : new(value == 0 ? 0 : value / 127.0, value, false);
+        return value == EmergencyStopValue ? new(0, value, true) : new(value == 0 ? 0 : value / (double)Maximum, value, false);
     }
 }

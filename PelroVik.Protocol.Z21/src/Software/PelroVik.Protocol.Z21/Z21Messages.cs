@@ -14,12 +14,12 @@ public static class Z21ServerMessages {
     public static Z21Packet Code(Z21LockCode code = Z21LockCode.Unlocked) => new(0x18, [(byte)code]);
     public static Z21Packet BroadcastFlags(Z21BroadcastFlags flags) => U32(0x51, (uint)flags);
     public static Z21Packet XBusVersion(byte version = 0x40, byte commandStationId = 0x12) {
-        var m = new Z21XBusMessage(0x63, [0x21, version, commandStationId]); return m.ToPacket(); }
+        return new Z21XBusMessage(0x63, [0x21, version, commandStationId]).ToPacket(); }
     public static Z21Packet FirmwareVersion(Z21FirmwareVersion firmware) {
-        var m = new Z21XBusMessage(0xF3, [0x0A, Bcd(firmware.Major), Bcd(firmware.Minor)]); return m.ToPacket(); }
+        return new Z21XBusMessage(0xF3, [0x0A, Bcd(firmware.Major), Bcd(firmware.Minor)]).ToPacket(); }
     public static Z21Packet Status(Z21CentralState state) {
-        var m = new Z21XBusMessage(0x62, [0x22, (byte)state]); return m.ToPacket(); }
-    public static Z21Packet TrackPower(bool on) { var m = new Z21XBusMessage(0x61, [(byte)(on ? 1 : 0)]); return m.ToPacket(); }
+        return new Z21XBusMessage(0x62, [0x22, (byte)state]).ToPacket(); }
+    public static Z21Packet TrackPower(bool on) { return new Z21XBusMessage(0x61, [(byte)(on ? 1 : 0)]).ToPacket(); }
     public static Z21Packet EmergencyStop() => new Z21XBusMessage(0x81, [0x00]).ToPacket();
     public static Z21Packet UnknownCommand() => new Z21XBusMessage(0x61, [0x82]).ToPacket();
     public static Z21Packet SystemState(Z21CentralState state, Z21DeviceCapabilities capabilities,
@@ -71,8 +71,8 @@ public static class Z21ServerMessages {
         var message = new Z21XBusMessage(0x43, [(byte)(functionAddress >> 8), (byte)functionAddress, (byte)position]);
         return message.ToPacket();
     }
-    private static Z21Packet U32(ushort header, uint value) { var d = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(d, value); return new(header, d); }
-    private static uint BcdFirmware(Z21FirmwareVersion v) => ((uint)Bcd(v.Major) << 8) | Bcd(v.Minor);
+    private static Z21Packet U32(ushort header, uint value) { var data = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(data, value); return new(header, data); }
+    private static uint BcdFirmware(Z21FirmwareVersion firmware) => ((uint)Bcd(firmware.Major) << 8) | Bcd(firmware.Minor);
     private static byte Bcd(int value) {
         if (value is < 0 or > 99) throw new ArgumentOutOfRangeException(nameof(value));
         return (byte)((value / 10 << 4) | (value % 10));

@@ -58,7 +58,7 @@ public sealed class UdpZ21Transport : IZ21Transport {
 
     public async ValueTask SendAsync(ReadOnlyMemory<byte> datagram, CancellationToken cancellationToken = default) {
         var connected = socket ?? throw new InvalidOperationException("The Z21 UDP transport is not open.");
-        if (datagram.Length is < 4 or > 1_472) throw new ArgumentOutOfRangeException(nameof(datagram));
+        if (datagram.Length is < 4 or > Z21DatagramCodec.MaximumDatagramPayload) throw new ArgumentOutOfRangeException(nameof(datagram));
         int sent = await connected.SendAsync(datagram, SocketFlags.None, cancellationToken);
         if (sent != datagram.Length) throw new IOException("The complete Z21 UDP datagram could not be sent.");
     }

@@ -69,8 +69,8 @@ public sealed class LocoNetMessageRegistry
 
     private static ILocoNetMessage DecodeSwitchReport(LocoNetFrame frame)
     {
-        var high = (frame[2] & 0x40) != 0;
-        return new SwitchReportMessage(frame, DecodeSwitchAddress(frame), high, (frame[2] & 0x10) != 0, (frame[2] & 0x20) != 0);
+        var inputReport = (frame[2] & 0x40) != 0;
+        return new SwitchReportMessage(frame, DecodeSwitchAddress(frame), inputReport, (frame[2] & 0x10) != 0, (frame[2] & 0x20) != 0);
     }
 
     private static ILocoNetMessage DecodeSensor(LocoNetFrame frame)

@@ -38,21 +38,21 @@ public sealed class UdpMarklinCanTransport(MarklinCanNetworkOptions options) : I
 			? parsed
 			: (await Dns.GetHostAddressesAsync(options.Host, AddressFamily.InterNetwork, cancellationToken)).FirstOrDefault()
 				?? throw new IOException($"Märklin station host {options.Host} has no IPv4 address.");
-		var value = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+		var candidate = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 		try
 		{
-			value.EnableBroadcast = options.Mode == MarklinCanNetworkMode.Broadcast;
-			value.ReceiveBufferSize = options.ReceiveBufferSize;
-			value.Bind(new IPEndPoint(IPAddress.Parse(options.LocalBindAddress), options.ReceivePort));
+			candidate.EnableBroadcast = options.Mode == MarklinCanNetworkMode.Broadcast;
+			candidate.ReceiveBufferSize = options.ReceiveBufferSize;
+			candidate.Bind(new IPEndPoint(IPAddress.Parse(options.LocalBindAddress), options.ReceivePort));
 		}
 		catch
 		{
-			value.Dispose();
+			candidate.Dispose();
 			throw;
 		}
-		local = (IPEndPoint)value.LocalEndPoint!;
+		local = (IPEndPoint)candidate.LocalEndPoint!;
 		remote = new IPEndPoint(address, options.SendPort);
-		socket = value;
+		socket = candidate;
 	}
 
 	/// <inheritdoc />

@@ -47,7 +47,7 @@ public sealed class ECoSSession : IAsyncDisposable
     }
     private void OnAccessoryReply(ECoSReply reply)
     {
-        if (reply.Command.Name != "set" || reply.Command.ObjectId != 11) return;
+        if (reply.Command.Name != "set" || reply.Command.ObjectId != ECoSObjectIds.AccessoryManager) return;
         var switchValue = reply.Command.Options.FirstOrDefault(o => o.Name == "switch")?.FirstOrDefault();
         if (switchValue is { Length: >= 5 } && switchValue[^1] is 'g' or 'r'
             && int.TryParse(switchValue[3..^1], NumberStyles.None, CultureInfo.InvariantCulture, out var address)
@@ -73,7 +73,7 @@ public sealed class ECoSSession : IAsyncDisposable
     {
         DeviceInformation = await client.GetDeviceInformationAsync(cancellationToken);
         SystemState = await client.GetSystemStateAsync(cancellationToken);
-        foreach (ushort view in new ushort[] { 1, 10, 11, 26 })
+        foreach (ushort view in new ushort[] { ECoSObjectIds.System, ECoSObjectIds.LocomotiveManager, ECoSObjectIds.AccessoryManager, ECoSObjectIds.FeedbackManager })
             await ViewAsync(view, cancellationToken);
 
         foreach (var locomotive in await client.GetLocomotivesAsync(true, cancellationToken))
@@ -86,11 +86,11 @@ public sealed class ECoSSession : IAsyncDisposable
         // recorded as a warning instead of failing the initialization.
         try
         {
-            await ViewAsync(20, cancellationToken);
+            await ViewAsync(ECoSObjectIds.DeviceManager, cancellationToken);
             foreach (var device in await client.GetDevicesAsync(cancellationToken))
                 Devices[device.ObjectId] = device;
         }
-        catch (ECoSCommandException exception) when (exception.Reply.Error.Code == 15 && exception.Reply.Command.ObjectId == 20)
+        catch (ECoSCommandException exception) when (exception.Reply.Error.Code == 15 && exception.Reply.Command.ObjectId == ECoSObjectIds.DeviceManager)
         { DeviceInventoryWarning = exception.Message; }
     }
     private async Task ViewAsync(ushort id, CancellationToken cancellationToken)
@@ -103,7 +103,7 @@ public sealed class ECoSSession : IAsyncDisposable
     private async Task RefreshSystemCoreAsync(CancellationToken cancellationToken)
     {
         SystemState = await client.GetSystemStateAsync(cancellationToken);
-        StateChanged?.Invoke(new(ECoSSessionEventKind.System, 1));
+        StateChanged?.Invoke(new(ECoSSessionEventKind.System, ECoSObjectIds.System));
     }
     public async Task<ECoSLocomotive?> RefreshLocomotiveAsync(ushort id, CancellationToken cancellationToken,
         IReadOnlyList<int>? functions = null)
@@ -142,7 +142,7 @@ public sealed class ECoSSession : IAsyncDisposable
     {
         try
         {
-            if (message.ObjectId == 1)
+            if (message.ObjectId == ECoSObjectIds.System)
             {
                 var status = message.Data.SelectMany(
                     line => line.OptionsNamed("status")).FirstOrDefault()?.FirstOrDefault();
@@ -199,9 +199,9 @@ public sealed class ECoSSession : IAsyncDisposable
         var functions = value.Functions.ToDictionary(function => function.Number);
         foreach (var option in options)
         {
-            if (option.Name.Equals("speed", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var value0)) speed = value0;
-            else if (option.Name.Equals("speedstep", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var value1)) step = value1;
-            else if (option.Name.Equals("dir", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var value2)) reverse = value2 == 1;
+            if (option.Name.Equals("speed", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var parsedSpeed)) speed = parsedSpeed;
+            else if (option.Name.Equals("speedstep", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var parsedStep)) step = parsedStep;
+            else if (option.Name.Equals("dir", StringComparison.OrdinalIgnoreCase) && int.TryParse(option.FirstOrDefault(), out var parsedDirection)) reverse = parsedDirection == 1;
             else if (option.Name.Equals("func", StringComparison.OrdinalIgnoreCase) && option.Values.Count >= 2
                 && int.TryParse(option.Values[0].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var number))
             {

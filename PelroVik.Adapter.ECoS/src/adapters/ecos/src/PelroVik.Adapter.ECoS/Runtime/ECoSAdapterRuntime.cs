@@ -177,14 +177,14 @@ public sealed partial class ECoSAdapterRuntime :
         {
             if (!Guid.TryParse(definition.LocomotiveId, out var id)) continue;
             ECoSLocomotive? match = null;
-            if (ushort.TryParse(definition.ExternalReference, out var object_id) &&
-                session.Locomotives.TryGetValue(object_id, out var bound))
+            if (ushort.TryParse(definition.ExternalReference, out var objectId) &&
+                session.Locomotives.TryGetValue(objectId, out var bound))
             {
-                var bound_decoder = ECoSDecoderProtocolCodec.Decode(bound.Protocol);
-                if (bound.Address == definition.DigitalAddress && bound_decoder.ObraLinProtocol.Equals(definition.DecoderProtocol, StringComparison.OrdinalIgnoreCase))
+                var boundDecoder = ECoSDecoderProtocolCodec.Decode(bound.Protocol);
+                if (bound.Address == definition.DigitalAddress && boundDecoder.ObraLinProtocol.Equals(definition.DecoderProtocol, StringComparison.OrdinalIgnoreCase))
                     match = bound;
                 else
-                    logger.LogWarning("ECoS binding invalid for locomotive {LocomotiveId}: object {ObjectId} identity changed", id, object_id);
+                    logger.LogWarning("ECoS binding invalid for locomotive {LocomotiveId}: object {ObjectId} identity changed", id, objectId);
             }
             if (match is null)
             {
@@ -515,7 +515,7 @@ public sealed partial class ECoSAdapterRuntime :
     {
         for (var port = 0; port < module.Ports; port++)
         {
-            var RailCom = module.RailCom.FirstOrDefault(value => value.Port == port);
+            var railCom = module.RailCom.FirstOrDefault(value => value.Port == port);
             var observation = new FeedbackObservation
             {
                 ModuleReference = module.ObjectId.ToString(),
@@ -524,12 +524,12 @@ public sealed partial class ECoSAdapterRuntime :
                 TimestampUnixMs = clock.GetUtcNow().ToUnixTimeMilliseconds(),
                 Revision = Interlocked.Increment(ref feedbackRevision)
             };
-            if (RailCom is not null)
+            if (railCom is not null)
                 observation.Railcom = new RailComObservation
                 {
-                    Port = RailCom.Port,
-                    Address = RailCom.Address,
-                    Direction = RailCom.Direction
+                    Port = railCom.Port,
+                    Address = railCom.Address,
+                    Direction = railCom.Direction
                 };
             Publish(new AdapterMessage { ProtocolVersion = 1, FeedbackStateChanged = observation });
         }
@@ -542,7 +542,7 @@ public sealed partial class ECoSAdapterRuntime :
         {
             for (var port = 0; port < module.Ports; port++)
             {
-                var RailCom = module.RailCom.FirstOrDefault(value => value.Port == port);
+                var railCom = module.RailCom.FirstOrDefault(value => value.Port == port);
                 var observation = new FeedbackObservation
                 {
                     ModuleReference = module.ObjectId.ToString(),
@@ -551,12 +551,12 @@ public sealed partial class ECoSAdapterRuntime :
                     TimestampUnixMs = clock.GetUtcNow().ToUnixTimeMilliseconds(),
                     Revision = Interlocked.Increment(ref feedbackRevision)
                 };
-                if (RailCom is not null)
+                if (railCom is not null)
                     observation.Railcom = new RailComObservation
                     {
-                        Port = RailCom.Port,
-                        Address = RailCom.Address,
-                        Direction = RailCom.Direction
+                        Port = railCom.Port,
+                        Address = railCom.Address,
+                        Direction = railCom.Direction
                     };
                 snapshot.Feedback.Add(observation);
             }

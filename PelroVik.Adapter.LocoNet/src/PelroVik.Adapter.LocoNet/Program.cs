@@ -86,8 +86,7 @@ public static class LocoNetProgram
 
     private static void ConfigureLocoNet(IConfiguration configuration, LocoNetOptions value)
     {
-        var namespaced = configuration.GetSection("PelroVik:LocoNet");
-        namespaced.Bind(value);
+        configuration.GetSection("PelroVik:LocoNet").Bind(value);
         configuration.GetSection("LocoNet").Bind(value);
     }
 

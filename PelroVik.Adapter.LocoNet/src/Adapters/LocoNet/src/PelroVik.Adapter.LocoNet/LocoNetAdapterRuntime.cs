@@ -126,9 +126,9 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
 
         var frame = command.Kind switch
         {
-            DigitalSystemCommandKind.TrackPowerOn => LocoNetFrame.Create(0x83),
-            DigitalSystemCommandKind.TrackPowerOff => LocoNetFrame.Create(0x82),
-            DigitalSystemCommandKind.EmergencyIdle => LocoNetFrame.Create(0x85),
+            DigitalSystemCommandKind.TrackPowerOn => LocoNetFrame.Create(LocoNetOpcodes.GlobalPowerOn),
+            DigitalSystemCommandKind.TrackPowerOff => LocoNetFrame.Create(LocoNetOpcodes.GlobalPowerOff),
+            DigitalSystemCommandKind.EmergencyIdle => LocoNetFrame.Create(LocoNetOpcodes.Idle),
             _ => null
         };
         if (frame is null)
@@ -165,7 +165,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
         {
             if (!Guid.TryParse(definition.LocomotiveId, out var id) ||
                 definition.DigitalAddress is < 1 or > 16383 ||
-                definition.FunctionNumbers.Any(n => n is < 0 or > 32767))
+                definition.FunctionNumbers.Any(n => n is < 0 or > LocoNetFunctionState.MaximumFunctionNumber))
             {
                 logger.LogWarning("Cannot synchronize invalid/unbound locomotive {LocomotiveId}", definition.LocomotiveId);
                 return;
@@ -239,7 +239,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
     {
         if (command.Kind == LocomotiveCommandKind.EmergencyStopAll)
         {
-            var emergency = await scheduler.EnqueueAsync(LocoNetFrame.Create(0x85), LocoNetSendPriority.Critical, cancellationToken: cancellationToken);
+            var emergency = await scheduler.EnqueueAsync(LocoNetFrame.Create(LocoNetOpcodes.Idle), LocoNetSendPriority.Critical, cancellationToken: cancellationToken);
             if (!emergency.Success) return;
             LocomotiveState[] locomotives;
             lock (gate) locomotives = this.locomotives.Values.ToArray();
@@ -295,7 +295,7 @@ public sealed class LocoNetAdapterRuntime : BackgroundService, IAdapterCommandHa
                         frame = LocoNetFunctionEncoder.EncodeTraditional(slot, state.Forward, state.Functions);
                     break;
                 case LocomotiveCommandKind.SetLocomotiveFunction:
-                    if (command.FunctionNumber is < 0 or > 32767) return;
+                    if (command.FunctionNumber is < 0 or > LocoNetFunctionState.MaximumFunctionNumber) return;
                     state.Functions[command.FunctionNumber] = command.FunctionOn;
                     if (command.FunctionNumber <= 4)
                         frame = LocoNetFunctionEncoder.EncodeTraditional(slot, state.Forward, state.Functions);

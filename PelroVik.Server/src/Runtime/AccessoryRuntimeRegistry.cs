@@ -299,12 +299,12 @@ public sealed class AccessoryRuntimeRegistry(IActiveSetupContext active, Content
             if (entries.TryGetValue(command.Request.AccessoryId, out var entry) && entry.LatestCommand == candidate)
                 Update(entry, entry.State with { CommandStatus = "failed", Error = "context_changed" });
         }
-        var limit = configuredDigitalSystemId ?? selected.Session.AdapterId;
+        var dispatchKey = configuredDigitalSystemId ?? selected.Session.AdapterId;
         var currentTime = timeProvider.GetUtcNow();
-        if (lastTurnoutDispatch.TryGetValue(limit, out var last) && currentTime < last.AddMilliseconds(turnoutCommandIntervalMs)) return;
+        if (lastTurnoutDispatch.TryGetValue(dispatchKey, out var last) && currentTime < last.AddMilliseconds(turnoutCommandIntervalMs)) return;
         turnoutQueue.Dequeue();
         commands[candidate] = command with { Due = currentTime.AddMilliseconds(runtimeOptions.Value.CommandTimeoutMs), Queued = null };
-        inFlightTurnout = candidate; lastTurnoutDispatch[limit] = currentTime; selected.Send(command.Queued!);
+        inFlightTurnout = candidate; lastTurnoutDispatch[dispatchKey] = currentTime; selected.Send(command.Queued!);
     }
     private void ValidateContext(Guid? expected, bool requireAvailable = true)
     {

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -106,37 +105,17 @@ public class LocoNetAdapterRuntimeTests
     public async Task FrameInFlightCompletesAsDisconnectedWhenTheSessionEnds()
     {
         var options = Options.Create(new LocoNetOptions { EchoTimeoutMs = 10_000 });
-        var transport = new SilentTransport();
+        await using var transport = new FakeLocoNetTransport(); // takes every write, never echoes
+        await transport.ConnectAsync(CancellationToken.None);
         var scheduler = new LocoNetSendScheduler(transport, options, new LocoNetDiagnostics(new LocoNetFrameMonitor(options.Value.FrameMonitorCapacity)));
         using var session = new CancellationTokenSource();
         var running = scheduler.RunSessionAsync(session.Token);
         var send = scheduler.EnqueueAsync(LocoNetFrame.Create(0x83));
-        await transport.Written.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(SpinWait.SpinUntil(() => transport.Transmitted.Count > 0, TimeSpan.FromSeconds(10)));
         await session.CancelAsync();
 
         Assert.Equal(LocoNetSendStatus.Disconnected, (await send.WaitAsync(TimeSpan.FromSeconds(10))).Status);
         await running;
-    }
-
-    /// <summary>A serial line that takes every write and never answers, not even with the echo.</summary>
-    private sealed class SilentTransport : ILocoNetTransport
-    {
-        public TaskCompletionSource Written { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public bool IsConnected => true;
-        public string Endpoint => "silent";
-        public ValueTask ConnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
-        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
-        public ValueTask WriteAsync(ReadOnlyMemory<byte> bytes, CancellationToken cancellationToken)
-        {
-            Written.TrySetResult();
-            return ValueTask.CompletedTask;
-        }
-        public async IAsyncEnumerable<ReadOnlyMemory<byte>> ReadAllAsync([EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            await Task.Delay(Timeout.Infinite, cancellationToken);
-            yield break;
-        }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     /// <summary>The adapter's classes wired as Program.cs wires them, on a serial port whose far end is the stand-in.</summary>
